@@ -32,8 +32,10 @@ public sealed class AppData
     /// <summary>Paths the user has marked as favourites in the folder browser.</summary>
     public List<string> Favorites { get; set; } = new();
     /// <summary>Path to its rating.</summary>
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, int> Ratings { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>Path to tags typed in for it.</summary>
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, List<string>> Tags { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     public bool LibraryPanelOpen { get; set; } = true;
     public int BrowserView { get; set; } = 2;

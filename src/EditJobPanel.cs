@@ -13,7 +13,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using CalvaVex.Editing;
-using CalvaVex.UI;
 
 namespace CalvaVex;
 

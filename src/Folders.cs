@@ -24,6 +24,7 @@ static class Folders
     public static bool Portable { get; } =
         File.Exists(Path.Combine(AppFolder, PortableMarker));
     public static string Data =>
+        Environment.GetEnvironmentVariable("MVP_DATADIR") is { Length: > 0 } testData ? testData :
         Portable ? Path.Combine(AppFolder, "Data")
                  : Path.Combine(Environment.GetFolderPath(
                         Environment.SpecialFolder.ApplicationData), "calvaVex");

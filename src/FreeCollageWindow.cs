@@ -15,7 +15,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using CalvaVex.Editing;
-using CalvaVex.Generation;
 
 namespace CalvaVex;
 

@@ -33,6 +33,15 @@ public partial class MainWindow : Window, IComponentConnector
     /// <summary>One file in the library tree — the picture or video itself.</summary>
     private sealed record FileNode(string Path);
 
+    /// <summary>A heading in the library tree: Folders, Recent, Tags, Rated and the like.</summary>
+    private sealed record SectionNode(string Name);
+
+    /// <summary>One picture in the library tree, such as a snapshot.</summary>
+    private sealed record ImageNode(string Path);
+
+    /// <summary>The edit tools whose copies can go to a folder of their own.</summary>
+    internal enum EditKind { Split, Join, Sound, Transcript }
+
     /// <summary>One saved list in the library tree.</summary>
     private sealed record ListNode(SavedList List);
 

@@ -916,7 +916,7 @@ internal sealed class VideoBrowserWindow : Window
     /// <summary>
     /// Laid out like the native SIZE: two ints, width then height.
     /// </summary>
-    [StructLayout(LayoutKind.Sequential)] private struct SIZE { public int cx, cy; }
+    [StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)] private struct SIZE { public int cx, cy; }
 
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
     private static extern int SHCreateItemFromParsingName(string path, IntPtr pbc, ref Guid riid, [MarshalAs(UnmanagedType.Interface)] out IShellItemImageFactory item);

@@ -6,7 +6,6 @@
  * cut turns the held tail into what the next piece blends against.
  */
 using System.Runtime.InteropServices;
-using CalvaVex.Utils;
 using Vortice.MediaFoundation;
 
 namespace CalvaVex.Editing;

@@ -150,7 +150,7 @@ static class CaptureInterop
     /// <summary>Cursor position in screen pixels. Zeroed on failure.</summary>
     [DllImport("user32.dll")]
     private static extern bool GetCursorPos(out POINT p);
-    [StructLayout(LayoutKind.Sequential)]
+    [StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
     public struct POINT { public int X, Y; }
     /// <summary>
     /// A failed call yields a default POINT at 0,0, which callers cannot tell apart from a cursor
@@ -201,7 +201,7 @@ static class CaptureInterop
     /// <summary>
     /// Matches the Win32 MONITORINFO layout; only rcMonitor is read.
     /// </summary>
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    [StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct MONITORINFO
     {
         public int cbSize;

@@ -30,7 +30,7 @@ internal sealed class ClickHighlighter : IDisposable
     private const int WM_LBUTTONDOWN = 0x201;
     private const int WM_RBUTTONDOWN = 0x204;
 
-    [StructLayout(LayoutKind.Sequential)]
+    [StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
     private struct MSLLHOOKSTRUCT { public int X, Y; public uint MouseData, Flags, Time; public nint Extra; }
 
     private delegate nint HookProc(int code, nint wParam, nint lParam);

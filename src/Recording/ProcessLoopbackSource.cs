@@ -210,7 +210,7 @@ sealed partial class ProcessLoopbackSource : AudioSource
     /// Three 32-bit fields in sequential order, matching the native activation parameters the blob
     /// carries.
     /// </summary>
-    [StructLayout(LayoutKind.Sequential)]
+    [StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
     private struct AudioClientActivationParams
     {
         public int ActivationType;
@@ -218,7 +218,7 @@ sealed partial class ProcessLoopbackSource : AudioSource
         public int ProcessLoopbackMode;
     }
 
-    [StructLayout(LayoutKind.Sequential)]
+    [StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
     private struct PropVariantBlob
     {
         public ushort vt; // VT_BLOB

@@ -1,0 +1,19 @@
+/*
+ * Points the whole test run at a data folder of its own, as the program's test runs do through
+ * MVP_DATADIR, so no test reads or writes the user's settings.
+ */
+using System.Runtime.CompilerServices;
+
+namespace CalvaVex.Tests;
+
+static class TestRun
+{
+    public static readonly string DataFolder = Path.Combine(Path.GetTempPath(), "calvaVex-tests-" + Environment.ProcessId);
+
+    [ModuleInitializer]
+    internal static void UseOwnDataFolder()
+    {
+        Directory.CreateDirectory(DataFolder);
+        Environment.SetEnvironmentVariable("MVP_DATADIR", DataFolder);
+    }
+}
