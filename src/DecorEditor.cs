@@ -34,7 +34,7 @@ internal sealed class DecorEditor
     bool _loading;
 
     // The frame
-    readonly ComboBox _style = ToolUi.Combo(Decor.Styles.Select(s => s.Notes.Length > 0 ? s.Notes + " · " + s.Name : s.Name), 0);
+    readonly ComboBox _style = ToolUi.Combo(Decor.Styles.Select(s => s.Hint.Length > 0 ? s.Label + " · " + s.Hint : s.Label), 0);
     readonly Slider _width = ToolUi.Slider(1, 20, 5, 160);
     readonly ComboBox _colour1 = ToolUi.ColourCombo(Colors.White);
     readonly ComboBox _colour2 = ToolUi.ColourCombo(Colors.Black);
@@ -139,7 +139,7 @@ internal sealed class DecorEditor
             ShowColour2();
             // If the style combo has no selection, the index is -1 and Math.Max picks the first
             // style.
-            Edit(d => d with { Border = Decor.Styles[Math.Max(0, _style.SelectedIndex)].Border, BorderColour = null, BorderColour2 = null }, reloadColours: true);
+            Edit(d => d with { Border = Decor.Styles[Math.Max(0, _style.SelectedIndex)].Style, BorderColour = null, BorderColour2 = null }, reloadColours: true);
         };
         _width.ValueChanged += (_, _) => Edit(d => d with { BorderWidth = _width.Value });
         _colour1.SelectionChanged += (_, _) => Edit(d => d with { BorderColour = ToolUi.ColourOf(_colour1) });
@@ -185,7 +185,7 @@ internal sealed class DecorEditor
         _loading = true;
         var d = Current;
         // A border that matches no style gives FindIndex -1, which falls back to the first style.
-        _style.SelectedIndex = Math.Max(0, Array.FindIndex(Decor.Styles, s => s.Border == d.Border));
+        _style.SelectedIndex = Math.Max(0, Array.FindIndex(Decor.Styles, s => s.Style == d.Border));
         _width.Value = d.BorderWidth;
         ToolUi.SelectColour(_colour1, d.Colour1);
         ToolUi.SelectColour(_colour2, d.Colour2);
@@ -220,7 +220,7 @@ internal sealed class DecorEditor
     {
         // Shows the second colour row only for borders with a name for it, and uses that name as
         // the label.
-        var name = Decor.SecondColourName(Decor.Styles[Math.Max(0, _style.SelectedIndex)].Border);
+        var name = Decor.SecondColourName(Decor.Styles[Math.Max(0, _style.SelectedIndex)].Style);
         _colour2Row.Visibility = name == null ? Visibility.Collapsed : Visibility.Visible;
         _colour2Label.Text = name ?? "";
     }

@@ -127,13 +127,16 @@ namespace CalvaVex {
 
     // ---- geometry ----
 
-    static bool IsInside<TE>(object? source) where TE : DependencyObject {
+    static bool IsInside<TE>(object? source) where TE : DependencyObject => FindAncestor<TE>(source as DependencyObject) != null;
+
+    /// <summary>The nearest T at or above d, or null; the main window's tree uses this walk too.</summary>
+    internal static T? FindAncestor<T>(DependencyObject? d) where T : DependencyObject {
       // Walks up the visual tree, switching to the logical parent for non-visual elements such as
       // text content elements.
-      for (DependencyObject? d = source as DependencyObject; d != null;
+      for (; d != null;
            d = d is Visual or System.Windows.Media.Media3D.Visual3D ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d))
-        if (d is TE) return true;
-      return false;
+        if (d is T found) return found;
+      return null;
     }
 
     static T? ItemAt<T>(ListBox list, object? source) where T : class {
@@ -164,7 +167,7 @@ namespace CalvaVex {
     }
 
     static void AutoScroll(ListBox list, Point p) {
-      var sv = FindScroll(list);
+      var sv = FindDescendant<ScrollViewer>(list);
       if (sv == null) return;
       const double band = 28; // px from the top/bottom edge
       // With content scrolling the offset counts items, so the list moves one item; with pixel
@@ -173,10 +176,11 @@ namespace CalvaVex {
       else if (p.Y > list.ActualHeight - band) sv.ScrollToVerticalOffset(sv.VerticalOffset + (sv.CanContentScroll ? 1 : 20));
     }
 
-    static ScrollViewer? FindScroll(DependencyObject d) {
-      if (d is ScrollViewer sv) return sv;
+    /// <summary>The first T at or below d, depth first, or null.</summary>
+    internal static T? FindDescendant<T>(DependencyObject d) where T : DependencyObject {
+      if (d is T self) return self;
       for (int i = 0; i < VisualTreeHelper.GetChildrenCount(d); i++)
-        if (FindScroll(VisualTreeHelper.GetChild(d, i)) is { } found) return found;
+        if (FindDescendant<T>(VisualTreeHelper.GetChild(d, i)) is { } found) return found;
       return null;
     }
 

@@ -100,7 +100,7 @@ public sealed class FreeCollage
                 // TitleBox is in sheet pixels and is scaled to match the render size.
                 tb.Scale(scale, scale);
                 Editing.Sheets.DrawText(dc, Title!.Trim(), tb, tb.Height * 0.55, Editing.Sheets.Ink(BackgroundColour),
-                                        FontWeights.SemiBold, centered: true);
+                                        FontWeights.SemiBold, center: true);
             }
             foreach (var piece in Pieces)
             {
@@ -172,7 +172,7 @@ public sealed class FreeCollage
         double r = 1.5; // 3:2 fallback
         try
         {
-            var (pw, ph, rot) = Editing.ImageTools.Probe(path);   // displayed, i.e. with the EXIF turn applied
+            var (pw, ph, rot) = Editing.ImageTools.Probe(path);   // stored, with the EXIF turn in rot
             // A 90° or 270° EXIF turn swaps width and height. If Probe throws, the 3:2 fallback
             // stays.
             r = rot % 180 != 0 ? (double)ph / pw : (double)pw / ph;

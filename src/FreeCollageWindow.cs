@@ -88,7 +88,7 @@ internal sealed class FreeCollageWindow : Window
     private readonly ComboBox _background = ToolUi.ColourCombo(Colors.White);
     private readonly Slider _border = ToolUi.Slider(0, 10, 4);
     private readonly Slider _round = ToolUi.Slider(0, 20, 0);
-    private readonly CheckBox _shadow = ToolUi.Check("Shadows", startOn: true);
+    private readonly CheckBox _shadow = ToolUi.Check("Shadows", on: true);
     private readonly TextBlock _status = new() { Foreground = ToolUi.Grey, VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
     private readonly Button _undoBtn;
     private readonly Button _redoBtn;

@@ -9,7 +9,7 @@ internal sealed record IdGuide(string Name,
 {
 
     // The official rules for a size name, or null when the size has none.
-    public static IdGuide For(string sizeName) =>
+    public static IdGuide? For(string sizeName) =>
         sizeName.StartsWith("Passport (US)")
             ? new IdGuide("US passport",
                 // US passport 2 x 2 in: head (chin to top of hair) 1–1⅜ in;

@@ -1267,10 +1267,10 @@ internal sealed class ImageToolWindow : Window
     /// pictures, turned, angled, framed and with borders and text as set here.</summary>
     void OpenPrint()
     {
-        // Each item goes over as a PrintPic with the saving rule for unframed pictures: a null
-        // centre and zoom 1.
+        // Each item goes over as a PrintPic with the saving rule for unframed pictures: the
+        // Anchor and zoom 1.
         if (_list.Items.Count == 0) return;
-        var items = _list.Items.Select(i => new PrintPic(i.Path, i.Turn, i.Angle, i.FrameCenter,
+        var items = _list.Items.Select(i => new PrintPic(i.Path, i.Turn, i.Angle, i.FrameCenter ?? Anchor,
             i.FrameCenter == null ? 1 : i.FrameZoom, i.Look, i.Decor, i.Crop)).ToList();
         // In print-size mode the Print window opens at that size.
         (double w, double h)? start = null;

@@ -148,11 +148,18 @@ internal static class KeyCommands
             Key.Add => Key.OemPlus,
             Key.Subtract => Key.OemMinus,
             Key.NumPad0 => Key.D0,
-            Key.Return => Key.Return,
             _ => key
         };
         // The key is written with its WPF enum name, so Enum.TryParse in Parse can read it back.
-        parts.Add(key.ToString());
+        // Keys with two names are written by the name the defaults use, since ToString may give
+        // the other one ("Next" for PageDown, "Oem6" for OemCloseBrackets).
+        parts.Add(key switch
+        {
+            Key.PageDown => "PageDown", Key.PageUp => "PageUp", Key.Enter => "Enter",
+            Key.OemCloseBrackets => "OemCloseBrackets", Key.OemOpenBrackets => "OemOpenBrackets",
+            Key.OemQuestion => "OemQuestion",
+            _ => key.ToString()
+        });
         return string.Join("+", parts);
     }
 

@@ -36,9 +36,7 @@ internal sealed class KeysWindow : Window
     {
         _main = main;
         _data = data;
-        ToolUi.SetUp(this, main, "Keyboard shortcuts");
-        Width = 720;
-        Height = 820;
+        ToolUi.SetUp(this, main, "Keyboard shortcuts", 720, 820);
 
         // The top and bottom bars dock first, and the scrolling list, added last, fills the space
         // between them.

@@ -102,25 +102,11 @@ public partial class MainWindow : Window
     private MenuItem AddToPlaylistMenu(IReadOnlyList<string> paths)
     {
         MenuItem sub = new() { Header = "Add to playlist" };
-        // Removes only the items tagged "playlist" and inserts the current lists from index 0.
-        // Items without that tag stay below them after every refill.
-        void Fill()
-        {
-            // Snapshot with `ToArray` first, because removing from `Items` while enumerating it
-            // would fail.
-            foreach (UIElement existing in sub.Items.Cast<UIElement>().ToArray())
-                if (existing.ReadLocalValue(Control.TagProperty) is "playlist") sub.Items.Remove(existing);
-            int i = 0;
-            foreach (SavedList list in _data.Lists)
-            {
-                var item = ActionItem(list.Name, () => AddToPlaylist(list, paths));
-                item.Tag = "playlist";
-                sub.Items.Insert(i++, item);
-            }
-        }
-        Fill();
+        // The lists are sorted, ticked when they already hold the files, and end in "New playlist…".
+        var lists = new PlaylistMenu { sub = sub, owner = this, paths = paths };
+        lists.Fill();
         // Refilled on every opening, so playlists created after the menu was built still appear.
-        sub.SubmenuOpened += (_, _) => Fill();
+        sub.SubmenuOpened += lists.OnSubmenuOpened;
         return sub;
     }
 

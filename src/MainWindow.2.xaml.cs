@@ -596,7 +596,7 @@ public partial class MainWindow
             Needs.Nothing, t => OpenCreator(null, t is not null && !t.IsUrl ? new[] { t.Path } : null), ""),
         new EditTool(FromVideo, "◌", "GIF…",
             "Turn part of the video (the A–B loop, if one is set) into an animated GIF.",
-            Needs.VideoOrNone, MakeGif, ""),
+            Needs.VideoOrNone, OpenGifMakerFor, ""),
         new EditTool(FromVideo, "▤", "Thumbnail sheet…",
             "A sheet of frames from through the video, with their times.",
             Needs.VideoOrNone, t => OpenThumbSheets(t is null ? Array.Empty<string>() : new[] { t.Path }), ""),

@@ -598,7 +598,7 @@ public partial class MainWindow : Window
         for (int i = 0; i < list.Videos.Count; i++)
         {
             var video = list.Videos[i];
-            if (!File.Exists(video.Path))
+            if (!IsUrl(video.Path) && !File.Exists(video.Path))
             {
                 missing++;
                 continue;

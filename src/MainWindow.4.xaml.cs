@@ -37,7 +37,8 @@ public partial class MainWindow : Window
         // With no tags at all, the section is left out of the tree rather than shown empty.
         if (tags.Count == 0) return null;
 
-        var parent = MakeItem("\uE8EC", $"Tags  ({tags.Count})", new SectionNode("Tags"), TagBrush, expanded: true);
+        var parent = MakeItem("\uE8EC", $"Tags  ({tags.Count})", new SectionNode("Tags"), TagBrush);
+        parent.IsExpanded = true;
         foreach (var g in tags)
         {
             // The count is the number of pairs in the group, so a file carrying the same tag twice
@@ -96,7 +97,7 @@ public partial class MainWindow : Window
         if (IsUrl(path)) return;
         if (library)
         {
-            menu.Items.Add(LibraryToolMenu(path));
+            menu.Items.Add(LibraryToolMenu(path, false));
             menu.Items.Add(LibraryToolMenu(path, true));
         }
         menu.Items.Add(new Separator());
@@ -502,7 +503,7 @@ public partial class MainWindow : Window
     /// Short form: 3 videos gives "3"; 1 picture alone gives "1 picture"; 2 and 1 give "2 videos, 1
     /// picture". Long form: "2 videos · 1 picture", and "0 videos" when only pictures are open.
     /// </summary>
-    private string OpenCountText(bool @short)
+    private string OpenCountText(bool @short = false)
     {
         var videos = VideoCount;
         var pictures = ImageCount;

@@ -48,7 +48,7 @@ public partial class MainWindow : Window
 		return root;
 	}
 
-	/// <summary>A submenu of mutually-exclusive <paramref name="choices"/> (value, label), highlighting <paramref name="current"/>.</summary>
+	/// <summary>A submenu of mutually-exclusive <paramref name="choices"/> (value, label), highlighting <paramref name="current"/>; a pick is saved at once.</summary>
 	private MenuItem ChoiceMenu<T>(string header, (T value, string label)[] choices, T current, Action<T> set)
 	{
 		var root = new MenuItem { Header = header };
@@ -57,7 +57,7 @@ public partial class MainWindow : Window
 			// EqualityComparer<T>.Default lets the same menu serve value types, strings and null
 			// values alike.
 			var mi = new MenuItem { Header = label, IsCheckable = true, IsChecked = EqualityComparer<T>.Default.Equals(current, value) };
-			mi.Click += (_, _) => set(value);
+			mi.Click += (_, _) => { set(value); SaveData(); };
 			root.Items.Add(mi);
 		}
 		return root;
@@ -347,9 +347,9 @@ public partial class MainWindow : Window
 			_regionWindows = new RegionRecordingWindows(sel.Value.Region, mon.Bounds, new RegionBarActions
 			{
 				TogglePause = TogglePauseRecording,
-				Stop = () => StopRecordingAsync(showMessage: true),
-				StopKeepArea = () => StopRecordingAsync(showMessage: true, reRecord: true),
-				Cancel = () => CancelRecordingAsync(showMessage: true),
+				Stop = () => StopRecordingAsync(showResult: true),
+				StopKeepArea = () => StopRecordingAsync(showResult: true, keepArea: true),
+				Cancel = () => CancelRecordingAsync(confirm: true),
 				Snapshot = () => SnapshotRecording(),
 				ToggleSound = ToggleRecordedSound,
 				ToggleMicrophone = ToggleRecordedMicrophone,
@@ -374,11 +374,13 @@ public partial class MainWindow : Window
 		if (windows == null || _regionMonitor is not { } mon || IsRecording || _startingRecording || _countdown != null) return;
 		if (!Licensed("Recording")) return;
 		using var audio = prepared ?? PrepareAudio(_data.RecordSoundRegion);
+		// Read before the countdown, which marks the windows busy.
+		bool wasIdle = windows.IsIdle;
 		if (!await CountdownAsync(() => windows.Region, audio))
 		{
 			// Windows still busy from the first selection are closed; windows that were idle
 			// before this round go back to idle.
-			if (!windows.IsIdle) CloseIdleRegion(); else windows.SetIdle(); // cancelled — back where this round started
+			if (!wasIdle) CloseIdleRegion(); else windows.SetIdle(); // cancelled — back where this round started
 			return;
 		}
 		// The selection windows were closed during the countdown.
@@ -501,7 +503,7 @@ public partial class MainWindow : Window
 		{
 			// The outline follows moves, resizes, state changes and canvas size changes;
 			// CloseAreaOutline removes the same four handlers.
-			_areaOutline = new RecordingOutline(this);
+			_areaOutline = new RecordingOutline(this, false);
 			LocationChanged += AreaOutline_Changed;
 			SizeChanged += AreaOutline_Changed;
 			StateChanged += AreaOutline_Changed;
@@ -564,7 +566,7 @@ public partial class MainWindow : Window
 			// the space between the two limits before it is stopped.
 			if (new DriveInfo(Path.GetPathRoot(Path.GetFullPath(rec.OutputPath))!).AvailableFreeSpace < MinFreeBytes / 2)
 			{
-				_ = StopRecordingAsync(showMessage: true);
+				_ = StopRecordingAsync(showResult: true);
 				MessageBox.Show(this, "Recording stopped because the disk is almost full.", "Recording", MessageBoxButton.OK, MessageBoxImage.Warning);
 			}
 		}

@@ -307,7 +307,7 @@ public partial class MainWindow
         menu.Items.Add(MenuItem("Open in Windows' picture viewer", () => OpenInViewer(path)));
         menu.Items.Add(MenuItem("Show in folder", () => ShowInFolder(path)));
         menu.Items.Add(MenuItem("Copy the picture", () => CopyPicture(path)));
-        AddFileManagementItems(menu, path, isImage: true);
+        AddFileManagementItems(menu, path, library: true);
         item.ContextMenu = menu;
         return item;
     }

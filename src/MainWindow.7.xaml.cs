@@ -52,7 +52,7 @@ public partial class MainWindow : Window
 
         // User-set bindings translate the key press for the kind of panel that is selected.
         var where = _active is { IsImage: true }
-            ? KeyCommands.Where.Image
+            ? KeyCommands.Where.Picture
             : KeyCommands.Where.Video;
         // Translate returns a command and its modifiers, or nothing when no binding matches. From
         // here on the bound command is used, not the physical key.
@@ -602,7 +602,7 @@ public partial class MainWindow : Window
         var expanded = _expandedBeforeSearch ?? new HashSet<string>();
         _expandedBeforeSearch = null;
         BuildTree();
-        RestoreExpanded(Tree.Items, expanded, showAllSnapshots: true);
+        RestoreExpanded(Tree.Items, expanded, top: true);
         var offset = _scrollBeforeSearch;
         // The scroll is queued at Loaded priority, so it runs after the rebuilt tree is laid out
         // and has its full height.
@@ -623,7 +623,7 @@ public partial class MainWindow : Window
         {
             _indexCts?.Cancel();
             _indexCts = new CancellationTokenSource();
-            var folders = _data.Folders.Concat(SettingFolders().Select(f => f.path)).ToList();
+            var folders = _data.Folders.Concat(SettingFolders().Where(f => f.Path != null).Select(f => f.Path!)).ToList();
             var ct = _indexCts.Token;
             // The walk is stored as a task, so a search started while it runs awaits the same walk
             // instead of starting a new one.

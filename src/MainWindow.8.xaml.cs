@@ -122,15 +122,17 @@ public partial class MainWindow : Window
         _toolButtons.Add((button, tool));
         root.Children.Add(button);
     }
+    private const int WM_HOTKEY = 0x0312;
+
     /// <summary>Window message hook: acts on the stop, pause and snapshot hotkeys of a recording.</summary>
     private nint HotkeyHook(nint h, int msg, nint wParam, nint lParam, ref bool handled)
     {
         // Only WM_HOTKEY messages carrying one of the three ids are marked handled; every other
-        // message passes on untouched. The stop hotkey keeps the recording (keep: true) rather
-        // than discarding it.
+        // message passes on untouched. The stop hotkey keeps the recording (the default, not
+        // discard) and shows the saved dialog.
         if (msg == WM_HOTKEY && wParam.ToInt32() == StopHotkeyId)
         {
-            StopRecordingAsync(keep: true);
+            StopRecordingAsync(showResult: true);
             handled = true;
         }
         else if (msg == WM_HOTKEY && wParam.ToInt32() == PauseHotkeyId)
@@ -159,12 +161,12 @@ public partial class MainWindow : Window
     }
 
     /// <summary>A settings option picked from a list of choices.</summary>
-    internal static SettingsWindow.Option ChoiceOption(string group, string title, string help,
+    internal static SettingsWindow.Option Choice(string group, string title, string help,
         (string, string)[] choices, string now, Action<string> set)
         => new(group, title, help, choices, now, set);
 
     /// <summary>An on/off settings option, stored as "1" or "".</summary>
-    internal static SettingsWindow.Option ToggleOption(string group, string title, string help,
+    internal static SettingsWindow.Option Toggle(string group, string title, string help,
         bool now, Action<bool> set)
         => new(group, title, help, null, now ? "1" : "", v => set(v == "1"));
 
@@ -182,5 +184,4 @@ public partial class MainWindow : Window
         public object ConvertBack(object value, Type t, object p, CultureInfo c) => throw new NotSupportedException();
     }
 
-    private sealed partial record EditTarget(string Path, bool IsImage, bool IsUrl = false, VideoPanel? Panel = null, bool Alone = false);
 }

@@ -130,7 +130,7 @@ public partial class MainWindow
         {
             // While searching, the results are redone instead of the tree.
             _searchIndex = null;
-            RunSearch(select: false);
+            RunSearch(openFirst: false);
             return;
         }
         if (Mouse.LeftButton == MouseButtonState.Pressed && Tree.IsMouseOver)
@@ -231,7 +231,7 @@ public partial class MainWindow
         // A setting folder is skipped when IsInside reports it lies in a library folder, because
         // that folder's watcher already includes subdirectories.
         foreach (string folder in _data.Folders.Concat(
-                     SettingFolders().Select(f => f.Dir)
+                     SettingFolders().Where(f => f.Path != null).Select(f => f.Path!)
                                      .Where(f => !_data.Folders.Any(root => IsInside(f, root)))))
         {
             // Missing folders are skipped, since FileSystemWatcher cannot watch a directory that
@@ -267,8 +267,8 @@ public partial class MainWindow
     {
         // For a rename, either name counts, so a file renamed into or out of a shown type still
         // redraws the tree.
-        if (!IsLibraryFile(e.FullPath)
-            && !(e is RenamedEventArgs r && IsLibraryFile(r.OldFullPath))) return;
+        if (!IsOpenablePath(e.FullPath)
+            && !(e is RenamedEventArgs r && IsOpenablePath(r.OldFullPath))) return;
         Dispatcher.BeginInvoke(ScheduleTreeRefresh);
     }
 

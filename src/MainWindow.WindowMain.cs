@@ -313,7 +313,7 @@ public partial class MainWindow
         }, accent: true);
 
         var playAndSave = Button("Save & play", "Save, then play it here",
-            () => { save.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent)); PlaybackMedia.OpenAsync(current); });
+            () => { save.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent)); OpenFile(current); });
 
         var saveAs = Button("Save as…", "Choose another folder (and name)", () =>
         {
@@ -368,7 +368,10 @@ public partial class MainWindow
         dlg.Content = stack;
         dlg.Closed += (_, _) =>
         {
-            Dispatcher.BeginInvoke(new Action(() => ShowMessage("Saved " + System.IO.Path.GetFileName(current))));
+            // Renames and a discard change the Recordings node; a discarded file isn't "saved".
+            RefreshTree();
+            if (System.IO.File.Exists(current))
+                Dispatcher.BeginInvoke(new Action(() => ShowMessage("Saved " + System.IO.Path.GetFileName(current))));
         };
         // Puts the caret after the suggested name instead of selecting it all.
         dlg.Loaded += (_, _) => { name.Focus(); name.SelectionStart = name.Text.Length; };
@@ -417,7 +420,7 @@ public partial class MainWindow
         if (_hotkeySource == null)
         {
             _hotkeySource = HwndSource.FromHwnd(handle);
-            _hotkeySource.AddHook(OnHotkeyMessage);
+            _hotkeySource.AddHook(HotkeyHook);
         }
         // MOD_CONTROL | MOD_SHIFT | MOD_NOREPEAT = 0x0002|0x0004|0x4000, R = 0x52, P = 0x50, S = 0x53
         if (!RegisterHotKey(handle, StopHotkeyId, 0x0002 | 0x0004 | 0x4000, (uint)'R'))

@@ -365,7 +365,7 @@ public partial class MainWindow : Window
         {
             var stack = Group(root, group.Key);
             foreach (var tool in group)
-                AddToolRow(stack, tool);
+                AddToolButton(stack, tool);
         }
         // UpdateEditSection fills _editRunning with the list of open edit windows.
         _editRunning = new StackPanel{Margin = new Thickness(0, 12, 0, 0)};
@@ -628,11 +628,11 @@ public partial class MainWindow : Window
         // The Chapters submenu is added only when FillChapterMenu returns true.
         if (panel.FillChapterMenu(chapters)) menu.Items.Add(chapters);
 
-        // Folder navigation is offered only for files. ShowPanel gets this panel's index in
-        // _panels plus or minus one.
+        // Folder navigation is offered only for files. StepFile moves this panel on to the next
+        // or previous video in its folder.
         if (!panel.IsUrl)
             RadioChoices(menu,
-                ("Next video in this folder", true, () => ShowPanel(_panels.IndexOf(panel) + 1), "PgDn"),
-                ("Previous video in this folder", true, () => ShowPanel(_panels.IndexOf(panel) - 1), "PgUp"));
+                ("Next video in this folder", true, () => panel.StepFile(1), "PgDn"),
+                ("Previous video in this folder", true, () => panel.StepFile(-1), "PgUp"));
     }
 }

@@ -25,7 +25,7 @@ namespace CalvaVex;
 public partial class MainWindow
 {
     /// <summary>Replace the tree with a flat list of matching media.</summary>
-    private void ShowSearchResults(string text, List<string>? matches)
+    private void ShowSearchResults(string text, List<string>? matches = null)
     {
         Tree.Items.Clear();
         // The title has three forms: null while searching, the cap when there are more than

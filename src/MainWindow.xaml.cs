@@ -46,7 +46,7 @@ public partial class MainWindow : Window
     private TreeViewItem? _favoritesRoot;
     private Popup? _layoutPopup;
     private DateTime _layoutPopupClosedAt;
-    private License.Key _license;
+    private License.Key? _license;
     private bool _closingApp;
     private const double SectionMin = 70;
     private TextBlock? _splitInfo;
@@ -153,8 +153,8 @@ public partial class MainWindow : Window
         CastDevices.Start();                              // idempotent
         // A new search starts only when no video-capable renderer is known yet, so opening the
         // menu doesn't restart a search that has already found devices.
-        if (!CastDevices.Found.Any(r => r.CanRenderVideo)) CastDevices.SearchAgain(mock: false);
-        if (DlnaDevices.Found.Count == 0) DlnaDevices.Search(mock: false);
+        if (!CastDevices.Found.Any(r => r.CanRenderVideo)) CastDevices.SearchAgain(clear: false);
+        if (DlnaDevices.Found.Count == 0) DlnaDevices.Search(clear: false);
 
         void Fill() => FillCastItems(target, panel);
         // Changed is handled through Dispatcher.BeginInvoke, so Fill always touches the menu items
@@ -280,7 +280,7 @@ public partial class MainWindow : Window
         var search = new MenuItem() { Header = "Search again" };
         // Both searches restart; anything they find arrives through Changed and rebuilds this menu
         // while it is still open.
-        search.Click += (_, _) => { CastDevices.SearchAgain(mock: true); DlnaDevices.Search(mock: true); };
+        search.Click += (_, _) => { CastDevices.SearchAgain(clear: true); DlnaDevices.Search(clear: true); };
         target.Items.Add(search);
         // If nothing can play this file as-is, say WHY and offer the conversion
         // instead of a silent nothing.
@@ -330,7 +330,7 @@ public partial class MainWindow : Window
         CastIcon.Foreground = playing != null
             ? new SolidColorBrush(Color.FromRgb(0x4C, 0xC2, 0x6E))          // casting: green
             : count > 0 ? new SolidColorBrush(Color.FromRgb(0x3A, 0x9B, 0xF5))
-                        : (Brush)FindResource("Th.SubText");
+                        : (Brush)FindResource("SubText");
         // Dimmed to 0.55 only when nothing is casting and no TV is known.
         CastIcon.Opacity = playing != null || count > 0 ? 1 : 0.55;
         CastButton.ToolTip = playing != null
@@ -399,7 +399,7 @@ public partial class MainWindow : Window
         // starts.
         timer.Tick += (_, _) => { timer.Stop(); try { CastDevices.Start(); }
             catch (Exception xx) { App.Log($"Cast discovery: {xx.Message}"); }
-            try { DlnaDevices.Search(mock: false); }
+            try { DlnaDevices.Search(clear: false); }
             catch (Exception xx) { App.Log($"DLNA discovery: {xx.Message}"); } };
         // These subscriptions last as long as the window; BeginInvoke moves each button update
         // onto the UI thread.

@@ -29,6 +29,7 @@ internal sealed class MediaList : DockPanel
     /// The filter for single files and for the contents of added folders alike.
     /// </summary>
     private readonly Func<string, bool> _accept;
+    private readonly bool _allowFolders;
 
     /// <summary>The current picture or video paths, in order.</summary>
     public ObservableCollection<MediaItem> Items { get; } = new();
@@ -43,16 +44,20 @@ internal sealed class MediaList : DockPanel
     /// <summary>
     /// If what is exactly "pictures", the dialog offers only image extensions; any other value
     /// offers videos plus pictures. When reorder is false, there is no drag reordering, arrow
-    /// buttons or sorting.
+    /// buttons or sorting. withLength says the rows can be given a length of their own, allowFolders
+    /// false takes whole folders nowhere, wide shows bigger thumbnails and canOrganize adds moving the
+    /// selected files to another folder.
     /// </summary>
-    public MediaList(Window owner, Func<string, bool> accept, Func<IEnumerable<string>>? openPanels, string what = "pictures", bool reorder = true)
+    public MediaList(Window owner, Func<string, bool> accept, Func<IEnumerable<string>>? openPanels, string what = "pictures", bool reorder = true,
+        bool withLength = false, bool allowFolders = true, bool wide = false, bool canOrganize = false)
     {
+        _allowFolders = allowFolders;
         _accept = accept;
         List = new ListBox
         {
             ItemsSource = Items, SelectionMode = SelectionMode.Extended,
             Background = new SolidColorBrush(Color.FromRgb(30, 30, 30)), BorderBrush = ToolUi.Line, Foreground = ToolUi.Text,
-            AllowDrop = true, ItemTemplate = Template()
+            AllowDrop = true, ItemTemplate = Template(wide)
         };
         // With the horizontal scroll bar off, rows are held to the list's width, so long names are
         // cut with an ellipsis.
@@ -74,7 +79,7 @@ internal sealed class MediaList : DockPanel
                     : $"Videos and pictures|{string.Join(";", MainWindow.VideoExtensions.Concat(MainWindow.ImageExtensions).Select(x => "*" + x))}|All files|*.*" };
             if (dialog.ShowDialog(owner) == true) AddPaths(dialog.FileNames);
         }));
-        buttons.Children.Add(EditJobPanel.Small("Add a folder…", () =>
+        if (allowFolders) buttons.Children.Add(EditJobPanel.Small("Add a folder…", () =>
         {
             var dialog = new Microsoft.Win32.OpenFolderDialog { Title = $"Add the {what} in a folder" };
             // The folder itself is passed on, and AddPaths expands it into its files.
@@ -90,6 +95,8 @@ internal sealed class MediaList : DockPanel
             buttons.Children.Add(EditJobPanel.Small("Sort by name", () => Sort(i => i.Name)));
             buttons.Children.Add(EditJobPanel.Small("By date", () => Sort(i => File.GetLastWriteTime(i.Path).ToString("o"))));
         }
+        if (canOrganize) buttons.Children.Add(EditJobPanel.Small("Move to…", () => Organize(owner)));
+        if (withLength) List.ToolTip = (List.ToolTip is string tip ? tip + "\n" : "") + "Select some to give them a length of their own";
         buttons.Children.Add(EditJobPanel.Small("Remove", RemoveSelected));
         // Clear updates the count itself, because it doesn't go through RemoveSelected.
         buttons.Children.Add(EditJobPanel.Small("Clear", () => { Items.Clear(); Changed?.Invoke(); UpdateCount(); }));
@@ -109,13 +116,13 @@ internal sealed class MediaList : DockPanel
     /// Builds the row layout in code: a 64×44 thumbnail scaled uniformly, then Name, Info and
     /// Status stacked beside it. Thumb and Info stay empty until the worker in AddPaths sets them.
     /// </summary>
-    private static DataTemplate Template()
+    private static DataTemplate Template(bool wide)
     {
         var panel = new FrameworkElementFactory(typeof(DockPanel));
         panel.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 2, 0, 2));
         var image = new FrameworkElementFactory(typeof(System.Windows.Controls.Image));
-        image.SetValue(FrameworkElement.WidthProperty, 64d);
-        image.SetValue(FrameworkElement.HeightProperty, 44d);
+        image.SetValue(FrameworkElement.WidthProperty, wide ? 96d : 64d);
+        image.SetValue(FrameworkElement.HeightProperty, wide ? 66d : 44d);
         image.SetValue(System.Windows.Controls.Image.StretchProperty, Stretch.Uniform);
         image.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 8, 0));
         image.SetBinding(System.Windows.Controls.Image.SourceProperty, new Binding(nameof(MediaItem.Thumb)));
@@ -145,7 +152,7 @@ internal sealed class MediaList : DockPanel
         var files = new List<string>();
         foreach (string path in paths)
         {
-            if (Directory.Exists(path))
+            if (Directory.Exists(path) && _allowFolders)
             {
                 // Only the folder's top level is read, sorted by file name case-insensitively. If
                 // listing fails, that folder adds nothing and the error is swallowed.
@@ -219,6 +226,28 @@ internal sealed class MediaList : DockPanel
     /// A snapshot list, so later selection changes don't alter what the caller holds.
     /// </summary>
     public IReadOnlyList<MediaItem> Selected => List.SelectedItems.OfType<MediaItem>().ToList();
+
+    /// <summary>
+    /// Moves the selected files into a chosen folder. A moved file's row is replaced by one at
+    /// its new path carrying the same settings; a name already taken there is left where it is.
+    /// </summary>
+    private void Organize(Window owner)
+    {
+        var selected = Selected;
+        var dialog = new Microsoft.Win32.OpenFolderDialog { Title = "Move them to" };
+        if (selected.Count == 0 || dialog.ShowDialog(owner) != true) return;
+        foreach (var item in selected)
+        {
+            var target = Path.Combine(dialog.FolderName, item.Name);
+            if (File.Exists(target)) { item.Status = "not moved: one of that name is there"; continue; }
+            try { File.Move(item.Path, target); }
+            catch (Exception ex) { item.Status = "not moved: " + ex.Message; continue; }
+            Items[Items.IndexOf(item)] = new MediaItem { Path = target, Thumb = item.Thumb, Info = item.Info,
+                Output = item.Output, FrameCenter = item.FrameCenter, FrameZoom = item.FrameZoom, Crop = item.Crop,
+                Turn = item.Turn, Angle = item.Angle, Look = item.Look, Decor = item.Decor, Seconds = item.Seconds };
+        }
+        Changed?.Invoke();
+    }
 
     private void RemoveSelected()
     {

@@ -172,16 +172,16 @@ internal sealed class PrintWindow : Window
         ToolUi.SetUp(this, owner, "Print pictures", 1180, 860);
 
         StackPanel right = new() { Width = 330, Margin = new Thickness(0, 0, 14, 0) };
-        right.Children.Add(ToolUi.Label("Printer", header: true));
+        right.Children.Add(ToolUi.Label("Printer", heading: true));
         right.Children.Add(_printer);
         right.Children.Add(ToolUi.Row(ToolUi.Button("Choose printer and paper…", ChoosePrinter)));
         right.Children.Add(_orient);
 
-        right.Children.Add(ToolUi.Label("Layout", header: true));
+        right.Children.Add(ToolUi.Label("Layout", heading: true));
         right.Children.Add(_layout);
         right.Children.Add(_layoutPanel);
 
-        right.Children.Add(ToolUi.Label("Page", header: true));
+        right.Children.Add(ToolUi.Label("Page", heading: true));
         right.Children.Add(ToolUi.Row(ToolUi.Inline("Margin"), _margin, ToolUi.Inline("in   Space between"), _gap, ToolUi.Inline("in")));
         right.Children.Add(ToolUi.Row(ToolUi.Inline("Copies of each picture"), _copies));
         right.Children.Add(_cutLines);
@@ -193,7 +193,7 @@ internal sealed class PrintWindow : Window
         // the window.
         var side = new ScrollViewer { Content = right, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         DockPanel.SetDock(side, Dock.Left);
-        _print = ToolUi.Button("Print", DoPrint, accent: true);
+        _print = ToolUi.Button("Print", DoPrint, primary: true);
         var bottom = new DockPanel { Margin = new Thickness(0, 10, 0, 0) };
         var buttonRow = ToolUi.Row(_print, ToolUi.Button("Close", Close));
         DockPanel.SetDock(buttonRow, Dock.Right);
@@ -243,7 +243,7 @@ internal sealed class PrintWindow : Window
             _orient.SelectedIndex = 2;                                 // Landscape
             _layout.SelectedIndex = 4;                                 // Poster
         }
-        else if (last != null) _layout.SelectedIndex = Math.Clamp(last.Layout, 0, (int)Layout.Poster);
+        else if (last != null) _layout.SelectedIndex = Math.Clamp(last.Layout, 0, (int)Layout.Package);
         else _layout.SelectedIndex = _pics.Count > 4 ? 3 : 0;          // many pictures suit a grid
 
         // Picking a standard size copies it into the custom fields so they stay in step; the
@@ -744,10 +744,10 @@ internal sealed class PrintWindow : Window
                 if (bmp != null && c.HowTo == null)
                 {
                     // Inches the bitmap's width spans: the whole poster width for a poster sheet
-                    // (box width over its part fraction), or the box height when the picture is
-                    // turned.
+                    // (box width over its part fraction), or the box width (Prepare has already
+                    // turned a turned picture to lie in the box).
                     double across = c.PosterPart is { } part ? c.Box.Width / part.Width / Dpi
-                        : (c.Turned ? c.Box.Height : c.Box.Width) / Dpi;
+                        : c.Box.Width / Dpi;
                     // Below 150 pixels per inch (90 for posters) the file is flagged: 600 pixels
                     // across 6 inches is 100 and is flagged.
                     if (bmp.PixelWidth / Math.Max(0.1, across) < (c.PosterPart == null ? 150 : 90))
@@ -762,7 +762,7 @@ internal sealed class PrintWindow : Window
             // Guides are drawn after the pictures so they sit on top.
             if (_cutLines.IsChecked == true) AddGuides(page, cells);
             PageContent content = new();
-            content.AddChild(page);
+            content.Child = page;
             doc.Pages.Add(content);
         }
         _doc = doc;

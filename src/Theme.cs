@@ -18,7 +18,7 @@ namespace CalvaVex;
 /// The app's colours: three modes — Dark, Light and System (the last follows
 /// Windows' app theme).
 /// 
-/// Every mode uses the same NAMES (Th.Window, Th.Text, ...). Switching a mode
+/// Every mode uses the same NAMES (Window, Text, ...). Switching a mode
 /// recolours the shared brushes and puts fresh copies of them into a window's
 /// resources under those names.
 /// </summary>
@@ -47,31 +47,33 @@ static class Theme
         Pressed = new(), Selected = new(), SelectedText = new(),
         SelectedInactive = new(), Stage = new(), StageHint = new(),
         StageIcon = new(), Button = new(), Raised = new(), Border = new(),
-        Sunken = new(), Separator = new();
+        Sunken = new(), Separator = new(), Panel = new(), Control = new();
 
     /// <summary>Resource name, shared brush, dark colour, light colour.</summary>
     static readonly (string Name, SolidColorBrush Live, uint Dark, uint Light)[] Map =
     {
-        ("Th.Window",           Window,           0x1A1A1A, 0xF3F3F3),
-        ("Th.Bar",              Bar,              0x252526, 0xFAFAFA),
-        ("Th.Line",             Line,             0x333333, 0xDADADA),
-        ("Th.Text",             Text,             0xE6E6E6, 0x1F1F1F),
-        ("Th.SubText",          SubText,          0xAAAAAA, 0x5E5E5E),
-        ("Th.Field",            Field,            0x1E1E1E, 0xFFFFFF),
-        ("Th.FieldBorder",      FieldBorder,      0x3C3C3C, 0xC4C4C4),
-        ("Th.Hover",            Hover,            0x3C3C3C, 0xE6E6E6),
-        ("Th.Pressed",          Pressed,          0x505050, 0xD2D2D2),
-        ("Th.Selected",         Selected,         0x094771, 0xCCE4F7),
-        ("Th.SelectedText",     SelectedText,     0xFFFFFF, 0x000000),
-        ("Th.SelectedInactive", SelectedInactive, 0x37373D, 0xE4E4E4),
-        ("Th.Stage",            Stage,            0x111111, 0xDCDCDC),
-        ("Th.StageHint",        StageHint,        0x666666, 0x6A6A6A),
-        ("Th.StageIcon",        StageIcon,        0x333333, 0xB8B8B8),
-        ("Th.Button",           Button,           0x333333, 0xE8E8E8),
-        ("Th.Raised",           Raised,           0x2E2E2E, 0xEDEDED),
-        ("Th.Border",           Border,           0x454545, 0xCFCFCF),
-        ("Th.Sunken",           Sunken,           0x181818, 0xF0F0F0),
-        ("Th.Separator",        Separator,        0x444444, 0xD0D0D0)
+        ("Window",           Window,           0x1A1A1A, 0xF3F3F3),
+        ("Bar",              Bar,              0x252526, 0xFAFAFA),
+        ("Line",             Line,             0x333333, 0xDADADA),
+        ("Text",             Text,             0xE6E6E6, 0x1F1F1F),
+        ("SubText",          SubText,          0xAAAAAA, 0x5E5E5E),
+        ("Field",            Field,            0x1E1E1E, 0xFFFFFF),
+        ("FieldBorder",      FieldBorder,      0x3C3C3C, 0xC4C4C4),
+        ("Hover",            Hover,            0x3C3C3C, 0xE6E6E6),
+        ("Pressed",          Pressed,          0x505050, 0xD2D2D2),
+        ("Selected",         Selected,         0x094771, 0xCCE4F7),
+        ("SelectedText",     SelectedText,     0xFFFFFF, 0x000000),
+        ("SelectedInactive", SelectedInactive, 0x37373D, 0xE4E4E4),
+        ("Stage",            Stage,            0x111111, 0xDCDCDC),
+        ("StageHint",        StageHint,        0x666666, 0x6A6A6A),
+        ("StageIcon",        StageIcon,        0x333333, 0xB8B8B8),
+        ("Button",           Button,           0x333333, 0xE8E8E8),
+        ("Raised",           Raised,           0x2E2E2E, 0xEDEDED),
+        ("Border",           Border,           0x454545, 0xCFCFCF),
+        ("Sunken",           Sunken,           0x181818, 0xF0F0F0),
+        ("Separator",        Separator,        0x444444, 0xD0D0D0),
+        ("Panel",            Panel,            0x1A1A1A, 0xF4F5F7),
+        ("Control",          Control,          0x232323, 0xFFFFFF)
     };
 
     /// <summary>

@@ -53,10 +53,10 @@ static class ToolUi
         w.Top = owner.Top + Math.Max(0, (owner.ActualHeight - height) / 2);
     }
 
-    public static TextBlock Label(string text, bool heading = false) => new()
+    public static TextBlock Label(string text, bool heading = false, bool grey = true) => new()
     {
         Text = text,
-        Foreground = heading ? Text : Grey,
+        Foreground = heading || !grey ? Text : Grey,
         FontWeight = heading ? FontWeights.SemiBold : FontWeights.Normal,
         Margin = new Thickness(0, heading ? 12 : 6, 0, 2),
         TextWrapping = TextWrapping.Wrap

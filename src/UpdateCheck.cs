@@ -24,7 +24,7 @@ internal static class UpdateCheck
     /// <summary>
     /// The product page, used instead of any download link in the file that does not point to our own host.
     /// </summary>
-    private const string WebPage = "https://updates.example/calvavex.html";
+    internal const string WebPage = "https://updates.example/calvavex.html";
 
     /// <summary>The running app's version, AssemblyVersion-style, which is what the manifest is keyed by.</summary>
     public static Version Current

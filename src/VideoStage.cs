@@ -34,6 +34,26 @@ namespace CalvaVex {
         public event Action? Clicked;
         public event Action<Point>? Placed;
 
+        /// <summary>Lays the frame and the crop view over each other, centred, and hooks the mouse.</summary>
+        public VideoStage() {
+            Background = Brushes.Black;
+            Cursor = Cursors.Hand;
+            // The canvas clips to the visible frame, so the picture outside the crop is hidden.
+            _frame.ClipToBounds = true;
+            _frame.HorizontalAlignment = HorizontalAlignment.Center;
+            _frame.VerticalAlignment = VerticalAlignment.Center;
+            _frame.Children.Add(_image);
+            _frame.Children.Add(_words);
+            _frame.Children.Add(_dark);
+            _dark.Opacity = 0;
+            Crop.Visibility = Visibility.Collapsed;
+            Child = new Grid { Children = { _frame, Crop } };
+            SizeChanged += OnSize;
+            MouseLeftButtonDown += Down;
+            MouseMove += Move;
+            MouseLeftButtonUp += Up;
+        }
+
         private void Place(Point p) {
             // Nothing is reported until the frame is laid out wider than 1 unit, which avoids
             // dividing by a zero width; points outside the frame are clamped to its edges.

@@ -170,7 +170,7 @@ sealed record Project
     ///     it. There is only one number for how long a transition takes, so half of it is
     ///     before the cut and half is after, and never more than either clip has.
     /// </summary>
-    public static double HalfTransition(Clip? before, Clip clip) => clip.Transition == Transition.None || before == null
+    public static double HalfTransition(Clip? before, Clip clip) => clip.Transition == ClipTransition.None || before == null
         ? 0
         : Math.Min(clip.TransitionLength, Math.Min(before.Length, clip.Length)) / 2;
 

@@ -169,10 +169,12 @@ internal sealed class ProjectSound : IAudioTrack, IDisposable
             PcmReader reader = null;
             // The background open targeted the clip's entry point, not the
             // playhead - use it only when they agree.
-            if (_opening.Remove(c.Id, out var task) && Math.Abs(at - c.In) < .05)
+            if (_opening.Remove(c.Id, out var task))
             {
-                // Blocks until the background open finishes if it is still running.
-                reader = task.GetAwaiter().GetResult();
+                if (Math.Abs(at - c.In) < .05)
+                    // Blocks until the background open finishes if it is still running.
+                    reader = task.GetAwaiter().GetResult();
+                else task.ContinueWith(x => { if (x.IsCompletedSuccessfully) x.Result?.Dispose(); }, TaskScheduler.Default);
             }
             try { reader ??= new PcmReader(c.Path, false, TimeSpan.FromSeconds(Math.Max(0, at))); }
             catch { return false; }

@@ -445,7 +445,7 @@ internal sealed class TimelineView : FrameworkElement
         dc.Pop();
 
         // Transitions straddle the cut they dress, one half on each clip (§ 3.2).
-        if (c.Transition != TransitionKind.None && r.Height > 28)
+        if (c.Transition != ClipTransition.None && r.Height > 28)
         {
             var before = Project.Before(track, c);
             // With an earlier clip on the track, the plate spans the HalfTransition value on each
@@ -460,7 +460,7 @@ internal sealed class TimelineView : FrameworkElement
             dc.DrawText(Text("⇄", 11, Frozen(Color.FromRgb(32, 32, 32)), dpi), new Point(plate.Left + plate.Width / 2 - 5, plate.Top + plate.Height / 2 - 8));
         }
         // The exit transition marks the clip's own end (§ 3.2).
-        if (c.ExitTransition != TransitionKind.None && r.Height > 28)
+        if (c.ExitTransition != ClipTransition.None && r.Height > 28)
         {
             // Covers the clip's last ExitLength seconds, capped at the clip length.
             double length = Math.Min(c.ExitLength, c.Length);

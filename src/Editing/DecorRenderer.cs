@@ -595,7 +595,7 @@ public static class DecorRenderer
                                        new Point(cx, r.Bottom), new Point(r.Left, cy) });
             case PhotoShape.Rounded:
                 return new RectangleGeometry(r, size * 0.12, size * 0.12);
-            case PhotoShape.InvertedCorners:
+            case PhotoShape.Inverted:
             {
                 // Circles of 14% of the shorter side, centred on each corner, are subtracted to
                 // make concave corners.

@@ -10,9 +10,10 @@ using System.Windows.Media;
 
 namespace CalvaVex.Editing;
 
-/// <summary>How a still frame enters the next one.</summary>
+/// <summary>How a still frame enters the next one, in the order the maker lists them; Random
+/// picks one of the others for each cut, the same one every time.</summary>
 [JsonConverter(typeof(JsonStringEnumConverter))]
-public enum SlideTransition { None, Crossfade, SlideLeft, SlideRight, SlideUp, SlideDown, ZoomIn, ZoomOut }
+public enum SlideTransition { None, Crossfade, FadeThroughBlack, SlideFromRight, SlideUp, Push, Wipe, Zoom, Random }
 
 /// <summary>The slow push that keeps a still image alive.</summary>
 [JsonConverter(typeof(JsonStringEnumConverter))]
@@ -20,7 +21,7 @@ public enum SlideMotion { None, Gentle, ZoomIn, ZoomOut, PanLeft, PanRight }
 
 /// <summary>How a picture meets the aspect ratio of the render.</summary>
 [JsonConverter(typeof(JsonStringEnumConverter))]
-public enum SlideFit { Crop, Letterbox, BlurredBackground }
+public enum SlideFit { Fill, Bars, BlurredBackground }
 
 public sealed record Slide(string Path, double Seconds = 0);
 

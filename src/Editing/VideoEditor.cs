@@ -649,7 +649,7 @@ public static class VideoEditor
         long total = Math.Max(1, lengths.Sum());
         // A transition lasts at most a third of the shortest piece; overlapping
         // transitions take D off the whole per joint.
-        var tx = o.Transition != Editing.Transition.None && segments.Count > 1
+        var tx = o.Transition != TransitionKind.None && segments.Count > 1
             ? new Transitions(o.Transition, TimeSpan.FromTicks(Math.Min(o.TransitionLength.Ticks, lengths.Min() / 3)), W, H) : null;
         if (tx is { Overlaps: true }) total = Math.Max(1, total - (segments.Count - 1) * tx.D);
         // Published for WriteSegment and WritePcm on this thread, and cleared in the finally.

@@ -10,6 +10,7 @@
 namespace CalvaVex.Recording;
 
 using System.Runtime.InteropServices.WindowsRuntime;
+using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Windows.Graphics.Imaging;

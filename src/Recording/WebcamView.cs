@@ -4,6 +4,11 @@
  * and clears the message, and Message replaces the text. UpdateShape runs on every size change and
  * whenever Round is set, and keeps the border's corner radius and the grid's clip matched.
  */
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+
 namespace CalvaVex.Recording;
 
 
