@@ -50,7 +50,6 @@ public unsafe class IMFSample(nint nativePtr) : IMFAttributes(nativePtr)
     /// <summary>Presentation time in 100 ns.</summary>
     public long SampleTime
     {
-        get { long t; ((Result)((delegate* unmanaged[Stdcall]<nint, long*, int>)this[35])(NativePointer, &t)).CheckError(); return t; }
         set => ((Result)((delegate* unmanaged[Stdcall]<nint, long, int>)this[36])(NativePointer, value)).CheckError();
     }
 
@@ -88,7 +87,6 @@ public unsafe class IMFMediaBuffer(nint nativePtr) : ComObject(nativePtr)
     /// <summary>The length of valid data, which a writer reads as the sample's size.</summary>
     public int CurrentLength
     {
-        get { int n; ((Result)((delegate* unmanaged[Stdcall]<nint, int*, int>)this[5])(NativePointer, &n)).CheckError(); return n; }
         set => ((Result)((delegate* unmanaged[Stdcall]<nint, int, int>)this[6])(NativePointer, value)).CheckError();
     }
 }
