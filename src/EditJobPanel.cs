@@ -40,6 +40,61 @@ internal sealed class EditJobPanel : StackPanel
     private CancellationTokenSource? _cts;
     private string _folder;
 
+    /// <summary>
+    /// Builds the options (size, frame rate when <paramref name="convert"/>, quality, and the sound
+    /// switch when <paramref name="audio"/>), the folder row, the progress and results views and
+    /// the action and close buttons. In the edit window its own Save and Cancel buttons drive the
+    /// job, so the panel's buttons are left out there.
+    /// </summary>
+    public EditJobPanel(Window window, MainWindow main, string folder, int sourceHeight = 0, bool audio = true, bool convert = true)
+    {
+        _window = window;
+        _main = main;
+        _baseTitle = window.Title;
+        // RunAsync shows its progress on the taskbar button.
+        window.TaskbarItemInfo ??= new System.Windows.Shell.TaskbarItemInfo();
+        _size = Combo([sourceHeight > 0 ? $"Same ({sourceHeight}p)" : "Same size", "2160p (4K)", "1440p", "1080p", "720p", "480p"], 0);
+        _fps = Combo(["Same", "24", "30", "60"], 0);
+        _quality = Combo(["Smaller file", "Good", "Best"], 1);
+        _sound = new CheckBox { Content = "Sound", IsChecked = true, Foreground = TextBrush, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 14, 6) };
+        var options = new WrapPanel();
+        options.Children.Add(Labeled("Size", _size));
+        if (convert) options.Children.Add(Labeled("Frame rate", _fps));
+        options.Children.Add(Labeled("Quality", _quality));
+        if (audio) options.Children.Add(_sound);
+
+        var folderRow = new DockPanel { Margin = new Thickness(0, 2, 0, 4) };
+        var change = Small("Change…", ChooseFolder);
+        DockPanel.SetDock(change, Dock.Right);
+        folderRow.Children.Add(change);
+        var label = new TextBlock { Text = "Save in  ", Foreground = Grey, VerticalAlignment = VerticalAlignment.Center };
+        DockPanel.SetDock(label, Dock.Left);
+        folderRow.Children.Add(label);
+        _folderText = new TextBlock { Foreground = TextBrush, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
+        folderRow.Children.Add(_folderText);
+        _folder = folder;
+        Folder = folder;
+        _optionsArea = new StackPanel { Children = { options, folderRow } };
+
+        _barText = new TextBlock { Foreground = TextBrush, Margin = new Thickness(0, 4, 0, 2) };
+        _bar = new ProgressBar { Height = 8, Minimum = 0, Maximum = 1, Foreground = Accent, Background = new SolidColorBrush(Color.FromRgb(0x33, 0x33, 0x33)), BorderThickness = new Thickness(0) };
+        _busy = new StackPanel { Visibility = Visibility.Collapsed, Children = { _barText, _bar } };
+        _done = new StackPanel { Visibility = Visibility.Collapsed, Margin = new Thickness(0, 8, 0, 0) };
+
+        // The action's click reaches the caller through ActionClicked.
+        _action = Small("Start", () => { });
+        _action.Background = Accent;
+        _action.IsEnabled = false;
+        _close = Small("Close", () => { if (IsBusy) Cancel(); else _window.Close(); });
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0), Children = { _action, _close } };
+        if (window is EditVideoWindow) buttons.Visibility = Visibility.Collapsed;
+
+        Children.Add(_optionsArea);
+        Children.Add(_busy);
+        Children.Add(_done);
+        Children.Add(buttons);
+    }
+
     /// <summary>Where this job puts the files it makes.</summary>
     public string Folder { get => _folder; set { _folder = value; _folderText.Text = value; } }
 
@@ -66,12 +121,12 @@ internal sealed class EditJobPanel : StackPanel
 
     /// <summary>
     /// Index 0 means "keep as is" (0) for size and fps. For example, size index 3 with fps index 0
-    /// gives Size 1080, Fps 0. Any quality index other than 0 or 2 falls back to 0.15.
+    /// gives Height 1080, Fps 0. Any quality index other than 0 or 2 falls back to 0.15.
     /// </summary>
     public EditOptions Options => new(
-        Size: _size.SelectedIndex switch { 1 => 2160, 2 => 1440, 3 => 1080, 4 => 720, 5 => 480, _ => 0 },
+        Height: _size.SelectedIndex switch { 1 => 2160, 2 => 1440, 3 => 1080, 4 => 720, 5 => 480, _ => 0 },
         Fps: _fps.SelectedIndex switch { 1 => 24, 2 => 30, 3 => 60, _ => 0 },
-        MbPerMin: _quality.SelectedIndex switch { 0 => 0.08, 2 => 0.25, _ => 0.15 },
+        Quality: _quality.SelectedIndex switch { 0 => 0.08, 2 => 0.25, _ => 0.15 },
         Sound: _sound.IsChecked == true);
 
     /// <summary>

@@ -221,7 +221,7 @@ internal sealed class SavePage : EditPage
         panel.Children.Add(_what);
 
         // The output folder comes from the main window's edit folder for this source path.
-        _job = new(host, main, main.EditFolder(MainWindow.EditKind.Sound, _path), host.SourceHeight, true, false, false);
+        _job = new(host, main, main.EditFolder(MainWindow.EditKind.Sound, _path), host.SourceHeight, audio: true, convert: false);
         // The host refreshes its primary button whenever the job starts or stops.
         _job.BusyChanged += host.UpdatePrimary;
         panel.Children.Add(_job);
@@ -267,7 +267,7 @@ internal sealed class SavePage : EditPage
         var result = await _job.RunAsync("Saving", async (options, progress, ct) =>
         {
             // Takes the first free name in the job folder based on the source file's name.
-            var output = EditJobPanel.FreeNames(_job.Folder, name, _ => "edited")[0];
+            var output = EditJobPanel.FreeNames(_job.Folder, name, _ => "edited", 1)[0];
             await Host.RenderAsync(editTry, soundTry, output, options, progress, ct);
             return [output];
         });

@@ -515,6 +515,10 @@ public partial class MainWindow : Window
         // The view is detached first, because it can't be added to a new parent while still held
         // by the old one.
         RemoveWebcamView();
+        // A view placed before still has that place's handlers; only this place's are added back.
+        _webcamView.MouseLeftButtonDown -= AreaWebcam_Down;
+        _webcamView.MouseLeftButtonDown -= FloatingWebcam_Down;
+        _webcamView.MouseWheel -= Webcam_Wheel;
         // The size is kept between 100 and 700. For example, 80 becomes 100, and a 400 view is
         // 400×400 when round or 400×300 otherwise.
         double s = Math.Clamp(_data.WebcamSize, 100, 700);
@@ -562,11 +566,24 @@ public partial class MainWindow : Window
         _webcamWindow.Left = spot is { Length: 2 } && spot[0] > -5000 ? spot[0] : work.Right - _webcamView.Width - 30;
         _webcamWindow.Top = spot is { Length: 2 } && spot[1] > -5000 ? spot[1] : work.Bottom - _webcamView.Height - 30;
         // Dragging the view moves the whole floating window.
-        _webcamView.MouseLeftButtonDown += (_, e) => { _webcamWindow.DragMove(); e.Handled = true; };
+        _webcamView.MouseLeftButtonDown += FloatingWebcam_Down;
         _webcamView.MouseWheel += Webcam_Wheel;
-        // Remember where the floating window was left.
-        _webcamWindow.Closed += (_, _) => _data.WebcamWindowSpot = new[] { _webcamWindow.Left, _webcamWindow.Top };
+        // Remember where the floating window was left, and forget a window that has gone.
+        var window = _webcamWindow;
+        window.Closed += (_, _) =>
+        {
+            _data.WebcamWindowSpot = new[] { window.Left, window.Top };
+            if (_webcamWindow == window) _webcamWindow = null;
+        };
         _webcamWindow.Show();
+    }
+
+    /// <summary>Dragging the floating camera moves its window.</summary>
+    private void FloatingWebcam_Down(object sender, MouseButtonEventArgs e)
+    {
+        // DragMove throws when the button is already up again.
+        try { _webcamWindow?.DragMove(); } catch (InvalidOperationException) { }
+        e.Handled = true;
     }
 
     /// <summary>Dragging the camera INSIDE the video area — only the feed itself, so everything else
@@ -582,7 +599,9 @@ public partial class MainWindow : Window
         void Move(object s, MouseEventArgs me)
         {
             Point p = me.GetPosition(parent);
-            double left = p.X - _webcamGrab.X, top = p.Y - _webcamGrab.Y;
+            // Kept inside the video area, so the camera can't be dragged out of the recording.
+            double left = Math.Clamp(p.X - _webcamGrab.X, 0, Math.Max(0, parent.ActualWidth - _webcamView.ActualWidth));
+            double top = Math.Clamp(p.Y - _webcamGrab.Y, 0, Math.Max(0, parent.ActualHeight - _webcamView.ActualHeight));
             Canvas.SetLeft(_webcamView, left);
             Canvas.SetTop(_webcamView, top);
             // Stored as a fraction of the free room so the spot survives resizing. `Max(1)` avoids

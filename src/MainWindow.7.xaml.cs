@@ -294,6 +294,9 @@ public partial class MainWindow : Window
             _recorder = null; // so nothing else tries to stop it
             _regionWindows?.Close();
             CloseAreaOutline();
+            // The mouse hook and the global shortcuts go before the UI thread blocks below.
+            StopRecordExtras();
+            UnregisterStopHotkey();
             // Wait blocks the UI thread for at most ten seconds. Any exception is swallowed, so
             // closing goes on whether or not the save finished.
             try { saver.StopAsync().Wait(TimeSpan.FromSeconds(10)); } catch { } // save what's there

@@ -17,16 +17,16 @@ public partial class MainWindow
 {
     /// <summary>
     /// Opens a video, picture or web address in a panel of its own and returns it, or null when it
-    /// can't be opened. A path already open selects that panel; with togglePause its playing is
-    /// also toggled.
+    /// can't be opened. With togglePause a path already open isn't opened again: that panel is
+    /// selected and its playing toggled. Without it (lists, reopening) every call makes a panel.
     /// </summary>
     internal VideoPanel? OpenVideo(string path, Rect? where = null, double? volume = null, bool? muted = null,
         double? startAt = null, bool togglePause = true, float speed = 1, bool fill = false, int rotation = 0, bool playNow = true)
     {
         var open = _panels.FirstOrDefault(p => string.Equals(p.FilePath, path, StringComparison.OrdinalIgnoreCase));
-        if (open != null)
+        if (togglePause && open != null)
         {
-            if (togglePause && !open.IsImage) open.TogglePlay();
+            if (!open.IsImage) open.TogglePlay();
             if (open.PopWindow is { } win) win.Activate();
             Activate(open, true);
             return open;
@@ -76,7 +76,6 @@ public partial class MainWindow
         RebuildNowPlaying();
         Activate(panel, true);
         if (_layout is { } kind) ApplyLayout(kind);
-        else ApplyFeatureAudio();
         UpdatePlayAllButton();
         UpdateStatus();
         return panel;
@@ -89,7 +88,7 @@ public partial class MainWindow
         // starting again after eight.
         double w = Math.Clamp(VideoCanvas.ActualWidth / 2, 320, 640);
         double h = w * 9 / 16 + Layouts.Chrome;
-        int step = Docked.Count(p => VideoCanvas.Children.Contains(p)) % 8;
+        int step = Docked.Count % 8;
         return new Rect(12 + step * 30, 12 + step * 30, w, h);
     }
 

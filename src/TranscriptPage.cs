@@ -62,6 +62,77 @@ sealed class TranscriptPage : EditPage
 	public override bool Fills => true;
 
 	/// <summary>
+	/// Builds the model and language choices, the Transcribe button with its progress, the caption
+	/// options, the save buttons, the search box and the list of lines, then shows what was
+	/// transcribed for this video before. Clicking a line plays from it, double-clicking rewords it.
+	/// </summary>
+	public TranscriptPage(EditVideoWindow host, MainWindow main) : base(host)
+	{
+		_main = main;
+		_model = ToolUi.Combo(Models.Select(m => m.Name), _lastModel);
+		_language = ToolUi.Combo(Languages.Select(l => l.Name), _lastLanguage);
+		_translate = ToolUi.Check("Translate into English");
+		_modelNote = Pane.Hint("");
+		_status = Pane.Hint("");
+		_go = ToolUi.Button("Transcribe", () => { if (_cts is not null) _cts.Cancel(); else _ = TranscribeAsync(); }, primary: true);
+		_bar = ToolUi.Progress();
+		_bar.Visibility = System.Windows.Visibility.Collapsed;
+		_model.SelectionChanged += (_, _) => UpdateModelNote();
+		UpdateModelNote();
+
+		_captions = ToolUi.Check("Show the lines as captions on the video");
+		_capSize = ToolUi.Combo(["Small", "Medium", "Large"], 1);
+		_capPlace = ToolUi.Combo(["At the bottom", "At the top"]);
+		_capBox = ToolUi.Check("On a dark box", true);
+		_captions.Click += (_, _) => Captions();
+		_capBox.Click += (_, _) => Captions();
+		_capSize.SelectionChanged += (_, _) => Captions();
+		_capPlace.SelectionChanged += (_, _) => Captions();
+
+		_saveRow = ToolUi.Wrap(ToolUi.Button("Save subtitles (.srt)", () => Save("srt")), ToolUi.Button("Save as text", () => Save("txt")));
+		_find = new TextBox { Background = ToolUi.Field, Foreground = ToolUi.Text, BorderBrush = ToolUi.Line, CaretBrush = ToolUi.Text, Padding = new System.Windows.Thickness(3, 2, 3, 2) };
+		_find.TextChanged += (_, _) => ShowLines();
+		_list = new ListBox { ItemTemplate = LineTemplate(), Background = ToolUi.Field, Foreground = ToolUi.Text, BorderBrush = ToolUi.Line };
+		_list.SetValue(ScrollViewer.HorizontalScrollBarVisibilityProperty, ScrollBarVisibility.Disabled);
+		// A line picked by hand plays from its start; one picked by Follow leaves playback alone.
+		_list.SelectionChanged += (_, _) => { if (!_following && _list.SelectedItem is Line l) _player.SeekTo(l.Start); };
+		_list.MouseDoubleClick += (_, _) => Reword();
+		_player.PositionChanged += Follow;
+		// Closing the window stops a run, as the window's Cancel does.
+		host.Closed += (_, _) => _cts?.Cancel();
+
+		var top = new StackPanel();
+		top.Children.Add(Pane.Head("Speech to text"));
+		top.Children.Add(Pane.Line("Model", _model));
+		top.Children.Add(_modelNote);
+		top.Children.Add(Pane.Line("Language", _language));
+		top.Children.Add(_translate);
+		top.Children.Add(ToolUi.Row(_go));
+		top.Children.Add(_bar);
+		top.Children.Add(_status);
+		top.Children.Add(Pane.Head("Captions"));
+		top.Children.Add(_captions);
+		top.Children.Add(ToolUi.Wrap(_capSize, _capPlace, _capBox));
+		top.Children.Add(Pane.Head("Lines  (double-click one to correct it)"));
+		top.Children.Add(_saveRow);
+		top.Children.Add(Pane.Line("Find", _find));
+		var root = new DockPanel();
+		DockPanel.SetDock(top, Dock.Top);
+		root.Children.Add(top);
+		root.Children.Add(_list);
+		Content = root;
+
+		LoadSaved();
+		if (_lines.Count > 0) LinesChanged();
+		EditChanged();
+		ShowLines();
+	}
+
+	/// <summary>A transcription is running; the window's Cancel and closing stop it.</summary>
+	public override bool Busy => _cts is not null;
+	public override void CancelWork() => _cts?.Cancel();
+
+	/// <summary>
 	/// EditChanged maps a stored size back to an index by exact match, so a size not in this array
 	/// shows as index 0.
 	/// </summary>

@@ -202,7 +202,7 @@ internal sealed class TrimPage : EditPage
         {
             FadeIn = Math.Clamp(ToolUi.Read(_in, 0), 0, 30),
             FadeOut = Math.Clamp(ToolUi.Read(_out, 0), 0, 30),
-        }, coalesce: "fades");
+        }, kind: "fades");
     }
 
     private void Say(string text) => _length.Text = text;
@@ -368,7 +368,7 @@ internal sealed class PicturePage : EditPage
         {
             if (IsVisible)
             {
-                Host.Change(e => e with { Crop = CropBox.From(box) }, coalesce: "crop");
+                Host.Change(e => e with { Crop = CropBox.From(box) }, kind: "crop");
             }
         };
         // Ratio depends on the stage's turned aspect, so it is worked out again whenever the
@@ -416,7 +416,7 @@ internal sealed class PicturePage : EditPage
             Look = new LookSettings((PhotoLook)Math.Max(0, _look.SelectedIndex),
                 _strength.Value / 100, _bright.Value / 100, _contrast.Value / 100),
             Saturation = _colour.Value / 100,
-        }, coalesce: "colours");
+        }, kind: "colours");
     }
 
     public override void EditChanged()

@@ -113,7 +113,7 @@ public class LicenceAndCastingTests
         await DlnaControl.ResumeAsync(d);
         Assert.Equal("PLAYING", await DlnaControl.StateAsync(d));
         await DlnaControl.SeekAsync(d, 65.7);
-        Assert.Equal(65, await DlnaControl.PositionAsync(d));
+        Assert.Equal(65.0, await DlnaControl.PositionAsync(d));
         await DlnaControl.PauseAsync(d);
         Assert.Equal("PAUSED_PLAYBACK", await DlnaControl.StateAsync(d));
         await DlnaControl.SetVolumeAsync(d, 0.456);
