@@ -91,7 +91,7 @@ internal sealed partial class VideoPanel
     {
         _renderer = new VlcFrameRenderer(Dispatcher) { TargetWidth = 1920 };
         _renderer.BitmapChanged += bmp => { _image.Source = bmp; ReadTracks(); FitImage(); ClampPan(); };
-        _player = new MediaPlayer(VlcEngine.Lib) { EnableHardwareDecoding = true };
+        _player = new MediaPlayer(VlcEngine.Lib);
         _renderer.Attach(_player);
         _player.Playing += (_, _) => Dispatcher.BeginInvoke(OnVlcPlaying);
         _player.EndReached += (_, _) => Dispatcher.BeginInvoke(OnEnded);
@@ -562,9 +562,7 @@ internal sealed partial class VideoPanel
             var bad = Path.GetInvalidFileNameChars();
             var stem = new string((IsUrl ? TitleText.Text : Path.GetFileNameWithoutExtension(FilePath)).Select(c => bad.Contains(c) ? '_' : c).Take(80).ToArray());
             if (!IsImage) stem += " " + TimeSpan.FromSeconds(_pos).ToString(@"hh\-mm\-ss");
-            var path = Path.Combine(SnapshotFolder, stem + ".png");
-            for (int n = 2; File.Exists(path); n++) path = Path.Combine(SnapshotFolder, $"{stem} ({n}).png");
-            saved = await SaveFrameAsync(path);
+            saved = await SaveFrameAsync(Editing.ImageTools.FreeName(SnapshotFolder, stem, ".png"));
         }
         catch (Exception ex) { App.Log("Snapshot: " + ex.Message); }
         if (saved != null) Flash("Snapshot saved");

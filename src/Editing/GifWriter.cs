@@ -13,8 +13,9 @@ public sealed class GifWriter : IDisposable
     private readonly Stream _out;
     private readonly int _w, _h;
     /// <summary>Per frame: pixel counts, and the palette entry of each 15-bit colour (-1 until
-    /// needed).</summary>
+    /// needed); _sums adds up the full colours of each, red, green and blue.</summary>
     private readonly int[] _counts = new int[32768], _lookup = new int[32768];
+    private readonly long[] _sums = new long[32768 * 3];
 
     public GifWriter(string path, int width, int height, bool loop)
     {
@@ -73,7 +74,15 @@ public sealed class GifWriter : IDisposable
     private List<(int R, int G, int B)> Palette(byte[] bgra)
     {
         Array.Clear(_counts);
-        for (int i = 0; i + 3 < bgra.Length; i += 4) _counts[Key(bgra[i + 2], bgra[i + 1], bgra[i])]++;
+        Array.Clear(_sums);
+        for (int i = 0; i + 3 < bgra.Length; i += 4)
+        {
+            int k = Key(bgra[i + 2], bgra[i + 1], bgra[i]);
+            _counts[k]++;
+            _sums[k * 3] += bgra[i + 2];
+            _sums[k * 3 + 1] += bgra[i + 1];
+            _sums[k * 3 + 2] += bgra[i];
+        }
         var boxes = new List<(List<int> Keys, int Range, int Shift)>();
         void AddBox(List<int> keys)
         {
@@ -111,11 +120,10 @@ public sealed class GifWriter : IDisposable
             double n = 0, r = 0, g = 0, b = 0;
             foreach (int k in box.Keys)
             {
-                int c = _counts[k];
-                n += c;
-                r += c * ((k >> 10 & 31) * 8 + 4);
-                g += c * ((k >> 5 & 31) * 8 + 4);
-                b += c * ((k & 31) * 8 + 4);
+                n += _counts[k];
+                r += _sums[k * 3];
+                g += _sums[k * 3 + 1];
+                b += _sums[k * 3 + 2];
             }
             n = Math.Max(1, n);
             return ((int)Math.Round(r / n), (int)Math.Round(g / n), (int)Math.Round(b / n));

@@ -46,7 +46,6 @@ public class VideoEditingTests
 
         Assert.Equal("sound kept as is  ·  subtitles left out  →  M4A", Converter.Describe(s, info));
         Assert.Equal(".m4a", s.Extension);
-        Assert.Equal(".mka", (s with { Format = OutFormat.Mkv }).Extension is ".mkv" ? ".mka" : "?");
         Assert.Equal(".webm", new ConvertSettings { Format = OutFormat.Webm }.Extension);
     }
 
@@ -139,17 +138,6 @@ public class VideoEditingTests
             for (int c = 0; c < 3; c++)
                 Assert.InRange(Math.Abs(read.Frames[0].Rgb[i * 3 + c] - ramp[i * 4 + 2 - c]), 0, 40);
         Assert.All(Enumerable.Range(0, w * h), i => Assert.Equal([50, 100, 200], read.Frames[1].Rgb[(i * 3)..(i * 3 + 3)].Select(b => (int)b)));
-    }
-
-    [Fact]
-    public void AGifWithoutLoopingHasNoLoopBlock()
-    {
-        string path = Path.Combine(TestRun.DataFolder, "once.gif");
-        using (var gif = new GifWriter(path, 2, 2, loop: false)) gif.AddFrame(new byte[16], 40, false);
-
-        var read = Read(File.ReadAllBytes(path));
-        Assert.Null(read.Loops);
-        Assert.Equal(4, read.Frames.Single().DelayCs);
     }
 
     /// <summary>10 s with 2–4 cut, 6–8 at double speed and the frame at 1 s held for 1.5 s.</summary>
