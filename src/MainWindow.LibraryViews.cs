@@ -64,9 +64,20 @@ public partial class MainWindow
         // StaysOpen false closes the popup on any outside click, including a click on the LAYOUT
         // button, which is why the 250 ms guard exists; AllowsTransparency lets the rounded
         // corners and the shadow show.
-        _layoutPopup = new Popup
+        _layoutPopup = PanelPopup(LayoutMenuButton, pop);
+        // Every close stamps the time, whether it came from an outside click, a tile pick or
+        // `CloseLayoutPanel`, and that stamp feeds the reopen guard at the top of
+        // `ShowLayoutPanel`.
+        _layoutPopup.Closed += (_, _) => _layoutPopupClosedAt = DateTime.Now;
+        _layoutPopup.IsOpen = true;
+    }
+
+    /// <summary>A drop-down panel under a toolbar button, in the look of the layout panel.</summary>
+    private static Popup PanelPopup(FrameworkElement button, UIElement content)
+    {
+        return new Popup
         {
-            PlacementTarget = LayoutMenuButton,
+            PlacementTarget = button,
             Placement = PlacementMode.Bottom,
             VerticalOffset = 4,
             StaysOpen = false,
@@ -82,14 +93,9 @@ public partial class MainWindow
                 Margin = new Thickness(0, 0, 10, 10),   // the shadow's margin, so it isn't clipped
                 Effect = new System.Windows.Media.Effects.DropShadowEffect
                     { BlurRadius = 12, ShadowDepth = 3, Opacity = 0.5 },
-                Child = pop
+                Child = content
             }
         };
-        // Every close stamps the time, whether it came from an outside click, a tile pick or
-        // `CloseLayoutPanel`, and that stamp feeds the reopen guard at the top of
-        // `ShowLayoutPanel`.
-        _layoutPopup.Closed += (_, _) => _layoutPopupClosedAt = DateTime.Now;
-        _layoutPopup.IsOpen = true;
     }
 
     private void CloseLayoutPanel()
