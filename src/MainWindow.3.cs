@@ -466,7 +466,7 @@ public partial class MainWindow : Window
             WindowState = _preFullScreenState;
             ToolbarBorder.Visibility = Visibility.Visible;
             StatusBarBorder.Visibility = Visibility.Visible;
-            SidePane.Visibility = Visibility.Visible;
+            SidePane.Visibility = LibraryToggle.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
             if (LibraryToggle.IsChecked != true)
                 FadeTab(true);
             // Removing the animation with null lets the local Opacity of 0 take effect; otherwise
@@ -671,6 +671,7 @@ public partial class MainWindow : Window
         list.MainIndex = current.MainIndex;
         list.Saved = current.Saved;
         SaveData();
+        WritePlaylistFile(list);
         RebuildListsNode();
     }
 
@@ -686,8 +687,11 @@ public partial class MainWindow : Window
             ShowMessage("A list named “" + name + "” already exists.");
             return;
         }
+        // The playlist file is named after the list, so the old one goes and one under the new name is written.
+        DeletePlaylistFile(list);
         list.Name = name;
         SaveData();
+        WritePlaylistFile(list);
         RebuildListsNode();
     }
 

@@ -389,12 +389,13 @@ public partial class MainWindow : Window
         if (License.AppMajor < 1) return;       // no licences written yet — see License.AppMajor
 
         var now = DateTime.UtcNow;
-        // Portable copies and test runs use only the data file; other copies also keep the trial
-        // start under the current user's registry.
+        // Portable copies use only the data file; other copies also keep the trial start under the
+        // current user's registry. A test run, whose data folder is its own, reads that start but
+        // never writes it.
         var isCopy = !Folders.Portable && !IsTestRun;
 
         var start = TrialStart;
-        if (isCopy)
+        if (!Folders.Portable)
         {
             var secondary = SavedTrialStart();
             // The earlier of the two starts wins. Example: the data says day 10 and the registry

@@ -591,6 +591,10 @@ public partial class MainWindow
             case FileNode file:
                 OpenVideo(file.Path);
                 break;
+            // A snapshot in the tree: Enter reaches here, not the item's own KeyDown.
+            case ImageNode image:
+                OpenVideo(image.Path);
+                break;
             case ListNode list:
                 OpenList(list.List, replace: true);
                 break;

@@ -18,7 +18,7 @@ public partial class MainWindow
     /// <summary>
     /// Opens a video, picture or web address in a panel of its own and returns it, or null when it
     /// can't be opened. With togglePause a path already open isn't opened again: that panel is
-    /// selected and its playing toggled. Without it (lists, reopening) every call makes a panel.
+    /// selected and its playing toggled. Without it (lists, a renamed file reopened) every call makes a panel.
     /// </summary>
     internal VideoPanel? OpenVideo(string path, Rect? where = null, double? volume = null, bool? muted = null,
         double? startAt = null, bool togglePause = true, float speed = 1, bool fill = false, int rotation = 0, bool playNow = true)

@@ -36,6 +36,7 @@ internal sealed partial class VideoPanel
     private float _speed;
     private string? _deinterlace;
     private DlnaDevice? _dlna;
+    private int _tvTicks;
     private readonly Dictionary<VideoAdjustOption, float> _adjust = [];
 
     private readonly Canvas _bar = new() { Height = 18, Background = new SolidColorBrush(Color.FromRgb(26, 26, 26)), ClipToBounds = true, Cursor = Cursors.Hand };
@@ -190,7 +191,12 @@ internal sealed partial class VideoPanel
         if (_player is not { } p) return;
         if (_wantPlaying && !_scrubbing)
         {
-            if (_dlna != null) _pos = Math.Min(_length > 0 ? _length : double.MaxValue, _pos + 0.2);
+            if (_dlna is { } tv)
+            {
+                _pos = Math.Min(_length > 0 ? _length : double.MaxValue, _pos + 0.2);
+                // Every two seconds the TV's own position replaces the count, so Play here resumes where the TV is.
+                if (++_tvTicks % 10 == 0) ReadTvPosition(tv);
+            }
             else if (p.IsPlaying) _pos = Math.Max(0, p.Time / 1000.0);
         }
         if (HasLoopRange && _wantPlaying && _pos >= _loopB!.Value) SeekTo(_loopA!.Value);
@@ -665,6 +671,13 @@ internal sealed partial class VideoPanel
             try { player.Stop(); player.SetRenderer(renderer); player.Play(); }
             catch (Exception ex) { App.Log("Cast: " + ex.Message); }
         });
+    }
+
+    /// <summary>Takes the TV's position as the panel's, while the video is still on that TV.</summary>
+    private async void ReadTvPosition(DlnaDevice tv)
+    {
+        try { if (await DlnaControl.PositionAsync(tv) is { } at and > 0 && _dlna == tv && !_scrubbing) _pos = at; }
+        catch (Exception ex) { App.Log("DLNA: " + ex.Message); }
     }
 
     /// <summary>A TV command whose failure is only logged.</summary>

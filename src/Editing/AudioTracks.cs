@@ -32,7 +32,9 @@ public sealed class MusicTrack(string file, double volume, double totalSeconds, 
         if (_reader is null || startFrame != _next)
         {
             _reader?.Dispose();
-            _reader = new PcmReader(file, true, TimeSpan.FromSeconds(startFrame / (double)Rate));
+            // Past the file's end the loop goes on from where it has got to in the file.
+            double at = startFrame / (double)Rate, length = VideoEditor.SoundDuration(file).TotalSeconds;
+            _reader = new PcmReader(file, true, TimeSpan.FromSeconds(length > 0 ? at % length : at));
         }
         _next = startFrame + frames;
         _reader.Read(stereo, 0, frames);

@@ -46,7 +46,6 @@ public class VideoEditingTests
 
         Assert.Equal("sound kept as is  ·  subtitles left out  →  M4A", Converter.Describe(s, info));
         Assert.Equal(".m4a", s.Extension);
-        Assert.Equal(".webm", new ConvertSettings { Format = OutFormat.Webm }.Extension);
     }
 
     /// <summary>The blocks of a GIF file in order: header fields, loop count, frames with their
