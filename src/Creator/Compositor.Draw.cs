@@ -79,10 +79,8 @@ internal sealed partial class Compositor
                 {
                     double fx = x + .5 - mx;
                     double ux = fx * cos + fy * sin, uy = fy * cos - fx * sin;
-                    // Signed distance to the rounded box, negative inside; the last half pixel
-                    // of the edge is smoothed.
-                    double mdx = Math.Abs(ux) - (hw - round), mdy = Math.Abs(uy) - (hh - round);
-                    double dist = ((mdx > 0 && mdy > 0) ? Math.Sqrt(mdx * mdx + mdy * mdy) : Math.Max(mdx, mdy)) - round;
+                    // The last half pixel of the rounded box's edge is smoothed.
+                    double dist = RoundedBoxDistance(ux, uy, hw, hh, round);
                     double cover = Math.Clamp(.5 - dist, 0, 1);
                     if (circle >= 0) cover *= Math.Clamp(.5 + circle - Math.Sqrt(fx * fx + fy * fy), 0, 1);
                     if (cover <= 0) continue;

@@ -473,11 +473,7 @@ internal sealed partial class Compositor : IDisposable
                     {
                         double fx = x + .5 - mx;
                         double ux = fx * cos + fy * sin, uy = fy * cos - fx * sin;
-                        double mdx = Math.Abs(ux) - (hw - round), mdy = Math.Abs(uy) - (hh - round);
-                        // Signed distance to the rounded rectangle: negative inside and positive
-                        // outside.
-                        double rounded = (mdx > 0 && mdy > 0) ? Math.Sqrt(mdx * mdx + mdy * mdy) : Math.Max(mdx, mdy);
-                        double dist = rounded - round;
+                        double dist = RoundedBoxDistance(ux, uy, hw, hh, round);
                         if (dist >= soft) continue;
                         // The darkening ramps from 1 at dist ≤ −soft to 0 at +soft. Fully inside
                         // with opacity 1, k is 103, keeping about 40 % of the colour.
@@ -488,6 +484,16 @@ internal sealed partial class Compositor : IDisposable
                 });
             }
         }
+    }
+
+    /// <summary>
+    /// Signed distance from a point in the box's own axes to a box of half-sizes hw and hh with
+    /// corners of radius round: negative inside and positive outside.
+    /// </summary>
+    static double RoundedBoxDistance(double ux, double uy, double hw, double hh, double round)
+    {
+        double mdx = Math.Abs(ux) - (hw - round), mdy = Math.Abs(uy) - (hh - round);
+        return ((mdx > 0 && mdy > 0) ? Math.Sqrt(mdx * mdx + mdy * mdy) : Math.Max(mdx, mdy)) - round;
     }
 
     /// <summary>Cooked once per look and saturation, then reused for every frame.</summary>

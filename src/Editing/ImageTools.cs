@@ -52,7 +52,7 @@ public static class ImageTools
     }
 
     /// <summary>The EXIF orientation as clockwise degrees (mirrored forms count as their turn); 0 without one.</summary>
-    static int Orientation(BitmapFrame frame)
+    internal static int Orientation(BitmapFrame frame)
     {
         // Formats without metadata (BMP, some PNGs) throw on reading it, which counts as no turn.
         object? value = null;
