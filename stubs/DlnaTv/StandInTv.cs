@@ -1,12 +1,13 @@
 /*
- * A stand-in DLNA TV, not part of the program: the device the casting code talks to, for tests
- * and for trying a cast without a TV. It is a small HTTP server on 127.0.0.1 at a free port that
- * serves a UPnP MediaRenderer description (AVTransport, RenderingControl, ConnectionManager) and
- * answers the SOAP actions the program sends: SetAVTransportURI, Play, Pause, Stop, Seek,
- * GetTransportInfo, GetPositionInfo and SetVolume. Like a TV, it fetches the media address it is
- * given, before it answers, and turns down what a TV turns down with a UPnP error (Play with
- * nothing loaded, Pause when not playing, a seek unit other than REL_TIME). Every action it gets
- * is kept, with its arguments, in Actions. The position moves only by Seek; no time passes here.
+ * A stand-in DLNA TV, not part of the program: the TV the casting tests talk to. It is a small
+ * HTTP server on 127.0.0.1 at a free port that serves a UPnP MediaRenderer description
+ * (AVTransport, RenderingControl, ConnectionManager) and answers the SOAP actions the program
+ * sends: SetAVTransportURI, Play, Pause, Stop, Seek, GetTransportInfo, GetPositionInfo and
+ * SetVolume. Like a TV, it fetches the media address it is given, before it answers, and turns
+ * down what a TV turns down with a UPnP error (Play with nothing loaded, Pause when not playing, a
+ * seek unit other than REL_TIME). Every action it gets is kept, with its arguments, in Actions.
+ * The position moves only by Seek; no time passes here. Like many TVs, it answers AbsTime with
+ * NOT_IMPLEMENTED: the position is its RelTime.
  */
 using System.Globalization;
 using System.Net;
@@ -184,7 +185,7 @@ public sealed class StandInTv : IDisposable
                 case (Av, "GetPositionInfo"):
                     var at = Position.ToString(@"hh\:mm\:ss", CultureInfo.InvariantCulture);
                     return Ok(("Track", CurrentUri is null ? 0 : 1), ("TrackDuration", "NOT_IMPLEMENTED"), ("TrackMetaData", ""),
-                        ("TrackURI", CurrentUri ?? ""), ("RelTime", at), ("AbsTime", at), ("RelCount", 2147483647), ("AbsCount", 2147483647));
+                        ("TrackURI", CurrentUri ?? ""), ("RelTime", at), ("AbsTime", "NOT_IMPLEMENTED"), ("RelCount", 2147483647), ("AbsCount", 2147483647));
                 case (Rc, "SetVolume"):
                     if (!int.TryParse(Arg("DesiredVolume"), NumberStyles.None, CultureInfo.InvariantCulture, out var volume) || volume > 100)
                         return No(402, "Invalid Args");

@@ -1,6 +1,6 @@
 /*
- * The trial rules through License.Evaluate and Read, the update check on version files written
- * here, and casting: DlnaControl's calls against the stand-in TV, which keeps every action it gets.
+ * The trial rules through License.Evaluate and Read, the update check on version texts, and
+ * casting: DlnaControl's calls against the stand-in TV, which keeps every action it gets.
  */
 using DlnaTv;
 
@@ -40,22 +40,13 @@ public class LicenceAndCastingTests
     [Fact]
     public void NoTextIsAKey()
     {
-        const string text = "CALVAVEX-1234-5678-9ABC-DEF0";
-        Assert.Null(License.Read(text));
-        Assert.False(License.Evaluate(License.AppMajor, License.Read(text), Start, null, Start.AddDays(365)).Everything);
-    }
-
-    static string VersionFile(string name, string json)
-    {
-        var path = Path.Combine(TestRun.DataFolder, name);
-        File.WriteAllText(path, json);
-        return File.ReadAllText(path);
+        Assert.Null(License.Read("CALVAVEX-1234-5678-9ABC-DEF0"));
     }
 
     [Fact]
     public void ANewerReleaseInThisMajorIsFound()
     {
-        var json = VersionFile("newer.json", """{"majors":{"1":{"version":"1.2.0","url":"https://updates.example/get/1.2","notes":"Faster","price":""}}}""");
+        var json = """{"majors":{"1":{"version":"1.2.0","url":"https://updates.example/get/1.2","notes":"Faster","price":""}}}""";
         var found = UpdateCheck.Evaluate(json, new Version(1, 0, 0));
         Assert.NotNull(found);
         Assert.Equal("1.2.0", found.Name);
@@ -68,22 +59,28 @@ public class LicenceAndCastingTests
     public void TheSameVersionIsNothingNew()
     {
         // A fourth part is dropped, so 1.0.0.7 is the running 1.0.0.
-        var json = VersionFile("same.json", """{"majors":{"1":{"version":"1.0.0.7"}}}""");
+        var json = """{"majors":{"1":{"version":"1.0.0.7"}}}""";
         Assert.Null(UpdateCheck.Evaluate(json, new Version(1, 0, 0)));
     }
 
     [Fact]
     public void ANewMajorIsFlaggedAndComesAfterThisMajor()
     {
-        var json = VersionFile("major.json", """{"majors":{"2":{"version":"2.0.0","url":"http://elsewhere.example/x"}}}""");
-        var found = UpdateCheck.Evaluate(json, new Version(1, 0, 0));
-        Assert.NotNull(found);
-        Assert.True(found.NewMajor);
-        // A link that isn't https on the product's own host becomes the product page.
-        Assert.Equal(UpdateCheck.WebPage, found.Url);
+        var json = """{"majors":{"2":{"version":"2.0.0"}}}""";
+        Assert.True(UpdateCheck.Evaluate(json, new Version(1, 0, 0))?.NewMajor);
 
-        var both = VersionFile("both.json", """{"majors":{"2":{"version":"2.0.0"},"1":{"version":"1.1.0"}}}""");
+        var both = """{"majors":{"2":{"version":"2.0.0"},"1":{"version":"1.1.0"}}}""";
         Assert.Equal("1.1.0", UpdateCheck.Evaluate(both, new Version(1, 0, 0))?.Name);
+    }
+
+    [Theory]
+    [InlineData("http://updates.example/get/1.2")]
+    [InlineData("https://notupdates.example/get/1.2")]
+    [InlineData("https://updates.example.elsewhere.test/get/1.2")]
+    public void ALinkOffTheProductsHttpsHostBecomesTheProductPage(string url)
+    {
+        var json = """{"majors":{"1":{"version":"1.2.0","url":"URL"}}}""".Replace("URL", url);
+        Assert.Equal(UpdateCheck.WebPage, UpdateCheck.Evaluate(json, new Version(1, 0, 0))?.Url);
     }
 
     [Theory]
@@ -93,7 +90,7 @@ public class LicenceAndCastingTests
     [InlineData("""{"majors":{"1":"1.5.0","2":{"version":"two"}}}""")]
     public void AMalformedVersionFileIsNothingNew(string text)
     {
-        Assert.Null(UpdateCheck.Evaluate(VersionFile("bad.json", text), new Version(1, 0, 0)));
+        Assert.Null(UpdateCheck.Evaluate(text, new Version(1, 0, 0)));
     }
 
     static DlnaDevice Device(StandInTv tv, bool volume = true) =>

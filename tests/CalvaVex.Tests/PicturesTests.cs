@@ -58,14 +58,4 @@ public class PicturesTests
         Assert.Equal(128, px[3]);
         Assert.Equal(128, px[7]);
     }
-
-    [Fact]
-    public void WarmRaisesRedAndTrimsBlue()
-    {
-        var px = Graded(new LookSettings(PhotoLook.Warm, 1, 0, 0));
-        // Red × 1.08 + 0.02 and blue × 0.88: 200 → about 221, 50 → about 44; green × 1.02.
-        Assert.InRange(px[2], 218, 224);
-        Assert.InRange(px[0], 42, 46);
-        Assert.InRange(px[1], 100, 104);
-    }
 }

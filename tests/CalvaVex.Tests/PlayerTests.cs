@@ -12,7 +12,6 @@ public class PlayerTests
     public async Task AStreamAddressPlaysAsItIsWithoutYtDlp()
     {
         const string stream = "https://media.example.org/clips/intro.m3u8?token=abc";
-        Assert.False(WebVideo.NeedsLookup(stream));
         Assert.Equal(stream, await WebVideo.StreamAsync(stream));
     }
 

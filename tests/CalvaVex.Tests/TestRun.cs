@@ -1,6 +1,6 @@
 /*
  * Points the whole test run at a data folder of its own, as the program's test runs do through
- * MVP_DATADIR, so no test reads or writes the user's settings.
+ * MVP_DATADIR, so no test reads or writes the user's settings. The folder goes when the run ends.
  */
 using System.Runtime.CompilerServices;
 
@@ -15,5 +15,6 @@ static class TestRun
     {
         Directory.CreateDirectory(DataFolder);
         Environment.SetEnvironmentVariable("MVP_DATADIR", DataFolder);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(DataFolder, true); } catch (IOException) { } };
     }
 }

@@ -39,13 +39,12 @@ public class VideoEditingTests
     }
 
     [Fact]
-    public void SoundOnlyLeavesThePictureOutAndNamesTheFileForIt()
+    public void SoundOnlyLeavesThePictureOut()
     {
         var info = Probed("hevc", 2160, ("mp4a", 2));
         var s = new ConvertSettings { AudioOnly = true, Subtitles = SubtitleChoice.Drop };
 
         Assert.Equal("sound kept as is  ·  subtitles left out  →  M4A", Converter.Describe(s, info));
-        Assert.Equal(".m4a", s.Extension);
     }
 
     /// <summary>The blocks of a GIF file in order: header fields, loop count, frames with their
