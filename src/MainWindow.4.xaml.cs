@@ -277,9 +277,14 @@ public partial class MainWindow : Window
             throw new IOException("Windows couldn't move it to the Recycle Bin.");
     }, "Moved to the Recycle Bin: " + Path.GetFileName(path));
 
+    /// <summary>Moves a file for another window, as this window's own move does; gives what went
+    /// wrong, or null.</summary>
+    internal Exception? MoveFile(string path, string target) =>
+        WithFileReleased(path, target, () => File.Move(path, target), "Moved to " + Path.GetDirectoryName(target));
+
     /// Move or delete, with anything playing the file let go first — the player has it open — and
-    /// reopened afterwards where it was
-    private void WithFileReleased(string path, string? newPath, Action change, string done)
+    /// reopened afterwards where it was; gives what went wrong, or null
+    private Exception? WithFileReleased(string path, string? newPath, Action change, string done)
     {
         // Paths are matched ignoring case, as Windows treats them.
         var players = _panels.Where(p => string.Equals(p.FilePath, path, StringComparison.OrdinalIgnoreCase)).ToList();
@@ -337,6 +342,7 @@ public partial class MainWindow : Window
         SaveData();
         RefreshTree();
         ShowMessage(failed is null ? done : "Couldn't do that: " + failed.Message);
+        return failed;
     }
 
     /// The person's choices about a file — favourites, recents, lists, ratings, tags — follow it
@@ -389,13 +395,12 @@ public partial class MainWindow : Window
         if (License.AppMajor < 1) return;       // no licences written yet — see License.AppMajor
 
         var now = DateTime.UtcNow;
-        // Portable copies use only the data file; other copies also keep the trial start under the
-        // current user's registry. A test run, whose data folder is its own, reads that start but
-        // never writes it.
-        var isCopy = !Folders.Portable && !IsTestRun;
+        // Portable copies use only the data file; other copies, test runs with a data folder of
+        // their own too, also keep the trial start under the current user's registry.
+        var isCopy = !Folders.Portable;
 
         var start = TrialStart;
-        if (!Folders.Portable)
+        if (isCopy)
         {
             var secondary = SavedTrialStart();
             // The earlier of the two starts wins. Example: the data says day 10 and the registry

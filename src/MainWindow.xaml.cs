@@ -138,7 +138,10 @@ public partial class MainWindow : Window
         var sub = new MenuItem() { Header = panel.CastingTo != null
             ? $"Cast (on {panel.CastingTo})"
             : "Cast to a TV" };
-        LiveCastItems(sub, panel);
+        // The entries are made as the submenu opens, so a menu that is built and never opened
+        // keeps no device subscription; the placeholder lets it open as a submenu.
+        sub.Items.Add(new MenuItem() { Header = "Looking for TVs…", IsEnabled = false });
+        sub.SubmenuOpened += (_, e) => { if (e.OriginalSource == sub) LiveCastItems(sub, panel); };
         return sub;
     }
 
@@ -176,20 +179,10 @@ public partial class MainWindow : Window
         if (target is ContextMenu ctx) {
             HookMenu(ctx);
         } else {
-            // a submenu: find the context menu it sits in once it's shown
-            var hooked = false;
-            // Loaded can fire each time the submenu is shown, so the hooked flag keeps Closed from
-            // getting a second unsubscribe handler.
-            target.Loaded += delegate
-            {
-                if (hooked) return;
-                DependencyObject? up = target;
-                while (up != null && up is not System.Windows.Controls.ContextMenu) up = LogicalTreeHelperParent(up);
-                if (up is ContextMenu menu) {
-                    hooked = true;
-                    HookMenu(menu);
-                }
-            };
+            // a submenu, filled as it opens: the context menu it sits in is there to hook
+            DependencyObject? up = target;
+            while (up != null && up is not System.Windows.Controls.ContextMenu) up = LogicalTreeHelperParent(up);
+            if (up is ContextMenu menu) HookMenu(menu);
         }
         // Fills once right away, so the menu opens with the devices already known instead of
         // staying empty until the next Changed event.

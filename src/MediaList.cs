@@ -229,7 +229,8 @@ internal sealed class MediaList : DockPanel
 
     /// <summary>
     /// Moves the selected files into a chosen folder. A moved file's row is replaced by one at
-    /// its new path carrying the same settings; a name already taken there is left where it is.
+    /// its new path carrying the same settings, which are remembered there; a name already taken
+    /// there is left where it is.
     /// </summary>
     private void Organize(Window owner)
     {
@@ -240,12 +241,18 @@ internal sealed class MediaList : DockPanel
         {
             var target = Path.Combine(dialog.FolderName, item.Name);
             if (File.Exists(target)) { item.Status = "not moved: one of that name is there"; continue; }
-            try { File.Move(item.Path, target); }
-            catch (Exception ex) { item.Status = "not moved: " + ex.Message; continue; }
-            Items[Items.IndexOf(item)] = new MediaItem { Path = target, Thumb = item.Thumb, Info = item.Info,
+            // Through the main window's move, so a panel showing the file lets it go and the library's
+            // lists follow it.
+            if (((MainWindow)Application.Current.MainWindow).MoveFile(item.Path, target) is { } failed)
+            { item.Status = "not moved: " + failed.Message; continue; }
+            var moved = new MediaItem { Path = target, Thumb = item.Thumb, Info = item.Info,
                 Output = item.Output, FrameCenter = item.FrameCenter, FrameZoom = item.FrameZoom, Crop = item.Crop,
                 Turn = item.Turn, Angle = item.Angle, Look = item.Look, Decor = item.Decor, Seconds = item.Seconds };
+            Items[Items.IndexOf(item)] = moved;
+            // The remembered edits go under the new path; the old one is dropped as the file is gone.
+            PictureEditStore.Set(target, PictureEdit.Of(moved));
         }
+        PictureEditStore.Save();
         Changed?.Invoke();
     }
 

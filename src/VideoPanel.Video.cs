@@ -380,7 +380,7 @@ internal sealed partial class VideoPanel
         _tick.Stop();
         if (_dlna is { } d) Quietly(DlnaControl.StopAsync(d));
         var (player, media, renderer) = (_player, _media, _renderer);
-        _player = null;
+        (_player, _media, _renderer) = (null, null, null);
         if (player is null) return;
         // VLC's Stop can take a moment while it drains; the renderer goes last, even if VLC throws.
         Task.Run(() =>

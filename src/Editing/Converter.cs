@@ -348,7 +348,7 @@ public static class Converter
             if (r.Channels > 0) inner.Add($"channels={r.Channels}");
             if (r.Normalize)    inner.Add("afilter=normvol");
         }
-        var mux = r.Format switch { OutFormat.Mkv => "mkv", OutFormat.Webm => "webm", OutFormat.Mov => "mov", _ => "mp4" };
+        var mux = r.Format == OutFormat.Mkv ? "mkv" : "mp4";
         // Double quotes are removed from the path so it can't close the quoted dst value early.
         var std = $"std{{access=file,mux={mux},dst=\"{output.Replace("\"", "")}\"}}";
         // E.g. AudioKbps 192 with Channels 2 gives

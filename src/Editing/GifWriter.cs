@@ -16,6 +16,8 @@ public sealed class GifWriter : IDisposable
     /// needed); _sums adds up the full colours of each, red, green and blue.</summary>
     private readonly int[] _counts = new int[32768], _lookup = new int[32768];
     private readonly long[] _sums = new long[32768 * 3];
+    /// <summary>The time asked of all frames so far, and the hundredths written for them.</summary>
+    private long _askedMs, _writtenCs;
 
     public GifWriter(string path, int width, int height, bool loop)
     {
@@ -42,7 +44,11 @@ public sealed class GifWriter : IDisposable
     {
         var palette = Palette(bgra);
         var indices = Map(bgra, palette, dither);
-        int delay = Math.Clamp((int)Math.Round(delayMs / 10.0), 0, 65535);
+        // Rounded with what earlier frames gained or lost carried over, so the delays add up to the
+        // time asked: frames of 66 ms get 7, 6, 7… hundredths.
+        _askedMs += delayMs;
+        int delay = (int)Math.Clamp((long)Math.Round(_askedMs / 10.0) - _writtenCs, 0, 65535);
+        _writtenCs += delay;
         // Graphic control: leave the frame in place, the delay, no transparency.
         _out.Write([0x21, 0xF9, 4, 0x04, (byte)delay, (byte)(delay >> 8), 0, 0]);
         _out.WriteByte(0x2C);

@@ -124,13 +124,15 @@ public class VideoEditingTests
 
         using (var gif = new GifWriter(path, w, h, loop: true))
         {
-            gif.AddFrame(ramp, 70, dither: false);
-            gif.AddFrame(flat, 250, dither: true);
+            gif.AddFrame(ramp, 66, dither: false);
+            gif.AddFrame(flat, 66, dither: true);
         }
         var read = Read(File.ReadAllBytes(path));
 
         Assert.Equal(("GIF89a", 64, 48, 0, true), (read.Signature, read.Width, read.Height, read.Loops, read.Trailer));
-        Assert.Equal([7, 25], read.Frames.Select(f => f.DelayCs));
+        // 132 ms asked: 13 hundredths in all, not 7 and 7.
+        Assert.Equal([7, 6], read.Frames.Select(f => f.DelayCs));
+        Assert.Equal(13, read.Frames.Sum(f => f.DelayCs));
         // Every pixel comes back close to what was drawn (15-bit colour and 256 entries at most).
         for (int i = 0; i < w * h; i++)
             for (int c = 0; c < 3; c++)
