@@ -616,7 +616,6 @@ public partial class MainWindow
         // becomes 200.
         _paneWidth = Math.Clamp(_data.PaneWidth, 200d, 700d);
         SidePane.Width = _paneWidth;
-        SidePaneContent.Width = _paneWidth;
         _messageTimer.Tick += (_, _) =>
         {
             _message = null;

@@ -28,6 +28,9 @@ public partial class MainWindow
         }
         menu.Items.Add(CastMenu(panel));
         k.czb();
+        // The panel's own tools, which its Edit submenu leaves out; a picture's Print submenu is below.
+        foreach (var t in EditTools.Where(t => t.Text is "Edit picture…" or "Edit video…" || t.Text == "Print…" && !panel.IsImage))
+            if (WhyNot(t, k.target) == null) menu.Items.Add(ToolItem(t, k.target));
         menu.Items.Add(k.Submenu("Edit", k.FillTools));
         menu.Items.Add(k.Submenu("Create", k.FillToolsAlone));
         if (panel.IsImage)

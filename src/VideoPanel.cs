@@ -270,7 +270,9 @@ internal sealed partial class VideoPanel : Border
         ClampPan();
     }
 
-    /// <summary>The part of the picture in view, as fractions of its width and height.</summary>
+    /// <summary>The part of the picture in view, as fractions of its width and height in the
+    /// picture's own frame, before the turn it is shown at (the frame the picture editor keeps
+    /// crops in).</summary>
     public Rect VisiblePart
     {
         get
@@ -279,7 +281,8 @@ internal sealed partial class VideoPanel : Border
             var seen = _screen.TransformToDescendant(_image).TransformBounds(new Rect(_screen.RenderSize));
             seen.Intersect(new Rect(_image.RenderSize));
             return seen.IsEmpty ? new Rect(0, 0, 1, 1)
-                : new Rect(seen.X / _image.ActualWidth, seen.Y / _image.ActualHeight, seen.Width / _image.ActualWidth, seen.Height / _image.ActualHeight);
+                : new CropBox(seen.X / _image.ActualWidth, seen.Y / _image.ActualHeight, seen.Width / _image.ActualWidth,
+                    seen.Height / _image.ActualHeight).Turned(-ShownRotation).ToRect();
         }
     }
 
