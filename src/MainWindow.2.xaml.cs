@@ -578,8 +578,9 @@ public partial class MainWindow
                 // A picture target with no panel prints just that file, unrotated.
                 if (t is not null && t.Panel is null && t.Picture)
                 { OpenPrint(new[] { new PrintPic(t.Path, 0) }); return; }
-                // Otherwise the normal print path runs: the selected panel first, then all open
-                // pictures.
+                // A panel's own menu prints that panel; otherwise the normal print path runs: the
+                // selected panel first, then all open pictures.
+                if (t?.Panel is { } panel) { _ = PrintPanelAsync(panel); return; }
                 PrintShortcut();
             }, "Ctrl+P"),
         new EditTool(ForAny, "⧉", "Join videos…",
