@@ -39,7 +39,7 @@ public class VideoEditingTests
     }
 
     [Fact]
-    public void SoundOnlyLeavesThePictureOut()
+    public void SoundOnlyLeavesThePictureOutAndNamesTheFileForIt()
     {
         var info = Probed("hevc", 2160, ("mp4a", 2));
         var s = new ConvertSettings { AudioOnly = true, Subtitles = SubtitleChoice.Drop };
