@@ -589,7 +589,7 @@ internal sealed class BannerWindow : Window
         // Uses the configured create folder, or the default made-pictures folder when none is set,
         // and creates it if missing. Cancelling the dialog returns before anything is rendered.
         var folder = string.IsNullOrWhiteSpace(_data.CreateFolder) ? Folders.MadePictures : _data.CreateFolder;
-        Directory.CreateDirectory(folder);
+        try { Directory.CreateDirectory(folder); } catch { }
         var dlg = new SaveFileDialog
         {
             Title = "Save the banner as…",
