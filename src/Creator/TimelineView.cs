@@ -952,6 +952,8 @@ internal sealed class TimelineView : FrameworkElement
         var clip = _before.Find(_grabbed!);
         if (clip is null) return;
         var sel = Selected.ToHashSet();
+        // A clip the press just took out of the selection does not move.
+        if (!sel.Contains(clip.Id)) return;
         // All selected clips move by the same dt as the grabbed one.
         var linked = _before.Clips.Where(c => sel.Contains(c.Id)).ToList();
         // dt is how far the grabbed clip moved: grabbed 1.5 s into a clip starting at 10 s, with
