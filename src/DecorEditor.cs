@@ -148,7 +148,7 @@ internal sealed class DecorEditor
         _outside.SelectionChanged += (_, _) => Edit(d => d with { Outside = ToolUi.ColourOf(_outside) });
         _cutLine.Click += (_, _) => Edit(d => d with { CutLine = _cutLine.IsChecked == true });
 
-        _texts.SelectionChanged += (_, _) => LoadText();
+        _texts.SelectionChanged += (_, _) => { if (!_loading) LoadText(); };
         _text.TextChanged += (_, _) => EditText(t => t with { Text = _text.Text });
         _font.SelectionChanged += (_, _) => EditText(t => t with { Font = _font.SelectedItem as string ?? "Segoe UI" });
         _textColour.SelectionChanged += (_, _) => EditText(t => t with { Colour = ToolUi.ColourOf(_textColour) });
