@@ -639,7 +639,7 @@ internal sealed class FreeCollageWindow : Window
         BeginDrag(panning ? Drag.Pan : Drag.Move, at);
         // A double click resets the framing to centred and unzoomed, and ends the drag that the
         // first click of the pair started.
-        if (e.ClickCount == 2) { Change(q => { q.CX = 0.5; q.CY = 0.5; q.Zoom = 1; }); _drag = Drag.None; }
+        if (e.ClickCount == 2) { Change(q => { q.CX = 0.5; q.CY = 0.5; q.Zoom = 1; }); _drag = Drag.None; _canvas.ReleaseMouseCapture(); }
     }
 
     private void BeginDrag(Drag kind, Point at)
