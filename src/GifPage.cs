@@ -248,9 +248,9 @@ internal sealed class GifPage : EditPage
                 var frames = new List<byte[]>();
                 int w = 0, h = 0;
                 var total = (b - a).TotalSeconds;
-                // Sampling at fps × speed and playing at fps changes speed. At 15 fps, 2× faster
-                // takes 30 frames per source second and half speed takes 7.5.
-                VideoEditor.Frames(video, a, b, fps * speed, width, (at, px, fw, fh) =>
+                // Sampling at fps ÷ speed and playing at fps changes speed. At 15 fps, 2× faster
+                // takes 7.5 frames per source second and half speed takes 30.
+                VideoEditor.Frames(video, a, b, fps / speed, width, (at, px, fw, fh) =>
                 {
                     // The frame size is taken from the callback, so the last frame read decides
                     // the GIF's size.
