@@ -912,7 +912,15 @@ internal sealed class ImageToolWindow : Window
         int done = 0, failed = 0, skipped = 0;
 
         // The chosen folder is created if needed; saves next to the originals need no new folder.
-        if (folder != null) Directory.CreateDirectory(folder);
+        if (folder != null)
+            try { Directory.CreateDirectory(folder); }
+            catch (Exception ex)
+            {
+                _status.Text = "Can't use the save folder: " + ex.Message;
+                _bar.Visibility = Visibility.Collapsed;
+                _cts = null; _go.IsEnabled = _saveOne.IsEnabled = _replace.IsEnabled = true;
+                return;
+            }
         foreach (var item in items)
         {
             // Cancelling is checked only between pictures, so the one being saved always finishes.
