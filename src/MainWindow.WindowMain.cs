@@ -347,6 +347,7 @@ public partial class MainWindow
             // closes.
             try { System.IO.File.Delete(current); }
             catch { }
+            current = null;
             ShowMessage("Recording discarded — nothing saved");
             dlg.Close();
         };
