@@ -202,7 +202,7 @@ internal sealed class MediaList : DockPanel
                 catch { info = "can't read it"; }
                 // The byte count is shown in mebibytes with at most one decimal: 1,572,864 bytes
                 // gives "1.5 MB".
-                info += $"  ·  {new FileInfo(item.Path).Length / 1024d / 1024d:0.#} MB";
+                try { info += $"  ·  {new FileInfo(item.Path).Length / 1024d / 1024d:0.#} MB"; } catch { }
                 ui.BeginInvoke(() => { item.Thumb = thumb; item.Info = info; });
             }
         }) { IsBackground = true };
