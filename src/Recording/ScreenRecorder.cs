@@ -277,6 +277,8 @@ public sealed class ScreenRecorder : IDisposable
 
         // A null mixer means the file gets video only.
         _mixer = await _o.Audio.TakeAsync();
+        // StopAsync may have run during the await and already cleaned up; release the mixer and stop here.
+        if (_stopping) { _mixer?.Dispose(); _mixer = null; return; }
         CreateWriter();
 
         _poolSize = _item.Size;
