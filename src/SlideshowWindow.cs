@@ -385,7 +385,14 @@ internal sealed class SlideshowWindow : Window
 
         // Uses the last folder saved to, or the default one when none is remembered.
         var folder = string.IsNullOrWhiteSpace(_data.CreateFolder) ? DefaultFolder : _data.CreateFolder;
-        Directory.CreateDirectory(folder);
+        try { Directory.CreateDirectory(folder); }
+        catch (Exception)
+        {
+            // The remembered folder cannot be used, so the default one is offered instead.
+            folder = DefaultFolder;
+            try { Directory.CreateDirectory(folder); }
+            catch (Exception ex) { _status.Text = "Couldn't make the video: " + ex.Message; return; }
+        }
         var dlg = new SaveFileDialog
         {
             Title = "Save the video as",
