@@ -515,8 +515,8 @@ internal sealed class VideoBrowserWindow : Window
     /// The current folder moves to the opposite stack and the popped one is opened with record
     /// false so it isn't pushed again; GoForward mirrors this.
     /// </summary>
-    private void GoBack() { if (_backStack.Count == 0) return; _forwardStack.Push(_folder); _folder = ""; Navigate(_backStack.Pop(), record: false); }
-    private void GoForward() { if (_forwardStack.Count == 0) return; _backStack.Push(_folder); _folder = ""; Navigate(_forwardStack.Pop(), record: false); }
+    private void GoBack() { if (_backStack.Count == 0) return; var cur = _folder; _forwardStack.Push(_folder); _folder = ""; Navigate(_backStack.Pop(), record: false); if (_folder.Length == 0) { _folder = cur; _forwardStack.Pop(); } }
+    private void GoForward() { if (_forwardStack.Count == 0) return; var cur = _folder; _backStack.Push(_folder); _folder = ""; Navigate(_forwardStack.Pop(), record: false); if (_folder.Length == 0) { _folder = cur; _backStack.Pop(); } }
     /// <summary>
     /// Nothing happens at a root; otherwise this is a recorded navigation, so Back returns to the
     /// child folder.
