@@ -1040,7 +1040,7 @@ internal sealed class FreeCollageWindow : Window
         var path = sameFile ? _file : null;
         if (path is null)
         {
-            Directory.CreateDirectory(Folder);
+            try { Directory.CreateDirectory(Folder); } catch { }
             var dialog = new SaveFileDialog
             {
                 Title = "Save the collage (to change it later)",
@@ -1109,7 +1109,7 @@ internal sealed class FreeCollageWindow : Window
     private async void SavePicture()
     {
         if (_c.Pieces.Count == 0) { _status.Text = "Add some photos first."; return; }
-        Directory.CreateDirectory(Folder);
+        try { Directory.CreateDirectory(Folder); } catch { }
         var dialog = new SaveFileDialog
         {
             Title = "Save the collage as a picture",

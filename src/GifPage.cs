@@ -211,7 +211,7 @@ internal sealed class GifPage : EditPage
         // Falls back to Folders.MadePictures when no folder is remembered, and creates it so the
         // dialog can open there.
         var folder = string.IsNullOrWhiteSpace(_data.CreateFolder) ? Folders.MadePictures : _data.CreateFolder;
-        Directory.CreateDirectory(folder);
+        try { Directory.CreateDirectory(folder); } catch { }
         var dlg = new SaveFileDialog
         {
             Title = "Save the GIF as",

@@ -121,7 +121,7 @@ namespace CalvaVex
             // Uses DefaultFolder when no folder is remembered, and creates the folder so the
             // dialog can open in it.
             var folder = string.IsNullOrWhiteSpace(Data.CreateFolder) ? DefaultFolder : Data.CreateFolder!;
-            Directory.CreateDirectory(folder);
+            try { Directory.CreateDirectory(folder); } catch { }
             var dialog = new SaveFileDialog
             {
                 Title = "Save as",

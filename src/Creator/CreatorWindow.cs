@@ -460,7 +460,7 @@ internal sealed class CreatorWindow : Window
         if (_project.Length <= 0) { _status.Text = "There's nothing on the timeline yet."; return; }
         StopPlaying();
         var folder = string.IsNullOrWhiteSpace(_data.CreateFolder) ? Folders.MadeVideos : _data.CreateFolder;
-        Directory.CreateDirectory(folder);
+        try { Directory.CreateDirectory(folder); } catch { }
         string name = _path is null ? "Video " + DateTime.Now.ToString("yyyy-MM-dd") : Path.GetFileNameWithoutExtension(_path);
         var dialog = new SaveFileDialog { Title = "Save the video as", Filter = "MP4 video|*.mp4", DefaultExt = ".mp4",
             AddExtension = true, InitialDirectory = folder, FileName = Path.GetFileName(ImageTools.FreeName(folder, name, ".mp4")) };
