@@ -19,7 +19,7 @@ namespace CalvaVex.Creator;
 
 /// <summary>
 /// The timeline: a ruler, one lane per track, clips with their thumbnails, the fades
-/// and the motions marked on them, and a red playhead that runs over everything (§ 3.2).
+/// and the motions marked on them, and a red playhead that runs over everything.
 /// </summary>
 internal sealed class TimelineView : FrameworkElement
 {
@@ -325,7 +325,7 @@ internal sealed class TimelineView : FrameworkElement
             }
             dc.Pop();
 
-            // The header, kept free of clips so the video name can be long (§ 3.2).
+            // The header, kept free of clips so the video name can be long.
             dc.DrawRectangle(HeadBack, null, new Rect(0, row + 1, HeaderW - 1, rh - 2));
             // The name starts right after the fold arrow and is trimmed to HeaderW - 92 px,
             // leaving room for the buttons; hidden or muted tracks get dim text.
@@ -434,7 +434,7 @@ internal sealed class TimelineView : FrameworkElement
         // trimmed to the clip width less 8 px.
         dc.DrawText(Text(label, 11, TextBrush, dpi, Math.Max(0, r.Width - 8)), new Point(Math.Max(r.Left, HeaderW) + 4, r.Top + 1));
 
-        // Fades as the line people expect: a triangle in the corner (§ 3.2).
+        // Fades as the line people expect: a triangle in the corner.
         var fade = Frozen(Color.FromArgb(144, 0, 0, 0));
         // Uses the longer of the picture and sound fade; a 0.5 s fade at 60 px/s is a 30 px
         // triangle, and triangles under 1 px are skipped.
@@ -444,7 +444,7 @@ internal sealed class TimelineView : FrameworkElement
         // Ends the body clip, so the transition plates below may reach past the clip's own edges.
         dc.Pop();
 
-        // Transitions straddle the cut they dress, one half on each clip (§ 3.2).
+        // Transitions straddle the cut they dress, one half on each clip.
         if (c.Transition != ClipTransition.None && r.Height > 28)
         {
             var before = Project.Before(track, c);
@@ -459,7 +459,7 @@ internal sealed class TimelineView : FrameworkElement
             dc.DrawRoundedRectangle(Frozen(Color.FromArgb(192, 255, 255, 255)), null, plate, 3, 3);
             dc.DrawText(Text("⇄", 11, Frozen(Color.FromRgb(32, 32, 32)), dpi), new Point(plate.Left + plate.Width / 2 - 5, plate.Top + plate.Height / 2 - 8));
         }
-        // The exit transition marks the clip's own end (§ 3.2).
+        // The exit transition marks the clip's own end.
         if (c.ExitTransition != ClipTransition.None && r.Height > 28)
         {
             // Covers the clip's last ExitLength seconds, capped at the clip length.
@@ -576,7 +576,7 @@ internal sealed class TimelineView : FrameworkElement
     /// </summary>
     private static IEnumerable<(string glyph, bool lit, string tip)> HeaderButtons(Track t)
     {
-        // A sound track hides nothing; it offers only its volume (§ 3.2).
+        // A sound track hides nothing; it offers only its volume.
         if (!t.Sound)
             yield return (t.Hidden ? ViewHidden : ViewShown, t.Hidden, "Show or hide this track");
         yield return (t.Muted ? MuteOn : MuteOff, t.Muted, "Sound on or off for this track");
@@ -651,7 +651,7 @@ internal sealed class TimelineView : FrameworkElement
     /// <summary>Test hook: the timeline's height. Test-only.</summary>
     internal double DebugHeight => RulerH + Rows.Sum(RowH);
 
-    /// <summary>The header's own buttons, laid out at the right of its label (§ 3.2).</summary>
+    /// <summary>The header's own buttons, laid out at the right of its label.</summary>
     private Rect HeaderButton(Track t, string glyph, double top)
     {
         // Buttons are right-aligned in 26 px steps with a 4 px margin: with two, they start at x
@@ -662,7 +662,7 @@ internal sealed class TimelineView : FrameworkElement
         return new Rect(HeaderW - 26 * (count - n) - 4, top + RowH(t) / 2 - 12, 24, 24);
     }
 
-    // The icon glyphs of the header buttons (§ 3.2).
+    // The icon glyphs of the header buttons.
     private const string ViewShown/*RedEye*/ = "\uE7B3", ViewHidden/*Hide*/ = "\uED1A";
     private const string MuteOn/*Mute*/ = "\uE74F", MuteOff/*Volume*/ = "\uE767";
 
@@ -714,8 +714,8 @@ internal sealed class TimelineView : FrameworkElement
                         return;
                     }
                 // The arrow at the header's left folds the track to a thin line,
-                // so songs can be worked across; a second press opens it again
-                // (§ 3.2). The double-click works anywhere on the header.
+                // so songs can be worked across; a second press opens it again.
+                // The double-click works anywhere on the header.
                 if (RowAt(p.Y) is not { } fold) return;
                 // ClickCount 2 also catches the second press of a double-click anywhere on the
                 // header.
@@ -725,7 +725,7 @@ internal sealed class TimelineView : FrameworkElement
                     return;
                 }
                 // Dragging a track's header moves the whole row to another place in the
-                // stack (§ 3.2).
+                // stack.
                 _drag = Drag.Track;
                 // The drop line shows only after a 3 px move; the reorder happens on release.
                 _trackDrag = row.Item1.Id;
@@ -871,7 +871,7 @@ internal sealed class TimelineView : FrameworkElement
         InvalidateVisual();
     }
 
-    /// <summary>The right button answers on whatever it lands on (§ 3.2).</summary>
+    /// <summary>The right button answers on whatever it lands on.</summary>
     protected override void OnMouseRightButtonDown(MouseButtonEventArgs e)
     {
         var p = e.GetPosition(this);
@@ -910,7 +910,7 @@ internal sealed class TimelineView : FrameworkElement
 
     // ---------------------------------------------------------------- drags
 
-    /// <summary>All the times a clip in a drag could snap to (§ 3.2).</summary>
+    /// <summary>All the times a clip in a drag could snap to.</summary>
     private List<double> SnapTimes(IReadOnlySet<string> moving)
     {
         // Starts and ends of every clip not being moved, on any track, plus the playhead and zero;
@@ -944,7 +944,7 @@ internal sealed class TimelineView : FrameworkElement
     /// <summary>
     /// A clip follows the pointer; hauled over another lane, it moves to the track under
     /// it as long as there is room there, and stays otherwise.
-    /// Holding Alt turns the snap off (§ 3.2).
+    /// Holding Alt turns the snap off.
     /// </summary>
     private void MoveTo(Point p)
     {
@@ -1067,7 +1067,7 @@ internal sealed class TimelineView : FrameworkElement
         if (e.Data.GetData(DataFormats.FileDrop) is string[] files && files.Length > 0
             && RowAt(e.GetPosition(this).Y) is (var row, _))
         {
-            // The files land on the lane under the pointer, like in every editor (§ 3.2).
+            // The files land on the lane under the pointer, like in every editor.
             e.Effects = DragDropEffects.Copy;
             var track = TrackFor(files[0], row);
             // Remembers the lane TrackFor picked and the time under the pointer, not before 0.
