@@ -108,7 +108,7 @@ namespace CalvaVex {
         /// </summary>
         public double TurnedAspect => _edit!.Turn % 180 == 0 ? SourceAspect : 1 / SourceAspect;
 
-        /// <summary>Height / width of the source frame.</summary>
+        /// <summary>Width / height of the source frame.</summary>
         public double SourceAspect { get; set; }
 
         /// <summary>Overlays at the given source position; dims to <paramref name="bright"/> (1..0).</summary>
