@@ -31,67 +31,35 @@ namespace CalvaVex;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class kc
+    private sealed partial class PanelMenuBuilder
     {
         /// <summary>
         /// Builds the view part of a panel's menu. Pictures get zoom, rotation and details entries,
         /// and videos get whatever AddVideoLookItems adds. Every panel then gets fill-frame,
         /// followed by entries that depend on whether it is popped out. Each bound method is
-        /// wrapped in a delegate once and kept in a field (cyn, cyo and so on), so later fills pass
-        /// the same delegate instance to cza instead of allocating a new one.
+        /// wrapped in a delegate once and kept in a field (zoomInAction, zoomOutAction and so on).
         /// </summary>
         public void FillViewItems()
         {
             if (panel.IsImage)
             {
-                string header = "Zoom in";
-                Action obj;
-                if ((obj = cyn) == null)
-                {
-                    obj = (cyn = new Action(ZoomIn));
-                }
-                cza(header, obj, "+ / wheel");
-                string header2 = "Zoom out";
-                Action obj2;
-                if ((obj2 = cyo) == null)
-                {
-                    obj2 = (cyo = new Action(ZoomOut));
-                }
-                // Zoom out and whole picture pass panel.IsZoomed as the last argument to cza,
+                AddAction("Zoom in", zoomInAction ??= ZoomIn, "+ / wheel");
+                // Zoom out and whole picture pass panel.IsZoomed as the last argument to AddAction,
                 // while zoom in does not.
-                cza(header2, obj2, "−", panel.IsZoomed);
-                cza("Whole picture", panel.ResetZoom, "0", panel.IsZoomed);
-                string header3 = "Rotate right";
-                Action obj3;
-                if ((obj3 = cyp) == null)
-                {
-                    obj3 = (cyp = new Action(RotateRight));
-                }
-                cza(header3, obj3, "R");
-                string header4 = "Rotate left";
-                Action obj4;
-                if ((obj4 = cyq) == null)
-                {
-                    obj4 = (cyq = new Action(RotateLeft));
-                }
-                cza(header4, obj4, "Shift+R");
-                cza("Details (size, date, camera)", panel.ToggleDetails, "I");
+                AddAction("Zoom out", zoomOutAction ??= ZoomOut, "−", panel.IsZoomed);
+                AddAction("Whole picture", panel.ResetZoom, "0", panel.IsZoomed);
+                AddAction("Rotate right", rotateRightAction ??= RotateRight, "R");
+                AddAction("Rotate left", rotateLeftAction ??= RotateLeft, "Shift+R");
+                AddAction("Details (size, date, camera)", panel.ToggleDetails, "I");
             }
             else
             {
-                cyc.AddVideoLookItems(into, panel);
+                main.AddVideoLookItems(into, panel);
             }
             // Fill-frame applies to pictures and videos alike, so it sits outside the IsImage
-            // branch and goes through czc with the panel's current FillFrame value.
-            string header5 = "Fill the panel (crop the edges)";
-            bool fillFrame = panel.FillFrame;
-            Action<bool> val;
-            if ((val = cyr) == null)
-            {
-                val = (cyr = new Action<bool>(SetFillFrame));
-            }
-            czc(header5, fillFrame, val, "F");
-            czb();
+            // branch and goes through AddCheck with the panel's current FillFrame value.
+            AddCheck("Fill the panel (crop the edges)", panel.FillFrame, setFillFrameAction ??= SetFillFrame, "F");
+            AddSeparator();
             // A docked panel gets maximize, pop-out, optional make-main and bring-to-front
             // entries. A popped-out panel gets put-back and keep-on-top entries instead.
             if (!panel.IsPoppedOut)
@@ -101,60 +69,24 @@ public partial class MainWindow : Window
                 // already _featured.
                 MainPanelChoice choice = new MainPanelChoice();
                 choice.owner = this;
-                cza("Maximize in the window / restore", panel.ToggleMaximize);
-                string header6 = "Open in its own window";
-                Action obj5;
-                if ((obj5 = cys) == null)
+                AddAction("Maximize in the window / restore", panel.ToggleMaximize);
+                AddAction("Open in its own window", popOutAction ??= PopOut);
+                if (main._layout.HasValue)
                 {
-                    obj5 = (cys = new Action(PopOut));
-                }
-                cza(header6, obj5);
-                if (cyc._layout.HasValue)
-                {
-                    choice.layout = cyc._layout.Value;
-                    if (Layouts.HasMain(choice.layout) && panel != cyc._featured)
+                    choice.layout = main._layout.Value;
+                    if (Layouts.HasMain(choice.layout) && panel != main._featured)
                     {
-                        cza("Make this the main one", choice.MakeMain);
+                        AddAction("Make this the main one", choice.MakeMain);
                     }
                 }
-                string header7 = "Bring to front";
-                Action obj6;
-                if ((obj6 = cyt) == null)
-                {
-                    obj6 = (cyt = new Action(BringToFront));
-                }
-                cza(header7, obj6);
+                AddAction("Bring to front", bringToFrontAction ??= BringToFront);
             }
             else
             {
-                string header8 = "Put back into the main window";
-                Action obj7;
-                if ((obj7 = cyu) == null)
-                {
-                    obj7 = (cyu = new Action(PutBack));
-                }
-                cza(header8, obj7);
-                string label = "Keep on top of other windows";
-                Window popWindow = panel.PopWindow;
+                AddAction("Put back into the main window", putBackAction ??= PutBack);
                 // With no pop window the keep-on-top check shows as off. SetTopmost then does
                 // nothing, because it also tests for null.
-                bool flag;
-                if (popWindow != null)
-                {
-                    bool topmost = popWindow.Topmost;
-                    flag = topmost;
-                }
-                else
-                {
-                    flag = false;
-                }
-                bool current = flag;
-                Action<bool> obj8;
-                if ((obj8 = cyv) == null)
-                {
-                    obj8 = (cyv = new Action<bool>(SetTopmost));
-                }
-                czc(label, current, obj8);
+                AddCheck("Keep on top of other windows", panel.PopWindow?.Topmost ?? false, setTopmostAction ??= SetTopmost);
             }
         }
 
@@ -187,17 +119,17 @@ public partial class MainWindow : Window
 
         public void PopOut()
         {
-            cyc.PopOut(panel);
+            main.PopOut(panel);
         }
 
         public void BringToFront()
         {
-            cyc.Activate(panel, raise: true);
+            main.Activate(panel, raise: true);
         }
 
         public void PutBack()
         {
-            cyc.PutBack(panel);
+            main.PutBack(panel);
         }
 
         public void SetTopmost(bool on)
@@ -210,18 +142,18 @@ public partial class MainWindow : Window
         }
 
         /// <summary>
-        /// Both tool fillers pass presets: true. The alone variant copies target with a record
+        /// Both tool fillers pass onPanel: true. The alone variant copies target with a record
         /// with-expression, setting Alone to true only for video panels, and leaves the original
         /// target unchanged.
         /// </summary>
         public void FillTools()
         {
-            cyc.FillToolMenu(into, target, create: false, onPanel: true);
+            main.FillToolMenu(into, target, create: false, onPanel: true);
         }
 
         public void FillToolsAlone()
         {
-            cyc.FillToolMenu(into, target with
+            main.FillToolMenu(into, target with
             {
                 Alone = !panel.IsImage
             }, create: true, onPanel: true);
@@ -234,103 +166,89 @@ public partial class MainWindow : Window
         /// </summary>
         public void FillFileItems()
         {
-            cza(cyc.IsFavorite(path) ? "Remove from favorites" : "Add to favorites", ToggleFavorite, "Ctrl+D");
+            AddAction(main.IsFavorite(path) ? "Remove from favorites" : "Add to favorites", ToggleFavorite, "Ctrl+D");
             if (!panel.IsUrl)
             {
                 // The playlist submenu receives a one-element array, so its already-present check
                 // looks only at this path.
-                into.Items.Add(cyc.AddToPlaylistMenu(new string[1] { path }));
-                cza("Show in folder", ShowInFolder);
+                into.Items.Add(main.AddToPlaylistMenu(new string[1] { path }));
+                AddAction("Show in folder", ShowInFolder);
             }
             if (panel.IsImage)
             {
-                cza("Copy the picture", CopyPicture, "Ctrl+C");
-                cza("Open in Windows' picture viewer", OpenInViewer);
+                AddAction("Copy the picture", CopyPicture, "Ctrl+C");
+                AddAction("Open in Windows' picture viewer", OpenInViewer);
             }
             if (!panel.IsUrl)
             {
-                cyc.AddFileManagementItems(into, path);
+                main.AddFileManagementItems(into, path);
             }
         }
 
         public void ToggleFavorite()
         {
-            cyc.ToggleFavorite(path);
+            main.ToggleFavorite(path);
         }
 
         public void ShowInFolder()
         {
-            cyc.ShowInFolder(path);
+            main.ShowInFolder(path);
         }
 
         public void CopyPicture()
         {
-            cyc.CopyPicture(path);
+            main.CopyPicture(path);
         }
 
         public void OpenInViewer()
         {
-            cyc.OpenInViewer(path);
+            main.OpenInViewer(path);
         }
 
         public void CloseVideo()
         {
-            cyc.CloseVideo(panel);
+            main.CloseVideo(panel);
         }
     }
     /// <summary>
-    /// Holds the crop rectangle part and the open-picture count open, both used when the
+    /// Holds the crop rectangle part and the open-picture count openCount, both used when the
     /// picture-tool entries are filled or run.
     /// </summary>
     private sealed class PictureToolMenu
     {
         public Rect part;
 
-        public int open;
+        public int openCount;
 
-        public kc owner;
+        public PanelMenuBuilder owner;
         public void OpenToolOnPart()
         {
             // CropBox.From may return null, in which case no box is passed. Otherwise the box is
             // turned by ShownRotation minus Rotation. For example, shown 180 and stored 90 turn it
             // by 90, and equal values turn it by 0.
-            owner.cyc.OpenImageTool(new string[1] { owner.path }, owner.path, owner.panel.Rotation, CropBox.From(part)?.Turned(owner.panel.ShownRotation - owner.panel.Rotation));
+            owner.main.OpenImageTool(new string[1] { owner.path }, owner.path, owner.panel.Rotation, CropBox.From(part)?.Turned(owner.panel.ShownRotation - owner.panel.Rotation));
         }
 
         public void FillToolItems()
         {
-            kc obj = owner;
-            string header = "This picture…";
-            Action action = owner.cyd;
-            if (action == null)
-            {
-                action = (owner.cyd = new Action(owner.czh));
-            }
-            obj.cza(header, action, "Ctrl+P");
-            kc obj3 = owner;
-            // The header carries the count, so open = 3 reads "All 3 open pictures…". The two
-            // actions are cached on the owner in cyd and cye.
-            string header2 = $"All {open} open pictures…";
-            Action action2 = owner.cye;
-            if (action2 == null)
-            {
-                action2 = (owner.cye = new Action(owner.czi));
-            }
-            obj3.cza(header2, action2);
+            owner.AddAction("This picture…", owner.printThisAction ??= owner.PrintThisPicture, "Ctrl+P");
+            // The header carries the count, so openCount = 3 reads "All 3 open pictures…". The two
+            // actions are cached on the owner in printThisAction and printAllAction.
+            owner.AddAction($"All {openCount} open pictures…", owner.printAllAction ??= owner.PrintAllOpenPictures);
         }
     }
     private sealed class MainPanelChoice
     {
         public LayoutKind layout;
 
-        public kc owner;
+        public PanelMenuBuilder owner;
 
         public void MakeMain()
         {
             // _featured is assigned first and the layout is applied afterwards, so ApplyLayout
             // runs after the new main panel is stored.
-            owner.cyc._featured = owner.panel;
-            owner.cyc.ApplyLayout(layout);
+            owner.main._featured = owner.panel;
+            owner.main.ApplyLayout(layout);
         }
     }
     /// <summary>

@@ -1,6 +1,6 @@
 /*
  * The right-click menu of a panel, on the canvas and in Now Playing. BuildPanelMenu gathers it
- * through kc, which holds the panel, its path and edit target and the menu being filled: the view
+ * through PanelMenuBuilder, which holds the panel, its path and edit target and the menu being filled: the view
  * entries (zoom, rotate, fill, pop-out), the playback, subtitle, adjust and cast entries of a video,
  * the edit and create tools, printing and "edit this part" for a picture, the file entries and close.
  */
@@ -14,20 +14,20 @@ public partial class MainWindow
     private ContextMenu BuildPanelMenu(VideoPanel panel)
     {
         var menu = new ContextMenu();
-        var k = new kc
+        var k = new PanelMenuBuilder
         {
-            cyc = this, panel = panel, path = panel.FilePath, into = menu,
+            main = this, panel = panel, path = panel.FilePath, into = menu,
             target = new EditTarget(panel.FilePath, panel.IsImage, panel.IsUrl, panel, false),
         };
         k.FillViewItems();
         if (!panel.IsImage)
         {
             AddVideoPlaybackItems(menu, panel);
-            k.cza("Add subtitles…", () => AddSubtitleFile(panel));
-            k.cza("Adjust the picture…", () => ShowAdjustWindow(panel));
+            k.AddAction("Add subtitles…", () => AddSubtitleFile(panel));
+            k.AddAction("Adjust the picture…", () => ShowAdjustWindow(panel));
         }
         menu.Items.Add(CastMenu(panel));
-        k.czb();
+        k.AddSeparator();
         // The panel's own tools, which its Edit submenu leaves out; a picture's Print submenu is below.
         foreach (var t in EditTools.Where(t => t.Text is "Edit picture…" or "Edit video…" || t.Text == "Print…" && !panel.IsImage))
             if (WhyNot(t, k.target) == null) menu.Items.Add(ToolItem(t, k.target));
@@ -35,43 +35,44 @@ public partial class MainWindow
         menu.Items.Add(k.Submenu("Create", k.FillToolsAlone));
         if (panel.IsImage)
         {
-            var print = new PictureToolMenu { owner = k, part = panel.VisiblePart, open = OpenPicturePanels().Count() };
+            var print = new PictureToolMenu { owner = k, part = panel.VisiblePart, openCount = OpenPicturePanels().Count() };
             menu.Items.Add(k.Submenu("Print", print.FillToolItems));
             // A zoomed picture shows only a part of itself, which the picture editor can start from.
-            if (panel.IsZoomed) k.cza("Edit the part that shows…", print.OpenToolOnPart);
+            if (panel.IsZoomed) k.AddAction("Edit the part that shows…", print.OpenToolOnPart);
         }
-        k.czb();
+        k.AddSeparator();
         k.FillFileItems();
-        k.czb();
-        k.cza("Close", k.CloseVideo, "Ctrl+W");
+        k.AddSeparator();
+        k.AddAction("Close", k.CloseVideo, "Ctrl+W");
         return menu;
     }
 
-    private sealed partial class kc
+    private sealed partial class PanelMenuBuilder
     {
         /// <summary>The main window.</summary>
-        public MainWindow cyc = null!;
+        public MainWindow main = null!;
         public VideoPanel panel = null!;
         public string path = "";
         /// <summary>The menu or submenu being filled.</summary>
         public ItemsControl into = null!;
         public EditTarget target = null!;
         // Delegates made once and reused on later fills.
-        public Action? cyd, cye, cyn, cyo, cyp, cyq, cys, cyt, cyu;
-        public Action<bool>? cyr, cyv;
+        public Action? printThisAction, printAllAction, zoomInAction, zoomOutAction, rotateRightAction,
+            rotateLeftAction, popOutAction, bringToFrontAction, putBackAction;
+        public Action<bool>? setFillFrameAction, setTopmostAction;
 
         /// <summary>Adds an action entry to the menu being filled.</summary>
-        public void cza(string header, Action action, string? gesture = null, bool enabled = true)
+        public void AddAction(string header, Action action, string? gesture = null, bool enabled = true)
             => into.Items.Add(ActionItem(header, action, gesture, enabled));
 
         /// <summary>Adds a separator, never two in a row.</summary>
-        public void czb()
+        public void AddSeparator()
         {
             if (into.Items.Count > 0 && into.Items[^1] is not Separator) into.Items.Add(new Separator());
         }
 
         /// <summary>Adds a check entry to the menu being filled.</summary>
-        public void czc(string header, bool on, Action<bool> set, string? gesture = null)
+        public void AddCheck(string header, bool on, Action<bool> set, string? gesture = null)
         {
             var item = CheckItem(header, on, set);
             item.InputGestureText = gesture ?? "";
@@ -79,10 +80,10 @@ public partial class MainWindow
         }
 
         /// <summary>Prints this picture.</summary>
-        public void czh() => cyc.OpenPrint([PicOf(panel)]);
+        public void PrintThisPicture() => main.OpenPrint([PicOf(panel)]);
 
         /// <summary>Prints all the open pictures.</summary>
-        public void czi() => cyc.OpenPrint(cyc.OpenPicturePanels().Select(PicOf));
+        public void PrintAllOpenPictures() => main.OpenPrint(main.OpenPicturePanels().Select(PicOf));
 
         /// <summary>A submenu filled by <paramref name="fill"/> each time it opens.</summary>
         public MenuItem Submenu(string header, Action fill)
