@@ -88,7 +88,7 @@ public static class Layouts
         int rows = thumbs > 60 ? 6 : thumbs > 40 ? 5 : thumbs > 24 ? 4 : thumbs > 12 ? 3 : thumbs > 6 ? 2 : 1;
         // Rows also grow until no row needs more thumbnails than fit at 124 each. For example, 50
         // thumbnails in a 1000-wide window fit 8 per row, so the tiered 5 rows become 7.
-        rows = Math.Max(rows, (int)Math.Ceiling(thumbs / Math.Max(1, Math.Floor((a.Width - Gap) / 124))));
+        rows = Math.Max(rows, (int)Math.Ceiling(thumbs / Math.Max(1, Math.Floor((a.Width - Gap) / (MinW + Gap)))));
 
         var perRow = (int)Math.Ceiling(thumbs / (double)rows);
 
@@ -97,7 +97,7 @@ public static class Layouts
         var stripH = Math.Clamp(a.Height * frac, 100, rows > 3 ? 800 : 520);
         // The strip grows to give each row its minimum height plus a gap, but that growth stops at
         // three quarters of the area height, or at the height already chosen if that is larger.
-        stripH = Math.Min(Math.Max(stripH, rows * 84.0 + Gap), Math.Max(stripH, a.Height * 0.75));
+        stripH = Math.Min(Math.Max(stripH, rows * (MinH + Gap) + Gap), Math.Max(stripH, a.Height * 0.75));
         var thumbH = Math.Max(1, (stripH - Gap * (rows + 1)) / rows);
         // At 1920×1080 with 4 thumbnails: one row, a strip of 237.6, a box height of 229.6 and a
         // width of about 298, under the 475 limit.
@@ -144,13 +144,13 @@ public static class Layouts
         // The same scheme as the bottom strip turned sideways. Here 84 limits how many boxes one
         // column holds.
         var cols = thumbs > 60 ? 6 : thumbs > 40 ? 5 : thumbs > 24 ? 4 : thumbs > 12 ? 3 : thumbs > 5 ? 2 : 1;
-        cols = Math.Max(cols, (int)Math.Ceiling(thumbs / Math.Max(1, Math.Floor((a.Height - Gap) / 84))));
+        cols = Math.Max(cols, (int)Math.Ceiling(thumbs / Math.Max(1, Math.Floor((a.Height - Gap) / (MinH + Gap)))));
 
         var perCol = (int)Math.Ceiling(thumbs / (double)cols);
 
         var frac = cols >= 4 ? 0.55 : cols >= 3 ? 0.42 : cols >= 2 ? 0.34 : 0.22;
         var stripW = Math.Clamp(a.Width * frac, 160, cols > 3 ? 1100 : 760);
-        stripW = Math.Min(Math.Max(stripW, cols * 124.0 + Gap), Math.Max(stripW, a.Width * 0.75));
+        stripW = Math.Min(Math.Max(stripW, cols * (MinW + Gap) + Gap), Math.Max(stripW, a.Width * 0.75));
         var thumbW = Math.Max(1, (stripW - Gap * (cols + 1)) / cols);
         // Height follows from width here: the 16:9 picture plus chrome.
         var thumbH = thumbW / VideoAspect + Chrome;

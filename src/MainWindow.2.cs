@@ -181,17 +181,17 @@ public partial class MainWindow : Window
 
     // --- Dropping ----------------------------------------------------------------------------
 
-    /// <summary>Where a drag is pointing: the playlist it is over, or <c>onNothing</c> when it is over
+    /// <summary>Where a drag is pointing: the playlist it is over, or <c>onRoot</c> when it is over
     /// the playlists root itself, which offers a NEW playlist.</summary>
-    private (SavedList list, bool onNothing, TreeViewItem item)
+    private (SavedList list, bool onRoot, TreeViewItem item)
         PlaylistAt(System.Windows.DragEventArgs e) => PlaylistAt(e.OriginalSource as DependencyObject);
 
     /// <summary>
     /// Walks upward through the tree containers from the nearest item above the source. The first
     /// playlist node found wins, so dropping on a child row counts as its playlist. Reaching the
-    /// root yields `onNothing`, and anything outside the tree yields all-empty.
+    /// root yields `onRoot`, and anything outside the tree yields all-empty.
     /// </summary>
-    private (SavedList list, bool onNothing, TreeViewItem item) PlaylistAt(DependencyObject source)
+    private (SavedList list, bool onRoot, TreeViewItem item) PlaylistAt(DependencyObject source)
     {
         for (TreeViewItem item = FindAncestor<TreeViewItem>(source);
              item != null;
@@ -218,10 +218,10 @@ public partial class MainWindow : Window
 
     private void Tree_DragOver(object sender, System.Windows.DragEventArgs e)
     {
-        (SavedList list, bool onNothing, TreeViewItem item) = PlaylistAt(e);
+        (SavedList list, bool onRoot, TreeViewItem item) = PlaylistAt(e);
         // A drop is offered only over a playlist or the root, and only when at least one media
         // file is being dragged.
-        bool ok = (list != null || onNothing) && DroppedMedia(e).Count > 0;
+        bool ok = (list != null || onRoot) && DroppedMedia(e).Count > 0;
         e.Effects = ok ? System.Windows.DragDropEffects.Copy : System.Windows.DragDropEffects.None;
         // Marked handled so other handlers don't replace the chosen effect.
         e.Handled = true;
@@ -245,10 +245,10 @@ public partial class MainWindow : Window
     /// when it is the playlists root.</summary>
     private bool DropOnto(DependencyObject target, string[] paths)
     {
-        (SavedList list, bool onNothing, _) = PlaylistAt(target);
+        (SavedList list, bool onRoot, _) = PlaylistAt(target);
         List<string> files = MediaOnly(paths);
         // Non-media drops, and drops outside any playlist or the root, are refused.
-        if (files.Count == 0 || (list == null && !onNothing)) return false;
+        if (files.Count == 0 || (list == null && !onRoot)) return false;
         if (list != null)
             AddToPlaylist(list, files);
         else
@@ -348,20 +348,20 @@ public partial class MainWindow : Window
     private void AddRecordExtrasMenu(ContextMenu menu)
     {
         menu.Items.Add(new Separator());
-        // In these lambdas `_` is the new checked value, stored and saved at once.
+        // In these lambdas `on` is the new checked value, stored and saved at once.
         menu.Items.Add(CheckItem("Show clicks (rings where you click)", _data.RecordClicks,
-                                 _ => { _data.RecordClicks = _; SaveData(); }));
+                                 on => { _data.RecordClicks = on; SaveData(); }));
         menu.Items.Add(CheckItem("Highlight the mouse pointer", _data.RecordHalo,
-                                 _ => { _data.RecordHalo = _; SaveData(); }));
+                                 on => { _data.RecordHalo = on; SaveData(); }));
         menu.Items.Add(CheckItem("Minimize calvaVex while recording a region", _data.RecordMinimize,
-                                 _ => { _data.RecordMinimize = _; SaveData(); }));
+                                 on => { _data.RecordMinimize = on; SaveData(); }));
         menu.Items.Add(WebcamMenu());
         // 0 reads as "Don't…", values of 60 or more use whole hours by integer division (120 gives
         // "2 hours"), and anything lower shows minutes.
         menu.Items.Add(ChoiceMenu("Stop automatically after", StopAfterChoices.Select(m => (m,
             m == 0 ? "Don't — I'll stop it" : m >= 60 ? $"{m / 60} hour{(m == 60 ? "" : "s")}"
             : $"{m} minute{(m == 1 ? "" : "s")}")).ToArray(), _data.RecordStopAfter,
-            _ => _data.RecordStopAfter = _));
+            value => _data.RecordStopAfter = value));
         // While a start is scheduled, the menu offers to cancel it and shows its time instead of
         // offering a new one.
         menu.Items.Add(_schedule != null
@@ -407,18 +407,18 @@ public partial class MainWindow : Window
     private MenuItem WebcamMenu()
     {
         MenuItem sub = new() { Header = "Webcam" };
-        sub.Items.Add(CheckItem("Show my webcam", _webcam != null, _ =>
+        sub.Items.Add(CheckItem("Show my webcam", _webcam != null, on =>
         {
-            if (_) ShowWebcamAsync();
+            if (on) ShowWebcamAsync();
             else HideWebcam();
         }));
         sub.Items.Add(new Separator());
         sub.Items.Add(CheckItem("In the video area (for video-area recordings)", _data.WebcamInArea,
-                                _ => { _data.WebcamInArea = _; SaveData(); if (_webcam != null) PlaceWebcam(); }));
-        sub.Items.Add(CheckItem("Round", _data.WebcamRound, _ =>
-        { _data.WebcamRound = _; SaveData(); if (_webcamView is not null) _webcamView.Round = _; }));
-        sub.Items.Add(CheckItem("Mirror (like a mirror)", _data.WebcamMirror, _ =>
-        { _data.WebcamMirror = _; SaveData(); if (_webcamView is not null) _webcamView.Mirror = _; }));
+                                on => { _data.WebcamInArea = on; SaveData(); if (_webcam != null) PlaceWebcam(); }));
+        sub.Items.Add(CheckItem("Round", _data.WebcamRound, on =>
+        { _data.WebcamRound = on; SaveData(); if (_webcamView is not null) _webcamView.Round = on; }));
+        sub.Items.Add(CheckItem("Mirror (like a mirror)", _data.WebcamMirror, on =>
+        { _data.WebcamMirror = on; SaveData(); if (_webcamView is not null) _webcamView.Mirror = on; }));
         MenuItem cams = new() { Header = "Camera" };
         cams.Items.Add(new MenuItem { Header = "Looking…", IsEnabled = false });
         // Cameras are looked up only when the submenu opens, and on every opening. "Looking…"
@@ -430,11 +430,10 @@ public partial class MainWindow : Window
             if (found.Count == 0) cams.Items.Add(new MenuItem { Header = "No camera found", IsEnabled = false });
             foreach ((string id, string name) in found)
             {
-                string captured = id;
                 // When no camera has been chosen, the first one found is shown as ticked.
                 cams.Items.Add(CheckItem(name, id == _data.WebcamId || (_data.WebcamId == null && found[0].Item1 == id), picked =>
                 {
-                    _data.WebcamId = captured;
+                    _data.WebcamId = id;
                     SaveData();
                     // A new choice while the webcam is showing restarts the feed with the new
                     // camera.
@@ -606,10 +605,10 @@ public partial class MainWindow : Window
             Canvas.SetTop(_webcamView, top);
             // Stored as a fraction of the free room so the spot survives resizing. `Max(1)` avoids
             // dividing by zero when the view fills the canvas. A 1000-wide canvas with a 400 view
-            // gives room 600, so left 300 is stored as 0.5.
-            double room = Math.Max(1, parent.ActualWidth - _webcamView.ActualWidth);
-            double drop = Math.Max(1, parent.ActualHeight - _webcamView.ActualHeight);
-            _data.WebcamAreaSpot = new[] { left / room, top / drop };
+            // gives roomX 600, so left 300 is stored as 0.5.
+            double roomX = Math.Max(1, parent.ActualWidth - _webcamView.ActualWidth);
+            double roomY = Math.Max(1, parent.ActualHeight - _webcamView.ActualHeight);
+            _data.WebcamAreaSpot = new[] { left / roomX, top / roomY };
         }
         void Up(object s, MouseButtonEventArgs me)
         {

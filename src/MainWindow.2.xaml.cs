@@ -158,7 +158,7 @@ public partial class MainWindow
 
     /// <summary>An already-open window of this type (a tool opens once and then just
     /// collects more files), or null.</summary>
-    private T? OwnedOrOpen<T>() where T : Window
+    private T? OpenWindowOf<T>() where T : Window
         => Application.Current.Windows.OfType<T>().FirstOrDefault();
 
     /// <summary>

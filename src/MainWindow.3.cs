@@ -3,7 +3,7 @@
  * writes the setting, saves it and pushes it to the open panels. Docked panels are tiled by
  * ApplyLayout, which rotates the featured panel to the front so it gets the first computed
  * rectangle. ApplyFeatureAudio mutes every other panel while keeping each panel's earlier mute
- * state in _muteBeforeSolo, so that state can be restored later. Group commands such as play,
+ * state in _muteBeforeFeature, so that state can be restored later. Group commands such as play,
  * mute, restart and sync loop over _panels. Named lists are captured from the live panels by
  * CaptureCurrent, kept in _data.Lists and rebuilt into panels by OpenList, and each list change is
  * followed by SaveData and RebuildListsNode.
@@ -146,11 +146,10 @@ public partial class MainWindow : Window
             foreach (var device in AudioDevices.List())
             {
                 string name = device.Id == "" ? "Windows default" : device.Name;
-                string id = device.Id;
                 var item = new MenuItem { Header = name, IsCheckable = true, IsChecked = device.Id == current };
                 // Each handler passes its own device's id together with the label shown in the
                 // menu.
-                item.Click += (_, _) => SetAudioDevice(id, name);
+                item.Click += (_, _) => SetAudioDevice(device.Id, name);
                 menu.Items.Add(item);
             }
         }
@@ -291,23 +290,23 @@ public partial class MainWindow : Window
                 // A panel's own state is recorded only the first time, so repeated calls keep the
                 // state it had before forcing, not the forced one. Setters run only when the value
                 // actually changes.
-                if (!_muteBeforeSolo.ContainsKey(panel))
-                    _muteBeforeSolo[panel] = panel.IsMuted;
+                if (!_muteBeforeFeature.ContainsKey(panel))
+                    _muteBeforeFeature[panel] = panel.IsMuted;
                 bool mute = panel != _featured;
                 if (panel.IsMuted != mute)
                     panel.IsMuted = mute;
             }
         }
-        else if (_muteBeforeSolo.Count > 0)
+        else if (_muteBeforeFeature.Count > 0)
         {
             // Once forcing ends, the recorded states are restored for panels that are still open,
             // and the record is emptied so the next forcing starts fresh.
-            foreach (var (panel, wasMuted) in _muteBeforeSolo)
+            foreach (var (panel, wasMuted) in _muteBeforeFeature)
             {
                 if (_panels.Contains(panel) && panel.IsMuted != wasMuted)
                     panel.IsMuted = wasMuted;
             }
-            _muteBeforeSolo.Clear();
+            _muteBeforeFeature.Clear();
         }
     }
 
@@ -352,7 +351,7 @@ public partial class MainWindow : Window
         bool mute = MuteAllToggle.IsChecked == true;
         // The recorded pre-feature states are dropped, so a later restore in ApplyFeatureAudio
         // cannot undo this explicit choice.
-        _muteBeforeSolo.Clear();
+        _muteBeforeFeature.Clear();
         foreach (var panel in _panels)
             panel.IsMuted = mute;
     }
@@ -571,7 +570,7 @@ public partial class MainWindow : Window
                 Width = bounds.Width,
                 Height = bounds.Height,
                 Volume = p.Volume,
-                Muted = _muteBeforeSolo.TryGetValue(p, out bool wasMuted) ? wasMuted : p.IsMuted,
+                Muted = _muteBeforeFeature.TryGetValue(p, out bool wasMuted) ? wasMuted : p.IsMuted,
                 PositionSeconds = p.PositionSeconds,
                 Speed = p.Speed,
                 Z = Panel.GetZIndex(p),

@@ -22,7 +22,7 @@ namespace CalvaVex;
 
 public partial class MainWindow
 {
-    // ----- Layouts popup + the Edit / Create menus (M) ---------------------------------
+    // ----- Layouts popup + the Edit / Create menus -------------------------------------
 
     /// <summary>Whether a selected thing allows a tool — null means yes, otherwise the reason why not.</summary>
     private string? WhyNot(EditTool tool, EditTarget? t)
@@ -80,17 +80,17 @@ public partial class MainWindow
             menu.Items.Add(ActionItem("Cancel", () => _editCts?.Cancel()));
             return menu;
         }
-        var t = SelectedTarget;
+        var target = SelectedTarget;
         // The heading is disabled so it can't be clicked, and trimmed to 340 wide so long file
         // names end in an ellipsis.
         menu.Items.Add(new MenuItem { Header = new TextBlock {
-            Text = DescribeTarget(t), MaxWidth = 340, TextTrimming = TextTrimming.CharacterEllipsis } , IsEnabled = false });
+            Text = DescribeTarget(target), MaxWidth = 340, TextTrimming = TextTrimming.CharacterEllipsis } , IsEnabled = false });
         // Tools of one kind are grouped by their Group value, and each group is preceded by a
         // separator, including the first one under the heading.
         foreach (var group in EditTools.Where(t => t.Create == create).GroupBy(t => t.Group))
         {
             menu.Items.Add(new Separator());
-            foreach (var tool in group) menu.Items.Add(ToolItem(tool, t));
+            foreach (var tool in group) menu.Items.Add(ToolItem(tool, target));
         }
         // Offered only when two or more picture panels are open; the panels are looked up again
         // when the entry is clicked.
@@ -104,8 +104,8 @@ public partial class MainWindow
         {
             menu.Items.Add(new Separator());
             foreach (var win in ws)
-                menu.Items.Add(((MenuItem)new MenuItem { Header = new TextBlock {
-                    Text = win.Title } }).Does(() => BringUp(win)));
+                menu.Items.Add(new MenuItem { Header = new TextBlock {
+                    Text = win.Title } }.Does(() => BringUp(win)));
         }
         return menu;
     }
@@ -158,7 +158,7 @@ public partial class MainWindow
         return root;
     }
 
-    // ----- Favorites (v0.9-05) ---------------------------------------------------------
+    // ----- Favorites -------------------------------------------------------------------
 
     /// <summary>Whether <paramref name="path"/> is a favourite.</summary>
     private bool IsFavorite(string path)
@@ -218,7 +218,7 @@ public partial class MainWindow
         ApplyLayout(_layout.GetValueOrDefault());
     }
 
-    // ----- Desktop and Start-menu shortcuts (v0.9.03) ---------------------------------
+    // ----- Desktop and Start-menu shortcuts -------------------------------------------
 
     private static string StartMenuLink => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.Programs), "calvaVex.lnk");

@@ -343,19 +343,18 @@ public partial class MainWindow : Window
                 c.list = item;
                 // A list counts as present only when every path is already in it. With an empty
                 // paths list, All returns true and every list is disabled.
-                bool present = paths.All(new Func<string, bool>(c.Contains));
-                MenuItem obj = new MenuItem
+                bool present = paths.All(c.Contains);
+                MenuItem menuItem = new MenuItem
                 {
                     Header = $"{c.list.Name}  ({c.list.Videos.Count})",
                     IsEnabled = !present,
                     ToolTip = (present ? "Already in this playlist" : null)
                 };
-                MenuItem menuItem = obj;
                 if (present)
                 {
                     // For example, "Trips  (12)" becomes "Trips  (12)  ✔" when all paths are
                     // already in the list.
-                    menuItem.Header = obj.Header?.ToString() + "  ✔";
+                    menuItem.Header = menuItem.Header?.ToString() + "  ✔";
                 }
 
                 menuItem.Click += c.OnClick;
@@ -475,8 +474,8 @@ public partial class MainWindow : Window
 
         public void AddRow(string label, UIElement control, string tip = null)
         {
-            // count is the index of the first new row, taken before any row is added.
-            int count = grid.RowDefinitions.Count;
+            // firstRow is the index of the first new row, taken before any row is added.
+            int firstRow = grid.RowDefinitions.Count;
             grid.RowDefinitions.Add(new RowDefinition
             {
                 Height = GridLength.Auto
@@ -499,17 +498,17 @@ public partial class MainWindow : Window
                 {
                     Height = GridLength.Auto
                 });
-                Grid.SetRow(textBlock, count);
+                Grid.SetRow(textBlock, firstRow);
                 Grid.SetColumnSpan(textBlock, 2);
-                Grid.SetRow(control, count + 1);
+                Grid.SetRow(control, firstRow + 1);
                 Grid.SetColumnSpan(control, 2);
                 grid.Children.Add(textBlock);
                 grid.Children.Add(control);
             }
             else
             {
-                Grid.SetRow(textBlock, count);
-                Grid.SetRow(control, count);
+                Grid.SetRow(textBlock, firstRow);
+                Grid.SetRow(control, firstRow);
                 Grid.SetColumn(control, 1);
                 grid.Children.Add(textBlock);
                 grid.Children.Add(control);
@@ -616,19 +615,19 @@ public partial class MainWindow : Window
         public void ChooseFolder()
         {
             owner.CloseRecordPanel();
-            Microsoft.Win32.OpenFolderDialog obj = new Microsoft.Win32.OpenFolderDialog
+            Microsoft.Win32.OpenFolderDialog dlg = new Microsoft.Win32.OpenFolderDialog
             {
                 Title = "Save recordings to"
             };
             // The initial folder is set only if the current recording folder exists.
             if (Directory.Exists(owner.RecordFolder))
             {
-                obj.InitialDirectory = owner.RecordFolder;
+                dlg.InitialDirectory = owner.RecordFolder;
             }
 
-            if (obj.ShowDialog(owner).GetValueOrDefault())
+            if (dlg.ShowDialog(owner).GetValueOrDefault())
             {
-                owner._data.RecordFolder = obj.FolderName;
+                owner._data.RecordFolder = dlg.FolderName;
                 owner.SaveData();
                 owner.RefreshTree();
                 // The message reports owner.RecordFolder, which is read after the new value has
@@ -661,9 +660,9 @@ public partial class MainWindow : Window
     }
     private sealed class ToggleChoice<T>
     {
-        public System.Windows.Controls.Primitives.ToggleButton t;
+        public System.Windows.Controls.Primitives.ToggleButton button;
 
-        public T v;
+        public T value;
 
         public ToggleGroup<T> group;
 
@@ -673,10 +672,10 @@ public partial class MainWindow : Window
             {
                 // Only the clicked toggle stays checked, so the group acts like radio buttons. The
                 // value is then set and saved.
-                toggle.IsChecked = toggle == t;
+                toggle.IsChecked = toggle == button;
             }
 
-            group.set(v);
+            group.set(value);
             group.owner.SaveData();
         }
     }

@@ -497,7 +497,7 @@ public partial class MainWindow : Window
 		// time would run OnRecordingTick several times per tick.
 		if (!_recTimerHooked) { _recTimer.Tick += (_, _) => OnRecordingTick(); _recTimerHooked = true; }
 		_recTimer.Start();
-		RegisterStopHotkey();
+		RegisterRecordingHotkeys();
 
 		if (!region)
 		{

@@ -89,8 +89,8 @@ public partial class MainWindow
     {
         Interval = TimeSpan.FromSeconds(1.5)
     };
-    // Each panel's own sound, remembered while it's muted for Solo.
-    private readonly Dictionary<VideoPanel, bool> _muteBeforeSolo = [];
+    // Each panel's own sound, remembered while the Feature and Filmstrip layouts mute the others.
+    private readonly Dictionary<VideoPanel, bool> _muteBeforeFeature = [];
     // The library's search text.
     private string _searchText = "";
     /// <summary>
@@ -123,7 +123,7 @@ public partial class MainWindow
             ("Playlist files", _data.PlaylistFolder)
         ];
 
-        List<(string Title, string? Path)> normal = [];
+        List<(string Title, string? Path)> merged = [];
         foreach (var (title, path) in all)
         {
             // Blank paths and folders the library already lists are skipped, so no folder appears
@@ -135,16 +135,16 @@ public partial class MainWindow
             // Entries that share a folder merge into the first one's line. For example, if the
             // split and join folders are the same, the title becomes "Split parts + joined
             // videos".
-            int i = normal.FindIndex(f => SameFolder(f.Path!, path!));
-            if (i < 0) { normal.Add((title, path!)); continue; }
+            int i = merged.FindIndex(f => SameFolder(f.Path!, path!));
+            if (i < 0) { merged.Add((title, path!)); continue; }
             // These two titles merge without changing the name. With one CreateFolder set, the
             // shared line reads just "Things you make" rather than a doubled name.
             if (title != "Snapshots while recording" && title != "Videos you make")
             {
-                normal[i] = (normal[i].Title + " + " + char.ToLower(title[0]) + title[1..], normal[i].Path);
+                merged[i] = (merged[i].Title + " + " + char.ToLower(title[0]) + title[1..], merged[i].Path);
             }
         }
-        return normal;
+        return merged;
     }
 
     // True when one folder is inside another — itself or a folder below it.
@@ -223,8 +223,7 @@ public partial class MainWindow
                     : "None yet — press S on a video, or 📷 while recording"));
             }
             ContextMenu sectionMenu = new();
-            string sectionFolder = folder;
-            sectionMenu.Items.Add(MenuItem("Open the folder", () => OpenFolder(sectionFolder)));
+            sectionMenu.Items.Add(MenuItem("Open the folder", () => OpenFolder(folder)));
             sectionMenu.Items.Add(MenuItem("Change where they're saved… (Folder settings)", ShowSettings));
             section.ContextMenu = sectionMenu;
             // Because of yield return, sections are built as the caller enumerates. Folders are

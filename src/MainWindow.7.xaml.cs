@@ -54,12 +54,13 @@ public partial class MainWindow : Window
         var where = _active is { IsImage: true }
             ? KeyCommands.Where.Picture
             : KeyCommands.Where.Video;
-        // Translate returns a command and its modifiers, or nothing when no binding matches. From
-        // here on the bound command is used, not the physical key.
+        // Translate returns the gesture the handler acts on: a command's default gesture when the
+        // press is on that command's custom key, and otherwise the press itself. From here on that
+        // gesture is used, not the physical key.
         var hit = KeyCommands.Translate(key, Keyboard.Modifiers, where, bindings);
-        // With no binding the press is marked handled and goes nowhere. Only the six Shift, Ctrl
-        // and Alt keys, which fall between LeftShift and RightAlt in the Key enum, are let
-        // through.
+        // It returns null only when the key's default command was moved to another key. Such a
+        // freed key is marked handled and goes nowhere, except the six Shift, Ctrl and Alt keys,
+        // which fall between LeftShift and RightAlt in the Key enum and are let through.
         if (hit is not (var command, var modifiers)) {
             e.Handled = key is not (>= Key.LeftShift and <= Key.RightAlt);   // modifier keys alone pass through
             return;
@@ -296,7 +297,7 @@ public partial class MainWindow : Window
             CloseAreaOutline();
             // The mouse hook and the global shortcuts go before the UI thread blocks below.
             StopRecordExtras();
-            UnregisterStopHotkey();
+            UnregisterRecordingHotkeys();
             // Wait blocks the UI thread for at most ten seconds. Any exception is swallowed, so
             // closing goes on whether or not the save finished.
             try { saver.StopAsync().Wait(TimeSpan.FromSeconds(10)); } catch { } // save what's there
@@ -652,7 +653,7 @@ public partial class MainWindow : Window
         var paths = all
             .Where(p => terms.All(t => Path.GetFileName(p).Contains(t, StringComparison.CurrentCultureIgnoreCase)))
             .OrderBy(p => Path.GetFileName(p), StringComparer.CurrentCultureIgnoreCase)
-            .Take(501)
+            .Take(MaxSearchResults + 1)
             .ToList();
 
         ShowSearchResults(query, paths);

@@ -96,7 +96,7 @@ public partial class MainWindow
                 foldersMenu.Items.RemoveAt(1);
             // Copied to a list first, because moving items while enumerating the source collection
             // would change it mid-loop.
-            var viewItems = ((ItemsControl)BuildLibraryViewMenu()).Items.OfType<System.Windows.Controls.MenuItem>().ToList();
+            var viewItems = BuildLibraryViewMenu().Items.OfType<System.Windows.Controls.MenuItem>().ToList();
             foreach (var item in viewItems)
             {
                 ((ItemsControl)item.Parent!).Items.Remove(item);
@@ -315,8 +315,8 @@ public partial class MainWindow
             _nowPlayingRoot.Items.Add(MakeNote("Nothing open"));
 
         // The heading shows how many are open.
-        if ((((StackPanel)_nowPlayingRoot.Header).Children[1]) is TextBlock nl)
-            nl.Text = _panels.Count == 0 ? "Now Playing" : $"Now Playing ({OpenCountText(true)})";
+        if ((((StackPanel)_nowPlayingRoot.Header).Children[1]) is TextBlock heading)
+            heading.Text = _panels.Count == 0 ? "Now Playing" : $"Now Playing ({OpenCountText(true)})";
     }
 
     /// <summary>

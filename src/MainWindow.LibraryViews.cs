@@ -220,8 +220,7 @@ public partial class MainWindow
         {
             var item = new MenuItem { Header = label, IsCheckable = true,
                 IsChecked = Checked(_data.LibrarySort, key, "Name") };
-            var k = key;
-            item.Click += (_, _) => Pick("LibrarySort", k);
+            item.Click += (_, _) => Pick("LibrarySort", key);
             sort.Items.Add(item);
         }
         menu.Items.Add(sort);
@@ -231,8 +230,7 @@ public partial class MainWindow
         {
             var item = new MenuItem { Header = label, IsCheckable = true,
                 IsChecked = Checked(_data.LibraryShow, key, "All") };
-            var k = key;
-            item.Click += (_, _) => Pick("LibraryShow", k);
+            item.Click += (_, _) => Pick("LibraryShow", key);
             show.Items.Add(item);
         }
         menu.Items.Add(show);

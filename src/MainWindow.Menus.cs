@@ -52,10 +52,10 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// The form with a shown key is for plain actions: its bool says whether each can be used now,
-    /// so none of them gets a tick.
+    /// Plain actions added straight to <paramref name="menu"/>, each with its shown key: the bool
+    /// says whether each can be used now, and none of them gets a tick.
     /// </summary>
-    private static void RadioChoices(ItemsControl menu, params (string Text, bool Enabled, Action Act, string Gesture)[] actions)
+    private static void AddActionItems(ItemsControl menu, params (string Text, bool Enabled, Action Act, string Gesture)[] actions)
     {
         foreach (var (text, enabled, act, gesture) in actions)
             menu.Items.Add(ActionItem(text, act, gesture, enabled));

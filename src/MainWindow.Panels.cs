@@ -40,7 +40,7 @@ public partial class MainWindow
         VideoPanel panel;
         try
         {
-            panel = new VideoPanel(path, volume ?? 0.8, muted ?? false, startAt ?? 0, speed, fill, rotation,
+            panel = new VideoPanel(path, volume ?? DefaultVolume, muted ?? false, startAt ?? 0, speed, fill, rotation,
                 _data.Loop, _data.AutoHideControls, playNow);
         }
         catch (Exception ex)
@@ -110,7 +110,7 @@ public partial class MainWindow
         panel.Shutdown();
         VideoCanvas.Children.Remove(panel);
         _panels.Remove(panel);
-        _muteBeforeSolo.Remove(panel);
+        _muteBeforeFeature.Remove(panel);
         foreach (var w in OwnedWindows.OfType<AdjustWindow>().Where(w => w.Target == panel).ToList()) w.Close();
         if (_featured == panel) _featured = null;
         if (_active == panel) _active = null;

@@ -156,7 +156,7 @@ public partial class MainWindow
         StopRecordExtras();
         // Releases the global shortcuts so Ctrl+Shift+R/P/S go back to other apps once nothing is
         // recording.
-        UnregisterStopHotkey();
+        UnregisterRecordingHotkeys();
         // keepArea: the recording section's "Stop, keep area" — leave the area up, idle,
         // instead of closing it
         if (keepArea && _regionWindows != null)
@@ -411,13 +411,13 @@ public partial class MainWindow
         catch (Exception ex) { return (from, "Couldn't save it there: " + ex.Message); }
     }
 
-    // ---- the stop shortcut: works while recording even though CalvaVex isn't focused
+    // ---- the recording shortcuts: work while recording even though CalvaVex isn't focused
 
-    private void RegisterStopHotkey()
+    private void RegisterRecordingHotkeys()
     {
         var handle = new WindowInteropHelper(this).Handle;
         // The message hook is added only once per window. The three shortcuts are registered on
-        // each call and released again by `UnregisterStopHotkey` when recording stops.
+        // each call and released again by `UnregisterRecordingHotkeys` when recording stops.
         if (_hotkeySource == null)
         {
             _hotkeySource = HwndSource.FromHwnd(handle);
@@ -434,7 +434,7 @@ public partial class MainWindow
             App.Log("Ctrl+Shift+S is in use by another app; use the camera button instead.");
     }
 
-    private void UnregisterStopHotkey()
+    private void UnregisterRecordingHotkeys()
     {
         var handle = new WindowInteropHelper(this).Handle;
         UnregisterHotKey(handle, StopHotkeyId);
@@ -460,11 +460,9 @@ public partial class MainWindow
         foreach (var f in recent)
         {
             var child = MakeFileItem(f.FullName, null);
-            // Each item's "Show in folder" entry keeps its own file path.
-            var path = f.FullName;
             // A file item without a context menu simply gets no "Show in folder" entry.
             child.ContextMenu?.Items.Add(MenuItem("Show in folder", () =>
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", "/select,\"" + path + "\"") { UseShellExecute = true })));
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", "/select,\"" + f.FullName + "\"") { UseShellExecute = true })));
             item.Items.Add(child);
         }
         var cm = new ContextMenu();

@@ -252,10 +252,10 @@ public partial class MainWindow : Window
             (RecordRow, RecordSectionBody, RecordSectionChevron, RecordGrip, _data.RecordPanelOpen, _data.RecordPanelHeight),
             (EditRow, EditSectionBody, EditSectionChevron, EditGrip, _data.EditPanelOpen, _data.EditPanelHeight),
         };
-        var librarySets = _data.LibraryPanelOpen;
+        var libraryOpen = _data.LibraryPanelOpen;
         // stretch is -1 when the library is open, so no section row gets the star height.
         // Otherwise the last open section gets it, and with every section closed it is -1 as well.
-        var stretch = librarySets ? -1 : Array.FindLastIndex(sections, s => s.Open);
+        var stretch = libraryOpen ? -1 : Array.FindLastIndex(sections, s => s.Open);
         for (var i = 0; i < sections.Length; i++)
         {
             var (row, body, chevron, grip, open, height) = sections[i];
@@ -267,11 +267,11 @@ public partial class MainWindow : Window
             grip.Visibility = open && i != stretch ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        LibrarySectionBody.Visibility = librarySets ? Visibility.Visible : Visibility.Collapsed;
-        LibrarySectionChevron.Text = librarySets ? "\xE70D" : "\xE76C";
+        LibrarySectionBody.Visibility = libraryOpen ? Visibility.Visible : Visibility.Collapsed;
+        LibrarySectionChevron.Text = libraryOpen ? "\xE70D" : "\xE76C";
         // Open, the library's star row takes whatever the fixed section rows leave; closed, it
         // shrinks to its header.
-        LibraryRow.Height = librarySets ? new GridLength(1, GridUnitType.Star) : GridLength.Auto;
+        LibraryRow.Height = libraryOpen ? new GridLength(1, GridUnitType.Star) : GridLength.Auto;
     }
 
     private void LayoutSectionToggle_Click(object sender, RoutedEventArgs e)
@@ -346,8 +346,8 @@ public partial class MainWindow : Window
         // Names what the tools below will work on — the picture or video that is selected.
         var header = new DockPanel(){Margin = new Thickness(0, 0, 0, 4)};
         header.Children.Add(new TextBlock{Text = "Selected:  ", Foreground = PanelLabelBrush, VerticalAlignment = VerticalAlignment.Center});
-        _splitInfo = new TextBlock{Foreground = PanelTextBrush, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center};
-        header.Children.Add(_splitInfo);
+        _selectionInfo = new TextBlock{Foreground = PanelTextBrush, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center};
+        header.Children.Add(_selectionInfo);
         root.Children.Add(header);
 
         // Group adds a heading to the panel it is given and returns that same panel, so each
@@ -384,7 +384,7 @@ public partial class MainWindow : Window
     private void UpdateEditSection()
     {
         // Until BuildEditSection has made the header and the list, a tick does nothing.
-        if (_splitInfo == null || _editRunning == null) return;
+        if (_selectionInfo == null || _editRunning == null) return;
 
         // The open edit windows; the ones with a percentage in their title are busy.
         var runs = EditWindows.ToList();
@@ -405,11 +405,11 @@ public partial class MainWindow : Window
         var target = SelectedTarget;
         // A web target gets a fixed label rather than its address; a file shows its name and
         // whether it is a picture or a video.
-        _splitInfo.Text = target is null ? "nothing — click a video or picture"
+        _selectionInfo.Text = target is null ? "nothing — click a video or picture"
             : target.IsUrl ? "a web video"
             : Path.GetFileName(target.Path) + (target.IsImage ? "  (picture)" : "  (video)");
-        _splitInfo.FontStyle = _active is null ? FontStyles.Italic : FontStyles.Normal;       // nothing chosen yet — the asking state
-        _splitInfo.ToolTip = _active?.FilePath;
+        _selectionInfo.FontStyle = _active is null ? FontStyles.Italic : FontStyles.Normal;       // nothing chosen yet — the asking state
+        _selectionInfo.ToolTip = _active?.FilePath;
 
         // Enable the tools that can work on the target; the others say why not in their tooltip.
         foreach (var (button, tool) in _toolButtons)
@@ -486,9 +486,9 @@ public partial class MainWindow : Window
         // Video pages (YouTube…) are resolved into their stream first — ask for the tool, once.
         if (WebVideo.NeedsLookup(url) && WebVideo.Tool is null && !await GetYtDlpAsync()) return;
 
-        // This point is reached only once any helper the address needs is in place. As in
-        // ReopenClosed's call, the arguments mean no rectangle, volume, mute or position, with
-        // speed 1 and rotation 0.
+        // This point is reached only once any helper the address needs is in place. The arguments
+        // are OpenVideo's defaults: no rectangle, volume, mute or position, with speed 1 and
+        // rotation 0.
         OpenVideo(url, null, null, null, null, true, 1f, false, 0, true);
     }
 
@@ -523,14 +523,14 @@ public partial class MainWindow : Window
     private void RememberClosed(VideoPanel p)
     {
         var b = p.Bounds;
-        // A value stored for this panel in _muteBeforeSolo wins over its current IsMuted. Rotation
+        // A value stored for this panel in _muteBeforeFeature wins over its current IsMuted. Rotation
         // is kept only for pictures, and Window is null for a video on the canvas.
         _closed.Add(new SavedVideo
         {
             Path = p.FilePath,
             X = b.X, Y = b.Y, Width = b.Width, Height = b.Height,
             Volume = p.Volume,
-            Muted = _muteBeforeSolo.TryGetValue(p, out var m) ? m : p.IsMuted,
+            Muted = _muteBeforeFeature.TryGetValue(p, out var m) ? m : p.IsMuted,
             PositionSeconds = p.PositionSeconds,
             Speed = p.Speed, Fill = p.FillFrame, Rotation = p.IsImage ? p.Rotation : 0,
             Window = PopRect(p),
@@ -620,7 +620,7 @@ public partial class MainWindow : Window
         var abText = panel.HasLoopRange ? "Stop repeating " + panel.AbLoopText
             : panel.HasLoopA ? "Set the loop's end here (B)"
             : "Repeat a part: set the start here (A)";
-        RadioChoices(menu,
+        AddActionItems(menu,
             (abText, true, panel.CycleAbLoop, "A"));
 
         // The video's own chapter marks, when it has any.
@@ -631,7 +631,7 @@ public partial class MainWindow : Window
         // Folder navigation is offered only for files. StepFile moves this panel on to the next
         // or previous video in its folder.
         if (!panel.IsUrl)
-            RadioChoices(menu,
+            AddActionItems(menu,
                 ("Next video in this folder", true, () => panel.StepFile(1), "PgDn"),
                 ("Previous video in this folder", true, () => panel.StepFile(-1), "PgUp"));
     }

@@ -29,8 +29,8 @@ public partial class MainWindow
     {
         Tree.Items.Clear();
         // The title has three forms: null while searching, the cap when there are more than
-        // MaxSearchResults hits, and the exact count otherwise. With 250 hits and a cap of 200 it
-        // reads "(first 200)".
+        // MaxSearchResults hits, and the exact count otherwise. With 600 hits and the cap of 500 it
+        // reads "(first 500)".
         string title = matches == null
             ? $"Searching for “{text}”…"
             : matches.Count > MaxSearchResults
@@ -65,10 +65,10 @@ public partial class MainWindow
         // The saved-lists section is added only when at least one list matches.
         if (listHits.Count != 0)
         {
-            TreeViewItem lr = MakeItem("\uE8FD", $"Saved lists matching “{text}” ({listHits.Count})", null, ListBrush, bold: true);
-            lr.IsExpanded = true;
-            foreach (var l in listHits) lr.Items.Add(MakeListItem(l));
-            Tree.Items.Add(lr);
+            TreeViewItem listsRoot = MakeItem("\uE8FD", $"Saved lists matching “{text}” ({listHits.Count})", null, ListBrush, bold: true);
+            listsRoot.IsExpanded = true;
+            foreach (var l in listHits) listsRoot.Items.Add(MakeListItem(l));
+            Tree.Items.Add(listsRoot);
         }
     }
 }

@@ -49,7 +49,7 @@ public partial class MainWindow : Window
     private License.Key? _license;
     private bool _closingApp;
     private const double SectionMin = 70;
-    private TextBlock? _splitInfo;
+    private TextBlock? _selectionInfo;
     private StackPanel? _editRunning;
     private TreeViewItem? _dropHighlight;
     private ClickHighlighter? _highlighter;
@@ -245,8 +245,7 @@ public partial class MainWindow : Window
                          + (busy != null ? $"   — switch from \"{busy.TitleText.Text}\" to this" : ""),
                 IsEnabled = panel != null && device.Name != panel.CastingTo,
                 ToolTip = "DLNA TV — it plays the file from this PC" };
-            var d = device;
-            item.Click += (_, _) => { if (panel != null) CastToDlna(panel, d); };
+            item.Click += (_, _) => { if (panel != null) CastToDlna(panel, device); };
             target.Items.Add(item);
         }
         foreach (var device in devices) {
@@ -256,10 +255,9 @@ public partial class MainWindow : Window
                          + (busy != null ? $"   — switch from \"{busy.TitleText.Text}\" to this video" : ""),
                 // greyed for the one playing THIS video, so picking again is a no-op
                 IsEnabled = panel != null && device.Name != panel.CastingTo };
-            var d = device;
             // Renderer devices go through CastOrExplain, which can refuse and offer conversion
             // instead; DLNA items call CastToDlna directly.
-            item.Click += (_, _) => { if (panel != null) CastOrExplain(panel, d); UpdateCastButton(); };
+            item.Click += (_, _) => { if (panel != null) CastOrExplain(panel, device); UpdateCastButton(); };
             target.Items.Add(item);
         }
         // The placeholder shows only while both lists are empty; it disappears on the next Fill
@@ -391,9 +389,9 @@ public partial class MainWindow : Window
         // Each discovery has its own try, so a failure in one is logged and the other search still
         // starts.
         timer.Tick += (_, _) => { timer.Stop(); try { CastDevices.Start(); }
-            catch (Exception xx) { App.Log($"Cast discovery: {xx.Message}"); }
+            catch (Exception ex) { App.Log($"Cast discovery: {ex.Message}"); }
             try { DlnaDevices.Search(clear: false); }
-            catch (Exception xx) { App.Log($"DLNA discovery: {xx.Message}"); } };
+            catch (Exception ex) { App.Log($"DLNA discovery: {ex.Message}"); } };
         // These subscriptions last as long as the window; BeginInvoke moves each button update
         // onto the UI thread.
         CastDevices.Changed += () => Dispatcher.BeginInvoke(UpdateCastButton);
@@ -415,7 +413,7 @@ public partial class MainWindow : Window
         // Licensed gets the feature's name; when it returns false, no window is opened or changed.
         if (!Licensed("Editing pictures")) return;
         var list = files.ToList();
-        var open = this.OwnedOrOpen<ImageToolWindow>();
+        var open = this.OpenWindowOf<ImageToolWindow>();
         if (open != null) {
             // When select is given, only that one file is added and shown rather than the whole
             // list, with turn and crop applied to it.
@@ -449,7 +447,7 @@ public partial class MainWindow : Window
         if (!Licensed("Making a video")) return;
         // An existing slideshow window takes the pictures in addition to its own, rather than a
         // second window opening.
-        var open = this.OwnedOrOpen<SlideshowWindow>();
+        var open = this.OpenWindowOf<SlideshowWindow>();
         if (open != null) {
             open.AddPictures(pictures);
             BringUp(open);
@@ -507,7 +505,7 @@ public partial class MainWindow : Window
         // The sequence is materialised once, so the same list goes to either the open window or a
         // new one.
         var list = files.ToList();
-        var open = this.OwnedOrOpen<ThumbSheetWindow>();
+        var open = this.OpenWindowOf<ThumbSheetWindow>();
         if (open != null) {
             open.AddAndShow(list);
             BringUp(open);
