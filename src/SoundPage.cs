@@ -107,7 +107,7 @@ internal sealed class SoundPage : EditPage
 
         // Layout, and filling it in
         var col = new StackPanel();
-        var two = new StackPanel();
+        var sections = new StackPanel();
 
         var orig = Section("ORIGINAL SOUND");
         if (_hasOriginalSound) {
@@ -124,7 +124,7 @@ internal sealed class SoundPage : EditPage
         } else {
             orig.Children.Add(new TextBlock { Text = "This video has no sound of its own.", Foreground = EditJobPanel.Grey, TextWrapping = TextWrapping.Wrap });
         }
-        two.Children.Add(orig);
+        sections.Children.Add(orig);
 
         var add = Section("ADD A SOUND FILE");
         var pickRow = new DockPanel();
@@ -149,7 +149,7 @@ internal sealed class SoundPage : EditPage
         _fileDetails = detail;
         add.Children.Add(detail);
         _loop.Click += (_, _) => UpdateFile();
-        two.Children.Add(add);
+        sections.Children.Add(add);
 
         var comm = Section("COMMENTARY");
         _takeList = new ListBox { ItemsSource = _takes, Height = 66, Background = new SolidColorBrush(Color.FromRgb(30, 30, 30)), Foreground = EditJobPanel.TextBrush, BorderBrush = new SolidColorBrush(Color.FromRgb(60, 60, 60)), DisplayMemberPath = null };
@@ -175,9 +175,9 @@ internal sealed class SoundPage : EditPage
         _mics.SelectedIndex = 0;
         comm.Children.Add(Pane.Line("Microphone", _mics));
         comm.Children.Add(_muteWhile);
-        two.Children.Add(comm);
+        sections.Children.Add(comm);
 
-        col.Children.Add(two);
+        col.Children.Add(sections);
         col.Children.Add(Pane.Hint("It's all saved with your other edits. The video itself plays with its own sound until then."));
         Content = col;
 
@@ -287,10 +287,10 @@ internal sealed class SoundPage : EditPage
         // the beginning.
         if (_player.Position >= _player.Length - 0.2) _player.SeekTo(0); // from the start
         try {
-            var micName = _mics.SelectedIndex > 0 ? _micList[_mics.SelectedIndex - 1].Id : null;
+            var micId = _mics.SelectedIndex > 0 ? _micList[_mics.SelectedIndex - 1].Id : null;
             // The recorder is given the video position at which the take starts. If it fails to
             // open, _rec is reset to null and the page stays idle.
-            _rec = new CommentaryRecorder(micName, _player.Position);
+            _rec = new CommentaryRecorder(micId, _player.Position);
             _playDelay = null;
             // The clock starts just before Begin, so _playDelay measures from the moment the
             // recorder started.
@@ -329,7 +329,7 @@ internal sealed class SoundPage : EditPage
             // Treats Stereo as interleaved two-channel samples at 48000 frames per second.
             // Example: a 0.3 s delay gives 14400 frames, or 28800 entries. The trim is skipped if
             // it would remove everything.
-            int skip = ((int)(delay * 48000)) * 2;
+            int skip = ((int)(delay * AudioMixer.Rate)) * 2;
             if (skip > 0 && skip < take.Stereo.Length) take = take with { Stereo = take.Stereo[skip..] };
         }
         // Takes of 0.3 s or less after trimming are thrown away as accidental presses.

@@ -111,7 +111,7 @@ internal sealed class VideoBrowserWindow : Window
     private static readonly Dictionary<string, BitmapSource> ThumbCache = new(StringComparer.OrdinalIgnoreCase);
 
     private static readonly Brush Dark = new SolidColorBrush(Color.FromRgb(30, 30, 30));
-    private static readonly Brush Border2 = new SolidColorBrush(Color.FromRgb(60, 60, 60));
+    private static readonly Brush LineBrush = new SolidColorBrush(Color.FromRgb(60, 60, 60));
 
     private enum ViewKind { List, Details, Thumbnails }
 
@@ -205,7 +205,7 @@ internal sealed class VideoBrowserWindow : Window
         var bottom = new DockPanel { Margin = new Thickness(0, 8, 0, 0) };
         var actions = new StackPanel { Orientation = Orientation.Horizontal };
         _open = new Button { Content = "Open", Style = (Style)Application.Current.FindResource("DialogButton"),
-            Background = new SolidColorBrush(Color.FromRgb(0x3A, 0x8D, 0xDE)), Padding = new Thickness(18, 6, 18, 6), IsDefault = true };
+            Background = ToolUi.Accent, Padding = new Thickness(18, 6, 18, 6), IsDefault = true };
         _open.Click += (_, _) => OpenSelected();
         var folderBtn = new Button
         {
@@ -230,7 +230,7 @@ internal sealed class VideoBrowserWindow : Window
         root.Children.Add(bottom);
 
         // Folder tree.
-        var treeBorder = new Border { Child = _tree, BorderBrush = Border2, BorderThickness = new Thickness(1), Width = 240, Margin = new Thickness(0, 0, 8, 0) };
+        var treeBorder = new Border { Child = _tree, BorderBrush = LineBrush, BorderThickness = new Thickness(1), Width = 240, Margin = new Thickness(0, 0, 8, 0) };
         DockPanel.SetDock(treeBorder, Dock.Left);
         root.Children.Add(treeBorder);
 
@@ -246,7 +246,7 @@ internal sealed class VideoBrowserWindow : Window
                             && (_filter.Text.Length == 0 || i.Name.Contains(_filter.Text, StringComparison.CurrentCultureIgnoreCase));
 
         _list = new ListView { ItemsSource = _view, SelectionMode = SelectionMode.Extended, Background = Dark,
-            Foreground = EditJobPanel.TextBrush, BorderBrush = Border2 };
+            Foreground = EditJobPanel.TextBrush, BorderBrush = LineBrush };
 
         // Reopen the last folder, or Videos the first time (or when it has gone).
         var start = data.BrowserFolder;
@@ -564,10 +564,10 @@ internal sealed class VideoBrowserWindow : Window
         UpdateCount();
 
         // Fill in thumbnails and durations off-thread; the list shows without them.
-        var videos = _items.Where(i => i.IsMedia).ToList();
+        var media = _items.Where(i => i.IsMedia).ToList();
 
         // Thumbnails fetched on an earlier visit first, no thread needed.
-        foreach (var v in videos)
+        foreach (var v in media)
             if (ThumbCache.TryGetValue(v.Path, out var cached))
                 v.Thumb = cached;
 
@@ -575,7 +575,7 @@ internal sealed class VideoBrowserWindow : Window
         // through Dispatcher.BeginInvoke, because the Item properties are bound to controls.
         var bg = new Thread(() =>
         {
-            foreach (var v in videos)
+            foreach (var v in media)
             {
                 // Checked once per item, so after cancellation at most the item in progress
                 // finishes.

@@ -150,8 +150,8 @@ internal sealed class ClickHighlighter : IDisposable
 internal interface IHighlightHost
 {
     /// <summary>Draw the pointer's halo at a screen pixel.</summary>
-    void Pointer(Point picturePixel, bool halo);
-    void Click(Point picturePixel, bool right);
+    void Pointer(Point screenPixel, bool halo);
+    void Click(Point screenPixel, bool right);
     void Close();
 }
 
@@ -226,22 +226,19 @@ internal sealed class CanvasHighlightHost : IHighlightHost
 /// </summary>
 internal sealed class ScreenHighlightHost : IHighlightHost
 {
-    private const int WS_EX_TRANSPARENT = 0x20;
-    private const int WS_EX_TOOLWINDOW = 0x80;
-    private const int WS_EX_NOACTIVATE = 0x08000000;
 
     // The window's side, in device pixels.
     private const int Size = 120;
-    private readonly Window _w;
-    private nint _h;
-    private readonly Canvas _c = new();
+    private readonly Window _window;
+    private nint _hwnd;
+    private readonly Canvas _canvas = new();
     private readonly Ellipse _halo = ClickHighlighter.Halo(66);
 
     public ScreenHighlightHost()
     {
         // Starts 10×10 and far off-screen, so nothing is visible until the first Place moves it
         // under the pointer.
-        _w = new Window
+        _window = new Window
         {
             WindowStyle = WindowStyle.None,
             AllowsTransparency = true,
@@ -250,7 +247,7 @@ internal sealed class ScreenHighlightHost : IHighlightHost
             ShowInTaskbar = false,
             ShowActivated = false,
             ResizeMode = ResizeMode.NoResize,
-            Content = _c,
+            Content = _canvas,
             Focusable = false,
             Width = 10,
             Height = 10,
@@ -258,17 +255,17 @@ internal sealed class ScreenHighlightHost : IHighlightHost
             Top = -10000,
         };
         _halo.Visibility = Visibility.Collapsed;
-        _c.Children.Add(_halo);
+        _canvas.Children.Add(_halo);
 
         // The native handle exists only from here on. The extended styles make the window
         // click-through, keep it out of the taskbar and Alt+Tab, and stop it from ever being
         // activated.
-        _w.SourceInitialized += delegate
+        _window.SourceInitialized += delegate
         {
-            _h = new System.Windows.Interop.WindowInteropHelper(_w).Handle;
-            NativeWindow.AddExStyle(_h, WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW | WS_EX_TRANSPARENT);
+            _hwnd = new System.Windows.Interop.WindowInteropHelper(_window).Handle;
+            NativeWindow.AddExStyle(_hwnd, NativeWindow.WS_EX_NOACTIVATE | NativeWindow.WS_EX_TOOLWINDOW | NativeWindow.WS_EX_TRANSPARENT);
         };
-        _w.Show();
+        _window.Show();
     }
 
     // Centres the window on the pointer. Its size is given in device pixels, so
@@ -276,22 +273,22 @@ internal sealed class ScreenHighlightHost : IHighlightHost
     private void Place(Point px)
     {
         // Until the handle is set, the window cannot be placed and stays where it was.
-        if (_h == 0) return;
-        var dpi = VisualTreeHelper.GetDpi(_w);
+        if (_hwnd == 0) return;
+        var dpi = VisualTreeHelper.GetDpi(_window);
         // At 150 % scaling, 120 device pixels become 80 DIPs, so the canvas exactly fills the
         // window.
-        _c.Width = _c.Height = Size / dpi.DpiScaleX;
-        _w.Width = _w.Height = Size / dpi.DpiScaleX;
+        _canvas.Width = _canvas.Height = Size / dpi.DpiScaleX;
+        _window.Width = _window.Height = Size / dpi.DpiScaleX;
         // The top-left corner is the pointer minus 60 on each axis; for example, a pointer at
         // (500,300) puts the 120-pixel window at (440,240), centred on the pointer.
-        NativeWindow.PlacePixels(_w, (int)px.X - Size / 2, (int)px.Y - Size / 2, Size, Size, false);
+        NativeWindow.PlacePixels(_window, (int)px.X - Size / 2, (int)px.Y - Size / 2, Size, Size, false);
     }
 
     public void Pointer(Point px, bool halo)
     {
         Place(px);
         _halo.Visibility = halo ? Visibility.Visible : Visibility.Collapsed;
-        var d = _c.Width;
+        var d = _canvas.Width;
         // The halo is 55 % of the side, centred; an 80-DIP canvas gives a 44-DIP halo offset by
         // 18.
         var s = d * 0.55;
@@ -305,23 +302,23 @@ internal sealed class ScreenHighlightHost : IHighlightHost
         Place(px);
         // Before any successful Place, the canvas Width is NaN, which is not greater than 0, so
         // the side falls back to Size.
-        var d = _c.Width = _c.Height = _c.Width > 0 ? _c.Width : Size;
+        var d = _canvas.Width = _canvas.Height = _canvas.Width > 0 ? _canvas.Width : Size;
         // The ring is 90 % of the side with a 5 % margin all round; for example, d = 80 gives a
         // 72-DIP ring at offset 4.
         var ring = ClickHighlighter.Ring(right, d * 0.9);
         Canvas.SetLeft(ring, d * 0.05);
         Canvas.SetTop(ring, d * 0.05);
-        _c.Children.Add(ring);
+        _canvas.Children.Add(ring);
 
         // Remove once faded - they are not reused, and a played ellipse must not
         // sit in the window for the rest of the run.
         var t = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(800) };
-        t.Tick += delegate { t.Stop(); _c.Children.Remove(ring); };
+        t.Tick += delegate { t.Stop(); _canvas.Children.Remove(ring); };
         t.Start();
     }
 
     /// <summary>
     /// Closing the window discards the halo and any rings still in it.
     /// </summary>
-    public void Close() => _w.Close();
+    public void Close() => _window.Close();
 }

@@ -31,7 +31,7 @@ sealed partial class ProcessLoopbackSource : AudioSource
     /// disposed, only on the capture thread.
     /// </summary>
     private readonly AudioClient _client;
-    private readonly WaveFormat _format = WaveFormat.CreateIeeeFloatWaveFormat(48000, 2);
+    private readonly WaveFormat _format = WaveFormat.CreateIeeeFloatWaveFormat(Rate, 2);
     private Thread? _thread;
     /// <summary>
     /// Set by Dispose and read by the capture loop on another thread; volatile so the loop sees the

@@ -147,15 +147,11 @@ internal sealed class RegionOverlay : Window
         _canvas.Children.Add(_label);
         // Grips are not hit-testable; grabbing a grip or edge is detected geometrically by EdgesAt
         // instead.
-        _handles = HandleEdges.Select(_ =>
+        _handles = HandleEdges.Select(_ => new Rectangle
         {
-            var h = new Rectangle
-            {
-                Width = HandleSize, Height = HandleSize, Fill = Brushes.White,
-                Stroke = Accent, StrokeThickness = 1.5, IsHitTestVisible = false,
-                Visibility = Visibility.Collapsed
-            };
-            return h;
+            Width = HandleSize, Height = HandleSize, Fill = Brushes.White,
+            Stroke = Accent, StrokeThickness = 1.5, IsHitTestVisible = false,
+            Visibility = Visibility.Collapsed
         }).ToArray();
         foreach (Shape h in _handles) _canvas.Children.Add(h);
         _canvas.Children.Add(_buttons);
@@ -387,15 +383,15 @@ internal sealed class RegionOverlay : Window
             }
             case Drag.Resize:
             {
-                double l = _selStart.Left, t = _selStart.Top, r2 = _selStart.Right, b = _selStart.Bottom;
+                double l = _selStart.Left, t = _selStart.Top, right = _selStart.Right, b = _selStart.Bottom;
                 Vector d = p - _dragStart;
                 // Each moved side stops 16 DIPs short of the opposite one; e.g. Left 100 and Right
                 // 300 dragged left-edge by +250 stops at 284.
-                if (_edges.Contains('L')) l = Math.Clamp(l + d.X, 0, r2 - 16);
-                if (_edges.Contains('R')) r2 = Math.Clamp(r2 + d.X, l + 16, w);
+                if (_edges.Contains('L')) l = Math.Clamp(l + d.X, 0, right - 16);
+                if (_edges.Contains('R')) right = Math.Clamp(right + d.X, l + 16, w);
                 if (_edges.Contains('T')) t = Math.Clamp(t + d.Y, 0, b - 16);
                 if (_edges.Contains('B')) b = Math.Clamp(b + d.Y, t + 16, h);
-                _sel = new Rect(new Point(l, t), new Point(r2, b));
+                _sel = new Rect(new Point(l, t), new Point(right, b));
                 break;
             }
         }
@@ -503,23 +499,23 @@ internal sealed class RegionOverlay : Window
     {
         // PointToScreen returns screen pixels, which already accounts for the monitor's DPI
         // scaling.
-        Point dptl = PointToScreen(r.TopLeft);
-        Point dpbr = PointToScreen(r.BottomRight);
-        int l = (int)Math.Round(dptl.X), t = (int)Math.Round(dptl.Y);
-        int rr = (int)Math.Round(dpbr.X), b = (int)Math.Round(dpbr.Y);
+        Point topLeft = PointToScreen(r.TopLeft);
+        Point bottomRight = PointToScreen(r.BottomRight);
+        int l = (int)Math.Round(topLeft.X), t = (int)Math.Round(topLeft.Y);
+        int right = (int)Math.Round(bottomRight.X), b = (int)Math.Round(bottomRight.Y);
 
         var m = _monitor.Bounds;
         // Left and top stay at least 2 pixels inside the right and bottom, so the region is never
         // narrower than 2 pixels.
         l = Math.Clamp(l, m.Left, m.Right - 2);
         t = Math.Clamp(t, m.Top, m.Bottom - 2);
-        rr = Math.Clamp(rr, l + 2, m.Right);
+        right = Math.Clamp(right, l + 2, m.Right);
         b = Math.Clamp(b, t + 2, m.Bottom);
         // Keep the width and height even.
-        rr -= (rr - l) % 2;
+        right -= (right - l) % 2;
         b -= (b - t) % 2;
 
-        return new CaptureInterop.RECT { Left = l, Top = t, Right = rr, Bottom = b };
+        return new CaptureInterop.RECT { Left = l, Top = t, Right = right, Bottom = b };
     }
 
     private void Confirm()

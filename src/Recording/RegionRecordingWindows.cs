@@ -42,7 +42,7 @@ internal sealed class RegionRecordingWindows
     /// on it.
     /// </summary>
     private readonly CaptureInterop.RECT _monitor;
-    private readonly RegionBarActions _a;
+    private readonly RegionBarActions _actions;
 
     // The area can be dragged (moving the border and the capture together). The bar moves along
     // with it until the user has put it somewhere themselves.
@@ -70,12 +70,12 @@ internal sealed class RegionRecordingWindows
         // Whether the region touches an edge of its monitor (within 5 px); the outline needs to know.
         _region = region;
         _monitor = monitor;
-        _a = actions;
+        _actions = actions;
         // For example, with the monitor's Left at 0 and the region's Left at 4, 4 <= 5 holds, so
-        // onMonitor is true.
-        var onMonitor = region.Left <= monitor.Left + 5 || region.Top <= monitor.Top + 5 ||
-                        region.Right >= monitor.Right - 5 || region.Bottom >= monitor.Bottom - 5;
-        _outline = new RecordingOutline(null, onMonitor, true);
+        // touchesMonitorEdge is true.
+        var touchesMonitorEdge = region.Left <= monitor.Left + 5 || region.Top <= monitor.Top + 5 ||
+                                 region.Right >= monitor.Right - 5 || region.Bottom >= monitor.Bottom - 5;
+        _outline = new RecordingOutline(null, touchesMonitorEdge, true);
         // The outline's drag events feed the same move sequence as the bar's grip.
         _outline.DragStarted += BeginMove;
         _outline.Dragging += MoveBy;
@@ -114,21 +114,21 @@ internal sealed class RegionRecordingWindows
             grip.ReleaseMouseCapture();
             EndMove();
         };
-        _pause = BarButton("❚❚", "Pause / resume (Ctrl+Shift+P)", () => _a.TogglePause());
-        _stop = BarButton("■", "Stop and save (Ctrl+Shift+R)", () => _a.Stop());
+        _pause = BarButton("❚❚", "Pause / resume (Ctrl+Shift+P)", () => _actions.TogglePause());
+        _stop = BarButton("■", "Stop and save (Ctrl+Shift+R)", () => _actions.Stop());
         _stop.Foreground = new SolidColorBrush(Color.FromRgb(255, 107, 107));
-        _stopKeep = BarButton("■↻", "Stop and save, but keep this area to record again right here", () => _a.StopKeepArea());
+        _stopKeep = BarButton("■↻", "Stop and save, but keep this area to record again right here", () => _actions.StopKeepArea());
         _stopKeep.Width = 38;
         _stopKeep.Foreground = new SolidColorBrush(Color.FromRgb(255, 107, 107));
         // Walk away from the recording without saving it.
-        _cancel = BarButton("✕", "Cancel the recording (nothing is saved)", () => _a.Cancel());
-        _snap = BarButton("📷", "Snapshot: save a picture of the recorded area (Ctrl+Shift+S)", () => _a.Snapshot());
+        _cancel = BarButton("✕", "Cancel the recording (nothing is saved)", () => _actions.Cancel());
+        _snap = BarButton("📷", "Snapshot: save a picture of the recorded area (Ctrl+Shift+S)", () => _actions.Snapshot());
         _snap.FontFamily = new FontFamily("Segoe UI Emoji");
-        _again = BarButton("● Record", "Record again in this area", () => _a.RecordAgain());
+        _again = BarButton("● Record", "Record again in this area", () => _actions.RecordAgain());
         _again.Width = double.NaN;   // let the button size to its label
         _again.Padding = new Thickness(8, 0, 8, 0);
         _again.Foreground = new SolidColorBrush(Color.FromRgb(255, 107, 107));
-        _close = BarButton("✕", "Close this area", () => _a.CloseArea());
+        _close = BarButton("✕", "Close this area", () => _actions.CloseArea());
         // Record and Close only show while idle.
         _again.Visibility = _close.Visibility = Visibility.Collapsed;
 
@@ -146,8 +146,8 @@ internal sealed class RegionRecordingWindows
         foreach (var b in new[] { _snap, _pause, _stop, _stopKeep, _cancel, _again, _close })
             row.Children.Add(b);
         // The sources under the toolbar: which sound to record, and whether to include the mic.
-        _sound = ToggleChip("🔊 Sound", () => _a.ToggleSound());
-        _mic = ToggleChip("🎤 Mic", () => _a.ToggleMicrophone());
+        _sound = ToggleChip("🔊 Sound", () => _actions.ToggleSound());
+        _mic = ToggleChip("🎤 Mic", () => _actions.ToggleMicrophone());
         var sources = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 0),
             HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
         sources.Children.Add(_meter);        // level strip
@@ -186,7 +186,7 @@ internal sealed class RegionRecordingWindows
         _bar.SourceInitialized += (_, _) =>
         {
             var hwnd = new System.Windows.Interop.WindowInteropHelper(_bar).Handle;
-            NativeWindow.AddExStyle(hwnd, 0x80);   // WS_EX_TOOLWINDOW
+            NativeWindow.AddExStyle(hwnd, NativeWindow.WS_EX_TOOLWINDOW);
             CaptureInterop.ExcludeFromCapture(hwnd);   // keep the floating bar out of the video
         };
         // The bar is shown before it is measured, because ActualWidth and ActualHeight are only
@@ -199,15 +199,14 @@ internal sealed class RegionRecordingWindows
         var dpi = VisualTreeHelper.GetDpi(_bar);
         var w = (int)Math.Ceiling(_bar.ActualWidth * dpi.DpiScaleX);
         var h = (int)Math.Ceiling(_bar.ActualHeight * dpi.DpiScaleY);
-        var mon = monitor;
         // Centers the bar under the region, clamped to the monitor: a region from 100 to 500 and a
         // 300 px bar give x = 100 + (400 - 300) / 2 = 150. Math.Max keeps the clamp range valid
         // when the bar is wider than the monitor.
-        var x = Math.Clamp(region.Left + (region.Width - w) / 2, mon.Left, Math.Max(mon.Left, mon.Right - w));
+        var x = Math.Clamp(region.Left + (region.Width - w) / 2, monitor.Left, Math.Max(monitor.Left, monitor.Right - w));
         // Below the border with a small gap (so the bar doesn't cover its edge), else above it;
         // with no room on either side, just inside the top of the region.
-        var y = region.Bottom + 5 + 8 + h <= mon.Bottom ? region.Bottom + 5 + 8
-              : region.Top - 5 - 8 - h >= mon.Top ? region.Top - 5 - 8 - h
+        var y = region.Bottom + 5 + 8 + h <= monitor.Bottom ? region.Bottom + 5 + 8
+              : region.Top - 5 - 8 - h >= monitor.Top ? region.Top - 5 - 8 - h
               : region.Top + 8;
         // x and y are in the same pixel units as the region and monitor rectangles, which is why
         // the DPI scaling above was needed.
@@ -248,10 +247,10 @@ internal sealed class RegionRecordingWindows
                                       _moveStartBar.Left + dx, _moveStartBar.Top + dy, 0, 0, 0x51u);
         // Moved fires for every change during a drag, while EndMove reports MoveEnded once with
         // the final region.
-        _a.Moved(moved);
+        _actions.Moved(moved);
     }
 
-    private void EndMove() => _a.MoveEnded(_region);
+    private void EndMove() => _actions.MoveEnded(_region);
 
     // A small toggle chip; its clicks are ignored while it is locked.
     private static Button ToggleChip(string text, Action click)

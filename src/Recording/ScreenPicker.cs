@@ -53,7 +53,7 @@ internal static class ScreenPicker
             // final value of n.
             int number = n;
             // Highlight border shown when the mouse is over that screen's overlay.
-            var frame = new Border { BorderBrush = new SolidColorBrush(Color.FromRgb(58, 141, 222)),
+            var frame = new Border { BorderBrush = ToolUi.Accent,
                                      BorderThickness = new Thickness(0) };
             var panel = new StackPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
                                          VerticalAlignment = VerticalAlignment.Center };

@@ -41,11 +41,11 @@ public sealed class ScreenRecorder : IDisposable
     /// Supplies the output path, frame rate, maximum width, bits per pixel, audio source and cursor
     /// setting used throughout.
     /// </summary>
-    private readonly RecordingOptions _o;
+    private readonly RecordingOptions _options;
     private readonly GraphicsCaptureItem _item;
     /// <summary>
-    /// In captured-picture pixels; read and written only under _gpuLock, because UI calls,
-    /// GrabFrame and the writer thread all use it.
+    /// In captured-picture pixels; read and written only under _gpuLock once capture is running,
+    /// because UI calls, GrabFrame and the writer thread all use it.
     /// </summary>
     private PixelRect _crop;
 
@@ -134,7 +134,7 @@ public sealed class ScreenRecorder : IDisposable
     {
         _item = item;
         _crop = crop;
-        _o = options;
+        _options = options;
     }
 
     public static bool IsSupported => GraphicsCaptureSession.IsSupported();
@@ -221,7 +221,7 @@ public sealed class ScreenRecorder : IDisposable
     // Mixer per-source mute; callable from the UI thread while recording (the mute button).
     public bool SoundMuted { get => _mixer?.SoundMuted ?? true; set { if (_mixer is not null) _mixer.SoundMuted = value; } }
     public bool MicrophoneMuted { get => _mixer?.MicrophoneMuted ?? true; set { if (_mixer is not null) _mixer.MicrophoneMuted = value; } }
-    public string OutputPath => _o.OutputPath;
+    public string OutputPath => _options.OutputPath;
 
     /// <summary>Pausing excludes that span from the file: the clock stops advancing and the output
     /// follows it, so playback is contiguous. Audio captured while paused is discarded when
@@ -258,7 +258,7 @@ public sealed class ScreenRecorder : IDisposable
 
         // Only shrinks, never enlarges: a 2560x1441 crop with MaxWidth 1920 gives scale 0.75, so
         // 1920x1080.75, truncated to 1080, and & ~1 forces even sizes with 64 as the floor.
-        double scale = _o.MaxWidth > 0 && _crop.Width > _o.MaxWidth ? (double)_o.MaxWidth / _crop.Width : 1;
+        double scale = _options.MaxWidth > 0 && _crop.Width > _options.MaxWidth ? (double)_options.MaxWidth / _crop.Width : 1;
         Width = Math.Max(64, (int)(_crop.Width * scale) & ~1);   // even — NV12 needs it
         Height = Math.Max(64, (int)(_crop.Height * scale) & ~1);
 
@@ -276,7 +276,7 @@ public sealed class ScreenRecorder : IDisposable
             });
 
         // A null mixer means the file gets video only.
-        _mixer = await _o.Audio.TakeAsync();
+        _mixer = await _options.Audio.TakeAsync();
         // StopAsync may have run during the await and already cleaned up; release the mixer and stop here.
         if (_stopping) { _mixer?.Dispose(); _mixer = null; return; }
         CreateWriter();
@@ -287,7 +287,7 @@ public sealed class ScreenRecorder : IDisposable
         _pool = Direct3D11CaptureFramePool.CreateFreeThreaded(_winrtDevice, DirectXPixelFormat.B8G8R8A8UIntNormalized, 2, _poolSize);
         _pool.FrameArrived += OnFrameArrived;
         _session = _pool.CreateCaptureSession(_item);
-        _session.IsCursorCaptureEnabled = _o.ShowCursor;
+        _session.IsCursorCaptureEnabled = _options.ShowCursor;
         // Hiding the capture border can throw; that is logged and recording carries on with the
         // border.
         try { _session.IsBorderRequired = false; } catch (Exception ex) { App.Log("Capture border can't be hidden: " + ex.Message); }
@@ -302,7 +302,7 @@ public sealed class ScreenRecorder : IDisposable
         _thread = new Thread(WriterLoop) { IsBackground = true, Name = "recorder", Priority = ThreadPriority.AboveNormal };
         _thread.Start();
 
-        App.Log($"Recording started: {Width}x{Height} @ {_o.Fps} fps, crop {_crop}, sound={_o.Audio.Sound}, mic={HasMicrophone} -> {_o.OutputPath}");
+        App.Log($"Recording started: {Width}x{Height} @ {_options.Fps} fps, crop {_crop}, sound={_options.Audio.Sound}, mic={HasMicrophone} -> {_options.OutputPath}");
     }
 
     private void CreateDevice()
@@ -334,10 +334,10 @@ public sealed class ScreenRecorder : IDisposable
         attrs.Set(SinkWriterAttributeKeys.DisableThrottling, 1u);   // no real-time pacing
         attrs.Set(TranscodeContainertype, TranscodeContainerTypeGuids.Fmpeg4);
 
-        _writer = MFCreateSinkWriterFromURL(_o.OutputPath, null, attrs);
+        _writer = MFCreateSinkWriterFromURL(_options.OutputPath, null, attrs);
 
         // Pixels per second times bits per pixel, held between 1 and 60 Mbit/s.
-        uint bitrate = (uint)Math.Clamp(Width * Height * _o.Fps * _o.BitsPerPixel, 1_000_000, 60_000_000);
+        uint bitrate = (uint)Math.Clamp(Width * Height * _options.Fps * _options.BitsPerPixel, 1_000_000, 60_000_000);
         using (IMFMediaType output = VideoType(H264))
         {
             output.Set(AvgBitrate, bitrate);
@@ -351,7 +351,7 @@ public sealed class ScreenRecorder : IDisposable
         {
             // AAC at 24000 bytes/s (192 kbit/s); the PCM input rate is 48000 frames × 2 channels ×
             // 2 bytes = 192000 bytes/s, with a block of 4 bytes being one stereo frame.
-            using (IMFMediaType output = AudioType(VideoFormatGuidsHelper.Aac, 24000))
+            using (IMFMediaType output = AudioType(AudioFormatGuids.Aac, 24000))
             {
                 _audioStream = _writer.AddStream(output);
                 using IMFMediaType input = AudioType(Pcm, 192000);
@@ -375,7 +375,7 @@ public sealed class ScreenRecorder : IDisposable
         t.Set(InterlaceMode, (uint)VideoInterlaceMode.Progressive);
         t.Set(YuvMatrix, (uint)VideoTransferMatrix.Bt709);
         MFSetAttributeSize(t, FrameSize, (uint)Width, (uint)Height);
-        MFSetAttributeSize(t, FrameRate, (uint)_o.Fps, 1);
+        MFSetAttributeSize(t, FrameRate, (uint)_options.Fps, 1);
         MFSetAttributeSize(t, PixelAspectRatio, 1, 1);
         return t;
     }
@@ -390,7 +390,7 @@ public sealed class ScreenRecorder : IDisposable
         t.Set(MajorType, Audio);
         t.Set(Subtype, subtype);
         t.Set(AudioNumChannels, 2u);
-        t.Set(AudioSamplesPerSecond, 48000u);
+        t.Set(AudioSamplesPerSecond, (uint)AudioMixer.Rate);
         t.Set(AudioBitsPerSample, 16u);
         t.Set(AudioAvgBytesPerSecond, (uint)bytesPerSecond);
         return t;
@@ -465,7 +465,7 @@ public sealed class ScreenRecorder : IDisposable
         // first error, or null.
         string? error = null;
         // In 100 ns ticks: 30 fps gives 333,333.
-        long frameDuration = 10_000_000 / _o.Fps;
+        long frameDuration = 10_000_000 / _options.Fps;
         long nextFrame = 0;
 
         try
@@ -584,7 +584,7 @@ public sealed class ScreenRecorder : IDisposable
         using IMFSample sample = MFCreateSample();
         sample.AddBuffer(buffer);
         sample.SampleTime = time;
-        sample.SampleDuration = frames * 10_000_000L / 48000;
+        sample.SampleDuration = frames * 10_000_000L / AudioMixer.Rate;
         _writer.WriteSample(_audioStream, sample);
     }
 
@@ -603,8 +603,8 @@ public sealed class ScreenRecorder : IDisposable
             InputHeight = (uint)_latestH,
             OutputWidth = (uint)Width,
             OutputHeight = (uint)Height,
-            InputFrameRate = new Rational((uint)_o.Fps, 1),
-            OutputFrameRate = new Rational((uint)_o.Fps, 1),
+            InputFrameRate = new Rational((uint)_options.Fps, 1),
+            OutputFrameRate = new Rational((uint)_options.Fps, 1),
             Usage = VideoUsage.PlaybackNormal,
         };
         _vpEnum = _videoDevice.CreateVideoProcessorEnumerator(desc);
@@ -695,9 +695,4 @@ public sealed class ScreenRecorder : IDisposable
 
     // Kept for IDisposable callers.
     public void Dispose() => StopAsync().Wait(5000);
-
-    /// <summary>
-    /// Supplies the AAC subtype from AudioFormatGuids for AudioType in CreateWriter.
-    /// </summary>
-    private static class VideoFormatGuidsHelper { public static Guid Aac => AudioFormatGuids.Aac; }
 }
