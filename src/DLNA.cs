@@ -231,16 +231,16 @@ internal static class DlnaControl
         // UPnP control expects the header value as "service#action" in double quotes.
         req.Headers.TryAddWithoutValidation("SOAPACTION", $"\"{service}#{action}\"");
         using var resp = await Http.SendAsync(req);
-        var body2 = await resp.Content.ReadAsStringAsync();
+        var responseText = await resp.Content.ReadAsStringAsync();
         if (!resp.IsSuccessStatusCode)
         {
             // The TV says why in the body (a UPnPError) — and only bubbling it up makes "No." debuggable.
-            var why = XDocument.Parse(body2).Descendants().FirstOrDefault(e => e.Name.LocalName == "errorDescription")?.Value;
+            var why = XDocument.Parse(responseText).Descendants().FirstOrDefault(e => e.Name.LocalName == "errorDescription")?.Value;
             // The message becomes, for example, "the TV said no to Seek: Illegal seek target", or
             // "the TV said no to Seek (500)" when there is no errorDescription.
             throw new InvalidOperationException($"the TV said no to {action}" + (why != null ? ": " + why : $" ({(int)resp.StatusCode})"));
         }
-        return XDocument.Parse(body2);
+        return XDocument.Parse(responseText);
     }
 
     static string Esc(string s) => System.Security.SecurityElement.Escape(s) ?? "";

@@ -111,21 +111,21 @@ internal sealed partial class Compositor : IDisposable
         foreach (var track in p.Tracks)
         {
             if (track.Sound || track.Hidden) continue;
-            Clip? outgoing = null, incoming = null;
+            Clip? incoming = null, earlier = null;
             double half = 0;
             // Finds the first clip whose transition covers t. After a clip, the window is centred
             // on the cut (Start ± h); with no clip before it, the window runs from Start over
-            // min(TransitionLength, Length). Here outgoing holds the clip carrying the transition
-            // and incoming holds the clip before it.
+            // min(TransitionLength, Length). Here incoming holds the clip carrying the transition
+            // and earlier holds the clip before it.
             foreach (var c in track.Clips)
             {
                 if (c.Transition == ClipTransition.None) continue;
                 var before = Project.Before(track, c);
                 double h = Project.HalfTransition(before, c);
                 if (before is null ? t >= c.Start && t < c.Start + Math.Min(c.TransitionLength, c.Length)
-                    : t >= c.Start - h && t < c.Start + h) { outgoing = c; incoming = before; half = h; break; }
+                    : t >= c.Start - h && t < c.Start + h) { incoming = c; earlier = before; half = h; break; }
             }
-            if (outgoing is null)
+            if (incoming is null)
             {
                 // No transition at this moment: every clip under the playhead is drawn.
                 foreach (var c in track.Clips) if (t >= c.Start - 0.000001 && t < c.End - 0.000001)
@@ -133,28 +133,28 @@ internal sealed partial class Compositor : IDisposable
                 continue;
             }
             // Progress through the window: half 0.5, Start 10 and t 10 give u = 0.5.
-            double u = incoming is null ? (t - outgoing.Start) / Math.Min(outgoing.TransitionLength, outgoing.Length)
-                                        : (t - (outgoing.Start - half)) / (2 * half);
+            double u = earlier is null ? (t - incoming.Start) / Math.Min(incoming.TransitionLength, incoming.Length)
+                                        : (t - (incoming.Start - half)) / (2 * half);
             u = Math.Clamp(u, 0, 1);
             // Smoothstep easing, so u = 0.25 gives e = 0.15625.
             double e = u * u * (3 - 2 * u);
             // Before its start the clip is posed at its first moment, and its source time never
             // goes below zero.
-            var inc = new Layer(outgoing, Math.Max(t, outgoing.Start)) { Source = Math.Max(0, outgoing.SourceAt(t)) };
+            var inc = new Layer(incoming, Math.Max(t, incoming.Start)) { Source = Math.Max(0, incoming.SourceAt(t)) };
             // The earlier clip is held just before its end, and its source time stays 0.05 short
             // of the media's length, or 0 when that length is unknown.
-            var o = incoming is null ? (Layer?)null
-                : new Layer(incoming, Math.Min(t, incoming.End - 0.001))
-                  { Source = incoming.SourceLength > 0 ? Math.Min(incoming.SourceAt(t), incoming.SourceLength - 0.05) : 0 };
+            var o = earlier is null ? (Layer?)null
+                : new Layer(earlier, Math.Min(t, earlier.End - 0.001))
+                  { Source = earlier.SourceLength > 0 ? Math.Min(earlier.SourceAt(t), earlier.SourceLength - 0.05) : 0 };
             bool incDrawn = true, outDrawn = true;
-            switch (outgoing.Transition)
+            switch (incoming.Transition)
             {
                 case ClipTransition.Crossfade:
                     inc.Opacity *= u;
                     // The earlier clip fades out only when the incoming one may not cover it. With
                     // a full-size, unkeyed clip over one no larger, it stays opaque beneath, so
                     // the background never shows through mid-fade.
-                    if (o is { } oc && !(outgoing.Scale >= .99 && incoming!.Scale <= outgoing.Scale + .01 && outgoing.Key is null)) { oc.Opacity *= 1 - u; o = oc; }
+                    if (o is { } oc && !(incoming.Scale >= .99 && earlier!.Scale <= incoming.Scale + .01 && incoming.Key is null)) { oc.Opacity *= 1 - u; o = oc; }
                     break;
                 case ClipTransition.FadeThroughBlack:
                     // Only one clip shows at a time: the earlier one darkens over the first half,
@@ -248,8 +248,8 @@ internal sealed partial class Compositor : IDisposable
                         // A cached video stays in use unless the detail it now needs differs, for
                         // example after the clip is scaled up; then it is disposed and opened
                         // again at the new step.
-                        if (got is not VideoSource market
-                            || Math.Abs(Detail(p, c, market.ShownW, market.ShownH) - market.Detail) < 0.001)
+                        if (got is not VideoSource video
+                            || Math.Abs(Detail(p, c, video.ShownW, video.ShownH) - video.Detail) < 0.001)
                             return got;
                         got.Dispose();
                         _sources.Remove(key);

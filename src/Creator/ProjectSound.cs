@@ -117,13 +117,13 @@ internal sealed class ProjectSound : IAudioTrack, IDisposable
             {
                 continue;
             }
-            int continuous = (int)(to - from);
-            if (!Fill(c, from, continuous))
+            int count = (int)(to - from);
+            if (!Fill(c, from, count))
             {
                 continue;
             }
             double vol = c.Volume * track.Volume;
-            for (int i = 0; i < continuous; i++)
+            for (int i = 0; i < count; i++)
             {
                 double at = (from + i) / (double)Rate;
                 double g = vol;

@@ -283,8 +283,8 @@ public static class Converter
                     vlcInput = Tmp(".mkv");
                     // The intermediate file keeps the picture as it is, turns the sound into AAC
                     // and leaves subtitles out, giving the renderer an input it can read.
-                    var ss = r with { Format = OutFormat.Mkv, Audio = AudioChoice.Aac, Subtitles = SubtitleChoice.Drop };
-                    await VlcAsync(input, vlcInput, ss, info, keepVideo: true, p => progress?.Report(p * split), ct, paused);
+                    var prePass = r with { Format = OutFormat.Mkv, Audio = AudioChoice.Aac, Subtitles = SubtitleChoice.Drop };
+                    await VlcAsync(input, vlcInput, prePass, info, keepVideo: true, p => progress?.Report(p * split), ct, paused);
                 }
 
                 // renderer: writes the picture as H.264/HEVC into an MP4

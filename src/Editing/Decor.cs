@@ -54,26 +54,26 @@ public enum BorderStyle
 	Wavy,           // a smooth wavy edge
 	Dashed,         // dashes around the edge
 	Dotted,         // a row of round dots around the edge
-	Stamp,          // a row of squares, like postage perforations
+	Stamp,          // a row of round holes around the edge, like postage perforations
 	/// <summary>
 	/// The two defaults pair up here: an unset FilmStrip resolves to a 20,20,20 frame through
 	/// DefaultColour and white "Holes" through DefaultColour2.
 	/// </summary>
 	FilmStrip,      // sprocket holes along both sides of the frame
 	BrushStroke,    // an uneven painted band
-	Confetti,       // scattered small shapes either side of a thin frame
+	Confetti,       // small coloured dots scattered over the border
 
 	// -- Fancy: ornate frames and repeating designs --
 	ArtDeco,        // geometric corners joined by a thin line
 	Victorian,      // a heavy rule with finer lines outside and inside it
-	Laurel,         // a thin frame with leaf sprays in two corners
+	Laurel,         // leaves all round the border, leaning alternately
 	Gilded,         // a thin gold frame with an inner gold line
 	OrnateFrame,    // a bold frame corner to corner
 	Hearts,         // a row of hearts along each side
 	Stars,          // a row of stars along each side
 	Snowflakes,     // snowflakes along each side
 	Flowers,        // a row of little flowers along each side
-	Holly,          // a holly leaf corner at each corner and a frame between them
+	Holly,          // holly leaves all round the border, every third a red berry
 }
 
 /// <summary>
@@ -105,7 +105,7 @@ public enum PhotoShape
 public sealed record Decor
 {
 	/// <summary>
-	/// No border, rectangular outline, transparent surround: what every picture is until the
+	/// No border, rectangular outline, white surround: what every picture is until the
 	/// user picks something.
 	/// </summary>
 	public static readonly Decor None = new(BorderStyle.None, 5, null, null, PhotoShape.None, null);
@@ -170,7 +170,7 @@ public sealed record Decor
 	public PhotoShape Shape { get; init; } = PhotoShape.None;
 
 	/// <summary>
-	/// What shows OUTSIDE the shaped boundary. Null: transparent. A colour: that colour
+	/// What shows OUTSIDE the shaped boundary. Null: white. A colour: that colour
 	/// in solid.
 	/// </summary>
 	public Color? Outside { get; init; }
@@ -235,7 +235,7 @@ public sealed record Decor
 		BorderStyle.FilmStrip => Color.FromRgb(20, 20, 20),    // dark frame, white holes
 		BorderStyle.Gilded or BorderStyle.OrnateFrame => Color.FromRgb(201, 154, 46),
 		BorderStyle.Mat => Color.FromRgb(244, 240, 230),       // card-stock white
-		BorderStyle.Holly => Color.FromRgb(250, 247, 240),     // cream leaves
+		BorderStyle.Holly => Color.FromRgb(250, 247, 240),     // cream background
 		BorderStyle.Scalloped => Color.FromRgb(244, 194, 194),
 		BorderStyle.Wavy => Color.FromRgb(159, 211, 242),
 		_ => Colors.White

@@ -61,10 +61,9 @@ public static class PhotoLooks
                 double nr, ng, nb;
                 if (stylized is not null)
                 {
-                    double sr = stylized[i + 2] / 255.0;
-                    double sg = stylized[i + 1] / 255.0;
-                    double sb = stylized[i] / 255.0;
-                    nr = sr; ng = sg; nb = sb;
+                    nr = stylized[i + 2] / 255.0;
+                    ng = stylized[i + 1] / 255.0;
+                    nb = stylized[i] / 255.0;
                 }
                 else (nr, ng, nb) = Filter(look, r, g, b);
 

@@ -99,13 +99,13 @@ internal sealed class Transitions(TransitionKind kind, TimeSpan length, int w, i
 
   unsafe void SlideRows(byte* aPlane, byte* bPlane, byte* r, int rows, int s) {
     for (int y = 0; y < rows; y++) {
-      var o = aPlane + y * _w;
-      var n = bPlane + y * _w;
+      var oldRow = aPlane + y * _w;
+      var newRow = bPlane + y * _w;
       // Each row is built in the scratch row so that the new picture's left bytes are read before
-      // `n` is overwritten.
-      Buffer.MemoryCopy(o + s, r, _w, _w - s);
-      Buffer.MemoryCopy(n, r + _w - s, s, s); // the new picture enters from the right edge
-      Buffer.MemoryCopy(r, n, _w, _w);
+      // `newRow` is overwritten.
+      Buffer.MemoryCopy(oldRow + s, r, _w, _w - s);
+      Buffer.MemoryCopy(newRow, r + _w - s, s, s); // the new picture enters from the right edge
+      Buffer.MemoryCopy(r, newRow, _w, _w);
     }
   }
 

@@ -347,15 +347,15 @@ public static class VideoEditor
                     // The chroma row for pair row2 starts at W*H + row2*W; each pixel pair of it
                     // holds Cb then Cr.
                     byte* dc = d + W * H + row2 * W;
-                    // u is the pair's upper source row and vsp the lower one; each step moves 8
-                    // bytes, two pixels along both rows.
-                    byte* u = src + (row2 * 2) * W * 4, vsp = u + W * 4;
-                    for (int cx = 0; cx < W; cx += 2, u += 8, vsp += 8)
+                    // upper is the pair's upper source row and lower the lower one; each step moves
+                    // 8 bytes, two pixels along both rows.
+                    byte* upper = src + (row2 * 2) * W * 4, lower = upper + W * 4;
+                    for (int cx = 0; cx < W; cx += 2, upper += 8, lower += 8)
                     {
                         // The 2x2 block's average colour.
-                        int r = (u[2] + u[6] + vsp[2] + vsp[6]) >> 2;
-                        int g = (u[1] + u[5] + vsp[1] + vsp[5]) >> 2;
-                        int b = (u[0] + u[4] + vsp[0] + vsp[4]) >> 2;
+                        int r = (upper[2] + upper[6] + lower[2] + lower[6]) >> 2;
+                        int g = (upper[1] + upper[5] + lower[1] + lower[5]) >> 2;
+                        int b = (upper[0] + upper[4] + lower[0] + lower[4]) >> 2;
                         dc[cx] = (byte)Math.Clamp(((-26 * r - 87 * g + 112 * b + 128) >> 8) + 128, 0, 255);
                         dc[cx + 1] = (byte)Math.Clamp(((112 * r - 102 * g - 10 * b + 128) >> 8) + 128, 0, 255);
                     }
@@ -395,12 +395,12 @@ public static class VideoEditor
         => Task.Run(() =>
         {
             // The source's duration closes the last piece.
-            var total0 = Probe(source).Duration;
+            var sourceLength = Probe(source).Duration;
             var bounds = new List<TimeSpan> { TimeSpan.Zero };
             // Sorted cuts form the bounds, and outputs[i] gets the piece between bounds i and i+1:
             // cuts at 5 s and 12 s of a 20 s source give 0-5, 5-12 and 12-20.
             bounds.AddRange(cuts.OrderBy(c => c));
-            bounds.Add(total0);
+            bounds.Add(sourceLength);
             // Only pieces that have an output count toward the total, which is at least 1 tick so
             // the division below never divides by zero.
             double total = Math.Max(1, Enumerable.Range(0, outputs.Count).Where(i => outputs[i] != null)
@@ -415,7 +415,7 @@ public static class VideoEditor
                 // before holds done's value for this piece's progress closure. Skipping a 5 s
                 // first piece and rendering 7 s and 8 s pieces gives a total of 15 s, and halfway
                 // through the second piece reports 3.5 / 15 = 0.233.
-                double piece = ((e ?? total0) - s).Ticks, before = done;
+                double piece = ((e ?? sourceLength) - s).Ticks, before = done;
                 Render(new[] { new EditSegment(source, s, e) }, path,
                     f => progress?.Report((before + f * piece) / total), ct, options);
                 done += piece;
@@ -756,11 +756,11 @@ public static class VideoEditor
         }
         finally
         {
-            // A partial output has no guaranteed end, so it is removed.
-            _tx = null;
             // _tx is cleared even on failure, so a later render on this thread starts with no
             // transition.
+            _tx = null;
             writer.Dispose();
+            // A partial output has no guaranteed end, so it is removed.
             if (!complete) { try { File.Delete(output); } catch { } }
         }
     }
@@ -897,13 +897,13 @@ public static class VideoEditor
             int frames = len / 4;                       // 16-bit stereo
             long f0 = TicksToFrames(at), f1 = f0 + frames;
             long expected = TicksToFrames(audioEnd);    // exact next frame index
-            long f2 = TicksToFrames(limit);
+            long limitFrame = TicksToFrames(limit);
             // A gap before this sample is filled with zeros first, so output timestamps stay
             // contiguous.
             if (f0 > expected) { WriteSilence(writer, aOut, ref audioEnd, at, null); expected = TicksToFrames(audioEnd); }
             // With f0 = 1000 and 1024 frames, already written up to 1010 and a limit of 1500: skip
             // 10 frames and write 490, from frame 1010 to 1500.
-            long a = Math.Max(f0, expected), b = Math.Min(f1, f2);
+            long a = Math.Max(f0, expected), b = Math.Min(f1, limitFrame);
             if (b <= a) return;                          // entirely before we've written (clock rounding)
             int skip = (int)(a - f0);
             var data = new byte[(int)(b - a) * 4];
@@ -920,12 +920,12 @@ public static class VideoEditor
     private static void WriteSilence(IMFSinkWriter writer, int aOut, ref long audioEnd, long until, IAudioTrack? track = null)
     {
         // Frame indices from audioEnd to until; nothing is written when audioEnd is already there.
-        long k = TicksToFrames(audioEnd), until2 = TicksToFrames(until);
-        while (k < until2)
+        long k = TicksToFrames(audioEnd), untilFrame = TicksToFrames(until);
+        while (k < untilFrame)
         {
             // Zeros go in runs of up to one second; a track is read in 4800-frame (0.1 s) runs,
             // with k, the absolute output frame index, passed to Read.
-            int run = (int)Math.Min(until2 - k, track is null ? AudioRate : 4800);
+            int run = (int)Math.Min(untilFrame - k, track is null ? AudioRate : 4800);
             var data = new byte[run * 4];
             if (track is not null)
             {
@@ -937,7 +937,7 @@ public static class VideoEditor
             k += run;
         }
         // Max keeps audioEnd from moving backwards when until is earlier.
-        audioEnd = Math.Max(audioEnd, FramesToTicks(until2));
+        audioEnd = Math.Max(audioEnd, FramesToTicks(untilFrame));
     }
 
     private static void WritePcm(IMFSinkWriter writer, int aOut, byte[] data, long startFrame)
@@ -967,7 +967,7 @@ public static class VideoEditor
     }
 
     /// <summary>
-    /// TicksToFrames rounds and FramesToTicks truncates: 333,333 ticks become 16,000 frames, which
+    /// TicksToFrames rounds and FramesToTicks truncates: 3,333,333 ticks become 16,000 frames, which
     /// map back to 3,333,333 ticks.
     /// </summary>
     private static long TicksToFrames(long t) => (long)Math.Round(t * (double)AudioRate / Second);
@@ -1042,7 +1042,7 @@ public static class VideoEditor
         t.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Audio);
         t.Set(MediaTypeAttributeKeys.Subtype, subtype);
         t.Set(MediaTypeAttributeKeys.AudioNumChannels, 2u);
-        t.Set(MediaTypeAttributeKeys.AudioSamplesPerSecond, 48_000u);
+        t.Set(MediaTypeAttributeKeys.AudioSamplesPerSecond, (uint)AudioRate);
         t.Set(MediaTypeAttributeKeys.AudioBitsPerSample, 16u);
         t.Set(MediaTypeAttributeKeys.AudioAvgBytesPerSecond, (uint)bytesPerSecond);
         return t;
@@ -1139,7 +1139,7 @@ public static class VideoEditor
             {
                 ct.ThrowIfCancellationRequested();
                 double timeline = start + f / fps, srcT = timing.ToSource(timeline);
-                composer.Compose(reader.At((long)(srcT * 1e7)), bgra, srcT, timing.Fade(timeline));
+                composer.Compose(reader.At((long)(srcT * Second)), bgra, srcT, timing.Fade(timeline));
                 // Times come from the frame index with fractional fps: at 29.97, frame 1 runs from
                 // 333,667 to 667,334.
                 long t0 = (long)(f * Second / fps), t1 = (long)((f + 1) * Second / fps);
