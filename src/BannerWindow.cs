@@ -32,7 +32,7 @@ internal sealed class BannerWindow : Window
     private readonly TextBox _text, _sheets;
     private readonly ComboBox _font, _textColour, _bg, _outlineColour, _borderColour;
     private readonly CheckBox _bold, _outline, _shadow, _border;
-    private readonly Slider _spacing, _photoFade;
+    private readonly Slider _spacing, _photoStrength;
     private readonly MediaList _photos;
     private readonly Image _preview;
     private readonly TextBlock _status;
@@ -107,7 +107,7 @@ internal sealed class BannerWindow : Window
         _shadow = ToolUi.Check("Shadow", true);
         _border = ToolUi.Check("Border", true);
         _spacing = ToolUi.Slider(-5, 40, 4, 160);
-        _photoFade = ToolUi.Slider(10, 100, 45, 140);
+        _photoStrength = ToolUi.Slider(10, 100, 45, 140);
 
         // The list may hold more than eight pictures, but only the first eight are ever drawn (see
         // Used).
@@ -132,7 +132,7 @@ internal sealed class BannerWindow : Window
         panel.Children.Add(ToolUi.Row(ToolUi.Inline("Letter spacing"), _spacing));
         panel.Children.Add(ToolUi.Label("Photos behind the words (up to 8)", true));
         panel.Children.Add(_photos);
-        panel.Children.Add(ToolUi.Row(ToolUi.Inline("Photo strength"), _photoFade));
+        panel.Children.Add(ToolUi.Row(ToolUi.Inline("Photo strength"), _photoStrength));
         panel.Children.Add(_fitPanel);
 
         var scroll = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
@@ -158,7 +158,7 @@ internal sealed class BannerWindow : Window
             c.SelectionChanged += (_, _) => Rebuild();
         foreach (var c in new[] { _bold, _outline, _shadow, _border })
             c.Click += (_, _) => Rebuild();
-        foreach (var s in new[] { _spacing, _photoFade })
+        foreach (var s in new[] { _spacing, _photoStrength })
             s.ValueChanged += (_, _) => Rebuild();
 
         // The tick stops the timer so it fires once per pause, then refreshes the fit panel (the
@@ -402,7 +402,7 @@ internal sealed class BannerWindow : Window
         ToolUi.ColourOf(_textColour), ToolUi.ColourOf(_bg),
         _bold.IsChecked == true, _outline.IsChecked == true, ToolUi.ColourOf(_outlineColour),
         _shadow.IsChecked == true, _border.IsChecked == true, ToolUi.ColourOf(_borderColour),
-        _spacing.Value, _photoFade.Value / 100,
+        _spacing.Value, _photoStrength.Value / 100,
         [.. Used.Select(i => (i.Path, FitOf(i)))]);
 
     private sealed record Settings(

@@ -228,7 +228,7 @@ internal sealed class CropView : Border
 
         // Refusals still report (with nothing changed), so the VM sees which way we stopped.
         if (_image.Source is null || Math.Abs(step - 1) < 0.0005 || step > 1
-            && Math.Min(_box.Width, _box.Height) * sized < 0.02)
+            && Math.Min(_box.Width, _box.Height) * sized < CropMath.Min)
         {
             ViewChanged?.Invoke();
             return;
@@ -331,7 +331,7 @@ internal sealed class CropView : Border
         _box = _drag switch
         {
             "move" => CropMath.Move(_start, at - _from),
-            "new" => CropMath.Draw(_from, at, Ratio) is { Width: >= 0.02, Height: >= 0.02 } r
+            "new" => CropMath.Draw(_from, at, Ratio) is { Width: >= CropMath.Min, Height: >= CropMath.Min } r
                 ? r : _start,
             _ => CropMath.Resize(_start, _drag, at - _from, Ratio),
         };

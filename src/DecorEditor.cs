@@ -254,7 +254,7 @@ internal sealed class DecorEditor
     {
         if (_item == null) return;
         var all = (Current.Texts ?? System.Array.Empty<TextLayer>()).ToList();
-        // Each new text starts lower, 0.12 higher than the last: 0 texts gives Y 0.85, 1 gives
+        // Each new text starts 0.12 higher (smaller Y) than the last: 0 texts gives Y 0.85, 1 gives
         // 0.73, and from 7 texts Y stays at 0.1.
         all.Add(TextLayer.New("Your text") with { Y = Math.Max(0.1, 0.85 - 0.12 * all.Count) });
         _item.Decor = Current with { Texts = all };

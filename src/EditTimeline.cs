@@ -339,8 +339,8 @@ internal sealed class EditTimeline : DockPanel, IDisposable
         else
         {
             // standing inside a cut that runs to the end: start again from the beginning
-            var was = Edit.Cuts.FirstOrDefault(c => c.End >= Length - 0.05);
-            if (was != null && _pos >= was.Start - 0.05) SeekTo(0);
+            var endCut = Edit.Cuts.FirstOrDefault(c => c.End >= Length - 0.05);
+            if (endCut != null && _pos >= endCut.Start - 0.05) SeekTo(0);
             _player.SetPause(false);
         }
         SetPlaying(true);
@@ -573,11 +573,11 @@ internal sealed class EditTimeline : DockPanel, IDisposable
         // whose shape differs.
         _aspect = (double)_strip[0].Image.PixelWidth / Math.Max(1, _strip[0].Image.PixelHeight);
         var td = TileDur;
-        var h = StripH * _aspect;
+        var tileW = StripH * _aspect;
         foreach (var (k, mid) in VisibleTiles())
         {
             var nearest = _strip.MinBy(s => Math.Abs(s.At - mid));
-            var img = new Image { Source = nearest.Image, Width = h, Height = StripH, Stretch = Stretch.UniformToFill, Opacity = 0.9 };
+            var img = new Image { Source = nearest.Image, Width = tileW, Height = StripH, Stretch = Stretch.UniformToFill, Opacity = 0.9 };
             Canvas.SetLeft(img, X(k * td));
             Canvas.SetTop(img, RulerH);
             _thumbs.Children.Add(img);

@@ -109,15 +109,15 @@ sealed class EditVideoWindow : Window {
         Title = BaseTitle = $"Edit video — {Path.GetFileName(path)}";
 
         // As big as the work area allows, up to a limit.
-        const double Wide = 1400, Wider = 900;
+        const double Widest = 1400, Narrowest = 900;
         Rect area = SystemParameters.WorkArea;
         // The width is the work area minus 20, kept between 900 and 1400. For example, a 1200-wide
         // area gives min(1400, max(900, 1180)) = 1180, while a 700-wide area still gives 900.
         // Height follows the same rule with 640 and 940.
-        Width = Math.Min(Wide, Math.Max(Wider, area.Width - 20));
-        const double Tall = 940, Less = 640;
+        Width = Math.Min(Widest, Math.Max(Narrowest, area.Width - 20));
+        const double Tallest = 940, Shortest = 640;
         area = SystemParameters.WorkArea;
-        Height = Math.Min(Tall, Math.Max(Less, area.Height - 20));
+        Height = Math.Min(Tallest, Math.Max(Shortest, area.Height - 20));
         MinWidth = 780;
         MinHeight = 620;
         ShowInTaskbar = true;
@@ -461,7 +461,10 @@ sealed class EditVideoWindow : Window {
         _soundChanged = false;
     }
 
-    /// <summary>Saves the timeline to a new file, and says which was saved (or why not).</summary>
+    /// <summary>
+    /// Saves the timeline to a new file and returns the saved files, or null when it didn't run or
+    /// was cancelled.
+    /// </summary>
     internal Task<IReadOnlyList<string>> SaveAsync() => ((SavePage)Page(EditTab.Save)).SaveAsync();
 
     /// <summary>

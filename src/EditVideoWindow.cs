@@ -261,19 +261,19 @@ internal sealed class SavePage : EditPage
         _player.Pause();
         // Snapshots taken before the await: later changes neither alter what is rendered nor get
         // marked as saved.
-        var editTry = Host.Edit;
-        var soundTry = Host.SoundSettings;
+        var editToSave = Host.Edit;
+        var soundToSave = Host.SoundSettings;
         var name = Path.GetFileNameWithoutExtension(_path);
         var result = await _job.RunAsync("Saving", async (options, progress, ct) =>
         {
             // Takes the first free name in the job folder based on the source file's name.
             var output = EditJobPanel.FreeNames(_job.Folder, name, _ => "edited", 1)[0];
-            await Host.RenderAsync(editTry, soundTry, output, options, progress, ct);
+            await Host.RenderAsync(editToSave, soundToSave, output, options, progress, ct);
             return [output];
         });
         // A null result means the job didn't run or was cancelled, so the snapshot is not marked
         // saved.
-        if (result != null) Host.Saved(editTry);
+        if (result != null) Host.Saved(editToSave);
         // Refreshes the summary and CanRun against whatever the edit is now.
         EditChanged();
         return result;

@@ -1,9 +1,9 @@
 /*
  * Runs the collage editor window. It builds its whole interface in code, keeps one FreeCollage
- * model in _c, and draws that model onto a canvas at the collage's real pixel size, which a
+ * model in _collage, and draws that model onto a canvas at the collage's real pixel size, which a
  * Viewbox then scales to fit the window. Pointer, wheel, keyboard and toolbar actions change the
  * model's pieces directly. Each action then calls Place or Rebuild to redraw and Commit to record
- * the change. Undo and redo keep whole JSON snapshots of the model, so restoring one replaces _c
+ * the change. Undo and redo keep whole JSON snapshots of the model, so restoring one replaces _collage
  * with a new object. Saving writes the model itself, while exporting and printing render a JSON
  * copy of it.
  */
@@ -29,7 +29,7 @@ internal sealed class FreeCollageWindow : Window
     /// The model being edited. Undo, redo and loading replace it with a new instance, so pieces
     /// held elsewhere (_sel, _els keys) must be looked up again or rebuilt afterwards.
     /// </summary>
-    private FreeCollage _c = new();
+    private FreeCollage _collage = new();
     private string? _file;                 // the .mscollage this came from, if any
     /// <summary>
     /// Set by every recorded change and by undo or redo, and cleared only by a successful save. The
@@ -201,9 +201,9 @@ internal sealed class FreeCollageWindow : Window
         Tool("Photo shape", () => FitToPhoto(), "Make the frame the same shape as the photo (nothing cut off)", freeOnly: true);
         // Tidy and Scatter first switch to freeform, so their arrangement is not immediately
         // redone by a preset.
-        Tool("Tidy grid", () => { GoFree(); _c.ArrangeGrid(); Rebuild(); Commit(); });
+        Tool("Tidy grid", () => { GoFree(); _collage.ArrangeGrid(); Rebuild(); Commit(); });
         // The tick count seeds the scatter, so each click gives a different arrangement.
-        Tool("Scatter", () => { GoFree(); _c.ArrangeScatter(Environment.TickCount); Rebuild(); Commit(); },
+        Tool("Scatter", () => { GoFree(); _collage.ArrangeScatter(Environment.TickCount); Rebuild(); Commit(); },
             "Like prints dropped on a table — click again for another try");
         _undoBtn = ToolUi.Button("↶ Undo", () => Undo(), false);
         _undoBtn.Margin = new Thickness(12, 0, 4, 4);
@@ -272,7 +272,7 @@ internal sealed class FreeCollageWindow : Window
         // save that is cancelled or fails, keeps the window open.
         Closing += (_, e) =>
         {
-            if (!_dirty || _c.Pieces.Count == 0) return;
+            if (!_dirty || _collage.Pieces.Count == 0) return;
             var ask = MessageBox.Show(this, "Save this collage so you can change it later?", "Collage",
                 MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
             if (ask == MessageBoxResult.Cancel) { e.Cancel = true; return; }
@@ -287,45 +287,45 @@ internal sealed class FreeCollageWindow : Window
         {
             if (_loading) return;
             // Stored as the colour's string form.
-            _c.Background = ToolUi.ColourOf(_background).ToString();
+            _collage.Background = ToolUi.ColourOf(_background).ToString();
             Rebuild(); Commit();
         };
         _layout.SelectionChanged += (_, _) =>
         {
             if (_loading) return;
             // Math.Max guards against no selection (-1), falling back to the first layout.
-            _c.Layout = LayoutChoices[Math.Max(0, _layout.SelectedIndex)].Key;
-            _c.ArrangePreset();
+            _collage.Layout = LayoutChoices[Math.Max(0, _layout.SelectedIndex)].Key;
+            _collage.ArrangePreset();
             ShowMode();
             Rebuild(); Commit();
         };
         // Sliders show hundredths: Space between runs 0–5, giving a model spacing of 0 to 0.05.
         // Fast slider changes commit with settle, so one drag becomes one undo step.
-        _spacing.ValueChanged += (_, _) => { if (_loading) return; _c.Spacing = _spacing.Value / 100; _c.ArrangePreset(); Rebuild(); Commit(settle: true); };
-        _margin.ValueChanged += (_, _) => { if (_loading) return; _c.Margin = _margin.Value / 100; _c.ArrangePreset(); Rebuild(); Commit(settle: true); };
-        _title.TextChanged += (_, _) => { if (_loading) return; _c.Title = string.IsNullOrWhiteSpace(_title.Text) ? null : _title.Text; _c.ArrangePreset(); Rebuild(); Commit(settle: true); };
+        _spacing.ValueChanged += (_, _) => { if (_loading) return; _collage.Spacing = _spacing.Value / 100; _collage.ArrangePreset(); Rebuild(); Commit(settle: true); };
+        _margin.ValueChanged += (_, _) => { if (_loading) return; _collage.Margin = _margin.Value / 100; _collage.ArrangePreset(); Rebuild(); Commit(settle: true); };
+        _title.TextChanged += (_, _) => { if (_loading) return; _collage.Title = string.IsNullOrWhiteSpace(_title.Text) ? null : _title.Text; _collage.ArrangePreset(); Rebuild(); Commit(settle: true); };
         // Border and rounding do not move anything, so no rearrangement is needed, only a redraw.
-        _border.ValueChanged += (_, _) => { if (_loading) return; _c.Border = _border.Value / 100; Rebuild(); Commit(settle: true); };
-        _round.ValueChanged += (_, _) => { if (_loading) return; _c.Corners = _round.Value / 100; Rebuild(); Commit(settle: true); };
-        _shadow.Click += (_, _) => { if (_loading) return; _c.Shadow = _shadow.IsChecked == true; Rebuild(); Commit(); };
+        _border.ValueChanged += (_, _) => { if (_loading) return; _collage.Border = _border.Value / 100; Rebuild(); Commit(settle: true); };
+        _round.ValueChanged += (_, _) => { if (_loading) return; _collage.Corners = _round.Value / 100; Rebuild(); Commit(settle: true); };
+        _shadow.Click += (_, _) => { if (_loading) return; _collage.Shadow = _shadow.IsChecked == true; Rebuild(); Commit(); };
 
         // An opened collage keeps its own size, layout and settings; the pictures list is ignored
         // in that case.
-        if (start is not null) { _c = start; _file = file; }
+        if (start is not null) { _collage = start; _file = file; }
         else
         {
             // a fresh collage starts from something tidy that can then be changed
             SetSize(0, false);
-            _c.Layout = "Grid";
-            _c.Border = 0; _c.Shadow = false;
-            _c.Pieces.AddRange(pictures.Take(100).Select(p => new FreePiece { Path = p }));
-            _c.ArrangePreset();
+            _collage.Layout = "Grid";
+            _collage.Border = 0; _collage.Shadow = false;
+            _collage.Pieces.AddRange(pictures.Take(100).Select(p => new FreePiece { Path = p }));
+            _collage.ArrangePreset();
         }
         // Controls must reflect the model before the first Rebuild. _lastState must then match the
         // model, so the first real change becomes the first undo step.
         LoadControls();
         Rebuild();
-        _lastState = _c.ToJson();
+        _lastState = _collage.ToJson();
         UpdateButtons();
         Title = "Collage" + (_file is null ? "" : " — " + Path.GetFileNameWithoutExtension(_file));
     }
@@ -337,24 +337,24 @@ internal sealed class FreeCollageWindow : Window
         var s = Sizes[Math.Clamp(index, 0, Sizes.Length - 1)];
         int w = s.W, h = s.H;
         if (upright && w > h) (w, h) = (h, w);
-        _c.Width = w; _c.Height = h; _c.Dpi = s.Dpi;
+        _collage.Width = w; _collage.Height = h; _collage.Dpi = s.Dpi;
     }
 
     private void Resize()
     {
         // The old size is kept so freeform pieces can be mapped into the new one.
-        var oldW = _c.Width; var oldH = _c.Height;
+        var oldW = _collage.Width; var oldH = _collage.Height;
         SetSize(_size.SelectedIndex, _upright.IsChecked == true);
         // With a preset, the model simply re-lays everything out for the new size.
-        if (_c.Preset is not null) { _c.ArrangePreset(); Rebuild(); Commit(); return; }
+        if (_collage.Preset is not null) { _collage.ArrangePreset(); Rebuild(); Commit(); return; }
         // free photos keep their place, scaled to fit the new size
-        double scale = Math.Min((double)_c.Width / oldW, (double)_c.Height / oldH);
-        foreach (var p in _c.Pieces)
+        double scale = Math.Min((double)_collage.Width / oldW, (double)_collage.Height / oldH);
+        foreach (var p in _collage.Pieces)
         {
             var centre = p.Centre;
             p.W *= scale; p.H *= scale;
-            p.X = centre.X / oldW * _c.Width - p.W / 2;
-            p.Y = centre.Y / oldH * _c.Height - p.H / 2;
+            p.X = centre.X / oldW * _collage.Width - p.W / 2;
+            p.Y = centre.Y / oldH * _collage.Height - p.H / 2;
         }
         Rebuild(); Commit();
     }
@@ -366,19 +366,19 @@ internal sealed class FreeCollageWindow : Window
         _loading = true;
         // A size matches in either orientation. An unknown size falls back to the first entry for
         // display, but the model's own size is left unchanged.
-        var pick = Array.FindIndex(Sizes, s => (s.W == _c.Width && s.H == _c.Height) || (s.W == _c.Height && s.H == _c.Width));
+        var pick = Array.FindIndex(Sizes, s => (s.W == _collage.Width && s.H == _collage.Height) || (s.W == _collage.Height && s.H == _collage.Width));
         _size.SelectedIndex = Math.Max(0, pick);
-        _upright.IsChecked = _c.Height > _c.Width;
-        ToolUi.SelectColour(_background, _c.BackgroundColour);
-        _border.Value = _c.Border * 100;
-        _round.Value = _c.Corners * 100;
-        _shadow.IsChecked = _c.Shadow;
-        _layout.SelectedIndex = Math.Max(0, Array.FindIndex(LayoutChoices, l => l.Key == _c.Layout));
-        _spacing.Value = _c.Spacing * 100;
-        _margin.Value = _c.Margin * 100;
+        _upright.IsChecked = _collage.Height > _collage.Width;
+        ToolUi.SelectColour(_background, _collage.BackgroundColour);
+        _border.Value = _collage.Border * 100;
+        _round.Value = _collage.Corners * 100;
+        _shadow.IsChecked = _collage.Shadow;
+        _layout.SelectedIndex = Math.Max(0, Array.FindIndex(LayoutChoices, l => l.Key == _collage.Layout));
+        _spacing.Value = _collage.Spacing * 100;
+        _margin.Value = _collage.Margin * 100;
         // The title box is rewritten only when the text really differs, ignoring surrounding
         // spaces. This avoids resetting the caret while the user is typing.
-        if (_title.Text.Trim() != (_c.Title ?? "").Trim()) _title.Text = _c.Title ?? "";
+        if (_title.Text.Trim() != (_collage.Title ?? "").Trim()) _title.Text = _collage.Title ?? "";
         _loading = false;
         ShowMode();
     }
@@ -387,7 +387,7 @@ internal sealed class FreeCollageWindow : Window
     {
         // A null Preset means freeform. Spacing is disabled there because only preset layouts use
         // it.
-        bool free = _c.Preset is null;
+        bool free = _collage.Preset is null;
         foreach (var button in _freeOnly) button.IsEnabled = free;
         _spacing.IsEnabled = !free;
         _hint.Text = free
@@ -401,8 +401,8 @@ internal sealed class FreeCollageWindow : Window
         // Already freeform: nothing to do. Otherwise setting Layout to Free keeps every piece
         // where the preset put it. LoadControls then moves the combo to Freeform without its
         // handler rearranging anything.
-        if (_c.Preset is null) return;
-        _c.Layout = "Free";
+        if (_collage.Preset is null) return;
+        _collage.Layout = "Free";
         LoadControls();
     }
 
@@ -413,7 +413,7 @@ internal sealed class FreeCollageWindow : Window
 
     /// Adds only the pictures that are not in the collage yet.
     internal void AddMissing(IEnumerable<string> paths)
-        => AddPictures(paths.Where(p => !_c.Pieces.Any(x => string.Equals(x.Path, p, StringComparison.OrdinalIgnoreCase))), null);
+        => AddPictures(paths.Where(p => !_collage.Pieces.Any(x => string.Equals(x.Path, p, StringComparison.OrdinalIgnoreCase))), null);
 
     private BitmapSource? Thumb(string path)
     {
@@ -428,22 +428,22 @@ internal sealed class FreeCollageWindow : Window
     private void Rebuild()
     {
         // Every element is thrown away and recreated from the model. This is what makes it safe
-        // after _c has been replaced or pieces added, removed or reordered.
+        // after _collage has been replaced or pieces added, removed or reordered.
         _canvas.Children.Clear();
         _els.Clear();
-        _canvas.Width = _c.Width; _canvas.Height = _c.Height;
-        _overlay.Width = _c.Width; _overlay.Height = _c.Height;
-        _canvas.Background = new SolidColorBrush(_c.BackgroundColour);
+        _canvas.Width = _collage.Width; _canvas.Height = _collage.Height;
+        _overlay.Width = _collage.Width; _overlay.Height = _collage.Height;
+        _canvas.Background = new SolidColorBrush(_collage.BackgroundColour);
 
         // An empty TitleBox means there is no title to draw.
-        var titleBox = _c.TitleBox;
+        var titleBox = _collage.TitleBox;
         if (!titleBox.IsEmpty)
         {
             var title = new TextBlock
             {
-                Text = _c.Title!.Trim(), FontFamily = new FontFamily("Segoe UI"),
+                Text = _collage.Title!.Trim(), FontFamily = new FontFamily("Segoe UI"),
                 FontSize = titleBox.Height * 0.55, FontWeight = FontWeights.SemiBold,
-                Foreground = Sheets.Ink(_c.BackgroundColour), Width = titleBox.Width,
+                Foreground = Sheets.Ink(_collage.BackgroundColour), Width = titleBox.Width,
                 TextAlignment = TextAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis,
                 IsHitTestVisible = false,
             };
@@ -453,13 +453,13 @@ internal sealed class FreeCollageWindow : Window
 
         // Pieces are added in list order, so later ones draw on top; Restack and PieceAt rely on
         // this.
-        foreach (var p in _c.Pieces)
+        foreach (var p in _collage.Pieces)
         {
             var image = new Image { Source = Thumb(p.Path), Stretch = Stretch.Fill };
             RenderOptions.SetBitmapScalingMode(image, BitmapScalingMode.HighQuality);
             var clip = new Canvas { ClipToBounds = true, Children = { image } };
             var frame = new Border { Child = clip, Background = Brushes.White };
-            if (_c.Shadow) frame.Effect = new System.Windows.Media.Effects.DropShadowEffect
+            if (_collage.Shadow) frame.Effect = new System.Windows.Media.Effects.DropShadowEffect
             {
                 BlurRadius = 18, ShadowDepth = 6, Opacity = 0.45, Direction = 315,
             };
@@ -469,11 +469,11 @@ internal sealed class FreeCollageWindow : Window
         }
 
         // A selected piece that was removed, or that belongs to a replaced model, is dropped.
-        if (_sel is not null && !_c.Pieces.Contains(_sel)) _sel = null;
+        if (_sel is not null && !_collage.Pieces.Contains(_sel)) _sel = null;
         ShowSelection();
         // Inches are shown only for print sizes: 1800 × 1200 at 300 DPI reads as 6 × 4 in.
-        _status.Text = $"{_c.Pieces.Count} photo{(_c.Pieces.Count == 1 ? "" : "s")} · {_c.Width} × {_c.Height} pixels" +
-            (_c.Dpi > 96 ? $" ({(double)_c.Width / _c.Dpi:0.#} × {(double)_c.Height / _c.Dpi:0.#} in)" : "") +
+        _status.Text = $"{_collage.Pieces.Count} photo{(_collage.Pieces.Count == 1 ? "" : "s")} · {_collage.Width} × {_collage.Height} pixels" +
+            (_collage.Dpi > 96 ? $" ({(double)_collage.Width / _collage.Dpi:0.#} × {(double)_collage.Height / _collage.Dpi:0.#} in)" : "") +
             (_file is null ? "" : " · " + Path.GetFileName(_file));
     }
 
@@ -485,8 +485,8 @@ internal sealed class FreeCollageWindow : Window
         if (!_els.TryGetValue(p, out var v)) return;
         // Border and rounding are fractions of the shorter side. For a 400 × 300 frame with Border
         // 0.04 and Corners 0.1, that gives a 12 px border and 30 px corner radius.
-        double imageSize = Math.Min(p.W, p.H);
-        double border = _c.Border * imageSize, round = _c.Corners * imageSize;
+        double shorterSide = Math.Min(p.W, p.H);
+        double border = _collage.Border * shorterSide, round = _collage.Corners * shorterSide;
         // At least 2 px, so a degenerate piece still has a size.
         v.el.Width = Math.Max(2, p.W); v.el.Height = Math.Max(2, p.H);
         v.el.Padding = new Thickness(border);
@@ -523,7 +523,7 @@ internal sealed class FreeCollageWindow : Window
     /// sizes are still finite.
     /// </summary>
     private double Scale => _canvas.ActualWidth > 0 && _view.ActualWidth > 0
-        ? Math.Min(_view.ActualWidth / _c.Width, _view.ActualHeight / _c.Height)
+        ? Math.Min(_view.ActualWidth / _collage.Width, _view.ActualHeight / _collage.Height)
         : 0.3;
 
     /// Handles and the selection mark are measured in real pixels, so they stay the
@@ -534,7 +534,7 @@ internal sealed class FreeCollageWindow : Window
         // In a preset layout only the dashed box shows, because handles do nothing there. With no
         // selection, every mark is hidden.
         foreach (var s in _overlay.Children.OfType<System.Windows.Shapes.Shape>())
-            s.Visibility = any && (_c.Preset is null || s == _selBox) ? Visibility.Visible : Visibility.Collapsed;
+            s.Visibility = any && (_collage.Preset is null || s == _selBox) ? Visibility.Visible : Visibility.Collapsed;
         if (_sel is not { } p) return;
         // One screen pixel measured in collage pixels. If a 3000-wide collage is shown 1000 wide,
         // px is 3, so a stroke of 2 × px looks 2 px thick.
@@ -601,28 +601,28 @@ internal sealed class FreeCollageWindow : Window
     /// <summary>
     /// Several pieces can overlap a point; the last one in the list is drawn on top, so it wins.
     /// </summary>
-    private FreePiece? PieceAt(Point at) => _c.Pieces.LastOrDefault(p => Hits(p, at));   // last one is on top
+    private FreePiece? PieceAt(Point at) => _collage.Pieces.LastOrDefault(p => Hits(p, at));   // last one is on top
 
     // ---- pointer ----
 
     private void Canvas_Down(object sender, MouseButtonEventArgs e)
     {
         var at = e.GetPosition(_canvas);
-        // The grab radius is 10 screen pixels, slightly smaller than the drawn handles, and the
+        // The grab radius is 10 screen pixels, a bit larger than the drawn handles, and the
         // round handle gets 1.2 times that.
         double px = 1 / Math.Max(0.01, Scale);
         double grab = 10 * px;
         // Takes keyboard focus from any text box, so arrow keys and Delete reach Keys afterwards.
         Focus();
-        var shape = _sel;
+        var selected = _sel;
         // The selected photo's handles are checked before any photo. A handle lying over another
         // photo therefore still grabs the handle.
-        if (shape is not null && !_swapping)
+        if (selected is not null && !_swapping)
         {           // handles of the photo already chosen (freeform only)
-            if (_c.Preset is null)
+            if (_collage.Preset is null)
             {
-                if ((at - RotHandlePoint(shape, px)).Length <= grab * 1.2) { BeginDrag(Drag.Rotate, at); return; }
-                var corners = CornerPoints(shape);
+                if ((at - RotHandlePoint(selected, px)).Length <= grab * 1.2) { BeginDrag(Drag.Rotate, at); return; }
+                var corners = CornerPoints(selected);
                 for (int i = 0; i < 4; i++)
                     if ((at - corners[i]).Length <= grab) { _corner = i; BeginDrag(Drag.Resize, at); return; }
             }
@@ -650,7 +650,7 @@ internal sealed class FreeCollageWindow : Window
         _before = _sel?.Copy();
         // In a preset layout the dragged photo is raised above its neighbours while it moves. The
         // next Rebuild recreates the elements at the normal stacking.
-        if (_c.Preset is not null && _sel is { } p && _els.TryGetValue(p, out var v))
+        if (_collage.Preset is not null && _sel is { } p && _els.TryGetValue(p, out var v))
             Panel.SetZIndex(v.el, 1);
         // Capturing keeps move and up events coming even when the pointer leaves the canvas
         // mid-drag.
@@ -693,7 +693,7 @@ internal sealed class FreeCollageWindow : Window
                 var local = Turn(new Point(drag.X, drag.Y), -b.Angle);     // into the photo's own frame
                 // Neither side can shrink below 3% of the collage's shorter side, which is 60 px
                 // on a 3000 × 2000 collage.
-                double minPx = Math.Min(_c.Width, _c.Height) * 0.03;
+                double minPx = Math.Min(_collage.Width, _collage.Height) * 0.03;
                 double w = Math.Max(minPx, b.W + dx * local.X), h = Math.Max(minPx, b.H + dy * local.Y);
                 // how far each way the opposite corner sits from the picture's straight centre
                 var anchor = Turn(new Point(-dx * b.W / 2, -dy * b.H / 2), b.Angle);
@@ -736,7 +736,7 @@ internal sealed class FreeCollageWindow : Window
         if (_swapping) c = Cursors.Hand;
         else
         {
-            if (_c.Preset is null && _sel is { } s)
+            if (_collage.Preset is null && _sel is { } s)
             {
                 // Checked in the same order as Canvas_Down, so the cursor shows what a press would
                 // grab.
@@ -769,11 +769,11 @@ internal sealed class FreeCollageWindow : Window
     private void DropInPlace(Point at)
     {
         // In freeform a drop just leaves the photo where it was dragged.
-        if (_c.Preset is null || _sel is not { } moving) return;
+        if (_collage.Preset is null || _sel is not { } moving) return;
         // Looks for the topmost other photo under the release point, before ArrangePreset moves
         // anything.
-        var under = _c.Pieces.LastOrDefault(p => !ReferenceEquals(p, moving) && Hits(p, at));
-        _c.ArrangePreset();     // cell order first, so the photo you dropped it on is correct
+        var under = _collage.Pieces.LastOrDefault(p => !ReferenceEquals(p, moving) && Hits(p, at));
+        _collage.ArrangePreset();     // cell order first, so the photo you dropped it on is correct
         // Dropped on nothing: the dragged photo just snaps back into its own cell.
         if (under is null) { Rebuild(); return; }
         // The selection follows the dropped picture into the photo it landed on, since Swap trades
@@ -796,7 +796,7 @@ internal sealed class FreeCollageWindow : Window
         // Marking it handled stops the wheel from also scrolling anything around the canvas.
         e.Handled = true;
         _sel = p;
-        if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control) && _c.Preset is null)
+        if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control) && _collage.Preset is null)
         {
             // Ctrl in freeform turns by 1° per notch, in the wheel's direction.
             p.Angle = Math.Round(p.Angle + Math.Sign(e.Delta), 1);
@@ -823,7 +823,7 @@ internal sealed class FreeCollageWindow : Window
         if (e.Key == Key.Escape && _swapping) { EndSwap(); e.Handled = true; return; }
         if (_sel is not { } p) return;
         // with a preset layout only Delete works on the chosen photo
-        if (_c.Preset is not null && e.Key != Key.Delete) return;
+        if (_collage.Preset is not null && e.Key != Key.Delete) return;
         // Arrows nudge 5 collage pixels, or 50 with Shift.
         double step = mods.HasFlag(ModifierKeys.Shift) ? 50 : 5;
         switch (e.Key)
@@ -864,19 +864,19 @@ internal sealed class FreeCollageWindow : Window
     private void RemoveSelected()
     {
         if (_sel is not { } p) return;
-        _c.Pieces.Remove(p); _sel = null;
+        _collage.Pieces.Remove(p); _sel = null;
         // Re-running a preset closes the gap left by the removed photo; in freeform this has no
         // visible effect on the rest.
-        _c.ArrangePreset(); Rebuild(); Commit();
+        _collage.ArrangePreset(); Rebuild(); Commit();
     }
 
     private void Restack(bool front)
     {
         if (_sel is not { } p) { _status.Text = "Click a photo first."; return; }
-        _c.Pieces.Remove(p);
+        _collage.Pieces.Remove(p);
         // The list is the stacking order, so reordering it is all restacking needs.
-        if (front) _c.Pieces.Add(p);        // list is drawn in order, so last is on top
-        else _c.Pieces.Insert(0, p);        // ...and first is under everything else
+        if (front) _collage.Pieces.Add(p);        // list is drawn in order, so last is on top
+        else _collage.Pieces.Insert(0, p);        // ...and first is under everything else
         Rebuild(); Commit();
     }
 
@@ -943,27 +943,27 @@ internal sealed class FreeCollageWindow : Window
         if (added.Count == 0) return;
         var rnd = new Random();
         // New photos are sized within 40% of the shorter side: 800 px on a 3000 × 2000 collage.
-        double spread = Math.Min(_c.Width, _c.Height) * 0.4;
+        double spread = Math.Min(_collage.Width, _collage.Height) * 0.4;
         foreach (var (path, i) in added.Select((p, i) => (p, i)))
         {
             var size = FreeCollage.BoxFor(path, spread);
             // Without a drop point each picture lands near the middle, within 30% of each
             // dimension.
-            var drop = at ?? new Point(_c.Width / 2 + (rnd.NextDouble() - 0.5) * _c.Width * 0.3,
-                                        _c.Height / 2 + (rnd.NextDouble() - 0.5) * _c.Height * 0.3);
+            var drop = at ?? new Point(_collage.Width / 2 + (rnd.NextDouble() - 0.5) * _collage.Width * 0.3,
+                                        _collage.Height / 2 + (rnd.NextDouble() - 0.5) * _collage.Height * 0.3);
             var piece = new FreePiece
             {
                 Path = path, W = size.Width, H = size.Height,
                 X = drop.X - size.Width / 2 + i * spread * 0.08,
                 Y = drop.Y - size.Height / 2 + i * spread * 0.08,
             };
-            _c.Pieces.Add(piece);
+            _collage.Pieces.Add(piece);
             // The last picture added ends up selected.
             _sel = piece;
         }
         // In a preset layout the new photos are then laid out into cells, overriding the positions
         // just chosen.
-        _c.ArrangePreset();
+        _collage.ArrangePreset();
         Rebuild(); Commit();
     }
 
@@ -983,7 +983,7 @@ internal sealed class FreeCollageWindow : Window
         }
         // A direct commit stops any pending settle, as it records that change too.
         _settle.Stop();
-        var now = _c.ToJson();
+        var now = _collage.ToJson();
         // Compares whole JSON snapshots, so changes that leave the model as it was add no step.
         if (now == _lastState) return;
         _undo.Add(_lastState);
@@ -1012,9 +1012,9 @@ internal sealed class FreeCollageWindow : Window
         _lastState = from[^1]; from.RemoveAt(from.Count - 1);
         // The model object is replaced below, so the selection is carried over by its position in
         // the list, and dropped if that position no longer exists.
-        int selected = _sel is null ? -1 : _c.Pieces.IndexOf(_sel);
-        _c = FreeCollage.FromJson(_lastState);
-        _sel = selected >= 0 && selected < _c.Pieces.Count ? _c.Pieces[selected] : null;
+        int selected = _sel is null ? -1 : _collage.Pieces.IndexOf(_sel);
+        _collage = FreeCollage.FromJson(_lastState);
+        _sel = selected >= 0 && selected < _collage.Pieces.Count ? _collage.Pieces[selected] : null;
         // LoadControls sets its guard flag, so updating the controls to the restored values does
         // not commit again.
         LoadControls(); Rebuild();
@@ -1034,7 +1034,7 @@ internal sealed class FreeCollageWindow : Window
 
     private bool SaveCollage(bool sameFile)
     {
-        // Records any settling change, though saving writes _c directly either way.
+        // Records any settling change, though saving writes _collage directly either way.
         Commit(settle: false);
         // sameFile asks to overwrite the known file; a new collage still opens the dialog.
         var path = sameFile ? _file : null;
@@ -1054,7 +1054,7 @@ internal sealed class FreeCollageWindow : Window
         }
         try
         {
-            _c.SaveTo(path);
+            _collage.SaveTo(path);
             _file = path; _dirty = false;
             Title = "Collage — " + Path.GetFileNameWithoutExtension(path);
             _status.Text = "Saved " + Path.GetFileName(path) + " — open it again with “Open a collage…”. It refers to your photos where they are now.";
@@ -1075,7 +1075,7 @@ internal sealed class FreeCollageWindow : Window
         if (dialog.ShowDialog(this) != true) return;
         // Opens the file in a new window. This window is closed only when that succeeds and this
         // one has no photos.
-        if (Open(_main, _data, dialog.FileName, owner: this) is not null && _c.Pieces.Count == 0)
+        if (Open(_main, _data, dialog.FileName, owner: this) is not null && _collage.Pieces.Count == 0)
             Close();
     }
 
@@ -1108,7 +1108,7 @@ internal sealed class FreeCollageWindow : Window
 
     private async void SavePicture()
     {
-        if (_c.Pieces.Count == 0) { _status.Text = "Add some photos first."; return; }
+        if (_collage.Pieces.Count == 0) { _status.Text = "Add some photos first."; return; }
         try { Directory.CreateDirectory(Folder); } catch { }
         var dialog = new SaveFileDialog
         {
@@ -1133,7 +1133,7 @@ internal sealed class FreeCollageWindow : Window
     {
         // A JSON round trip gives an independent copy, so edits made while rendering cannot reach
         // it.
-        var copy = FreeCollage.FromJson(_c.ToJson());
+        var copy = FreeCollage.FromJson(_collage.ToJson());
         _status.Text = "Drawing the collage…";
         try
         {
@@ -1150,7 +1150,7 @@ internal sealed class FreeCollageWindow : Window
 
     private async void Print()
     {
-        if (_c.Pieces.Count == 0) { _status.Text = "Add some photos first."; return; }
+        if (_collage.Pieces.Count == 0) { _status.Text = "Add some photos first."; return; }
         // A timestamped name in the temp folder, so repeated prints do not overwrite each other.
         var temp = Path.Combine(Path.GetTempPath(), $"calvaVex collage {DateTime.Now:yyyyMMdd-HHmmss}.png");
         await RenderTo(temp);

@@ -226,7 +226,7 @@ internal sealed class StageView : FrameworkElement
                 var px = new byte[4];
                 // Bgr32 stores blue, green, red and an unused byte, so colour is rebuilt from
                 // bytes 2, 1 and 0.
-                _bmp.CopyPixels(new Int32Rect(x, y, 1, 1), px, 4, 0);   // BGRA
+                _bmp.CopyPixels(new Int32Rect(x, y, 1, 1), px, 4, 0);   // BGRx
                 ColourPicked?.Invoke(Color.FromRgb(px[2], px[1], px[0]));
             }
             e.Handled = true;

@@ -45,7 +45,7 @@ internal sealed class TimelineView : FrameworkElement
     private static readonly Brush Grid = Frozen(Color.FromRgb(58, 58, 60));
     private static readonly Brush TextBrush = Frozen(Color.FromRgb(232, 232, 232));
     private static readonly Brush Dim = Frozen(Color.FromRgb(154, 154, 154));
-    private static readonly Brush Playhead_ = Frozen(Color.FromRgb(255, 90, 78));
+    private static readonly Brush PlayheadBrush = Frozen(Color.FromRgb(255, 90, 78));
     private static readonly Brush SnapLine = Frozen(Color.FromRgb(255, 208, 64));
     private static readonly Brush Shade = Frozen(Color.FromArgb(128, 0, 0, 0));
     private static readonly Brush DropBrush = Frozen(Color.FromArgb(80, 58, 141, 222));
@@ -314,7 +314,7 @@ internal sealed class TimelineView : FrameworkElement
                 dc.DrawRectangle(DropBrush, null, new Rect(HeaderW, row + 1, Math.Max(0, w - HeaderW), rh - 2));
 
             // Each track in its own clip: a long clip's text trimmed by one would
-            // otherwise run over the plus buttons of the neighbouring row.
+            // otherwise draw over the neighbouring row or the track header.
             dc.PushClip(new RectangleGeometry(new Rect(HeaderW, row, Math.Max(0, w - HeaderW), rh)));
             foreach (var clip in t.Clips)
             {
@@ -330,7 +330,7 @@ internal sealed class TimelineView : FrameworkElement
             // The name starts right after the fold arrow and is trimmed to HeaderW - 92 px,
             // leaving room for the buttons; hidden or muted tracks get dim text.
             var fold = FoldButton(row, rh);
-            dc.DrawText(Text(t.Collapsed ? GlyphRight : GlyphDown, 10, Dim, dpi, 0, FluentIcons), new Point(fold.Left + 4, fold.Top + 5));
+            dc.DrawText(Text(t.Collapsed ? GlyphRight : GlyphDown, 10, Dim, dpi, 0, IconFont), new Point(fold.Left + 4, fold.Top + 5));
             dc.DrawText(Text(t.Name, t.Collapsed ? 11 : 12, t.Hidden || t.Muted ? Dim : TextBrush, dpi, HeaderW - 92), new Point(fold.Right + 2, row + rh / 2 - 9));
             // The header of the row being dragged is tinted once the drag has moved.
             if (_trackDrag == t.Id && _moved)
@@ -339,7 +339,7 @@ internal sealed class TimelineView : FrameworkElement
             foreach (var (glyph, lit, _) in HeaderButtons(t))
             {
                 var b = HeaderButton(t, glyph, row);
-                dc.DrawText(Text(glyph, 13, lit ? Dim : TextBrush, dpi, 0, FluentIcons), new Point(b.Left + 4, b.Top + 4));
+                dc.DrawText(Text(glyph, 13, lit ? Dim : TextBrush, dpi, 0, IconFont), new Point(b.Left + 4, b.Top + 4));
             }
             row += rh;
         }
@@ -368,7 +368,7 @@ internal sealed class TimelineView : FrameworkElement
                 g.LineTo(new Point(px + 6, 0), true, false);
                 g.LineTo(new Point(px, 9), true, false);
             }
-            dc.DrawGeometry(Playhead_, null, marker);
+            dc.DrawGeometry(PlayheadBrush, null, marker);
         }
 
         // The band is drawn last so it sits over clips and playhead.
@@ -439,8 +439,8 @@ internal sealed class TimelineView : FrameworkElement
         // Uses the longer of the picture and sound fade; a 0.5 s fade at 60 px/s is a 30 px
         // triangle, and triangles under 1 px are skipped.
         double fin = Math.Max(c.FadeIn, c.SoundFadeIn) * Zoom, fout = Math.Max(c.FadeOut, c.SoundFadeOut) * Zoom;
-        if (fin > 1) dc.DrawGeometry(fade, null, Triangle(new Point(r.Left, r.Top), new Point(r.Left + fin, r.Top), new Point(r.Left, r.Bottom)));
-        if (fout > 1) dc.DrawGeometry(fade, null, Triangle(new Point(r.Right, r.Top), new Point(r.Right - fout, r.Top), new Point(r.Right, r.Bottom)));
+        if (fin > 1) dc.DrawGeometry(fade, null, Polygon(new Point(r.Left, r.Top), new Point(r.Left + fin, r.Top), new Point(r.Left, r.Bottom)));
+        if (fout > 1) dc.DrawGeometry(fade, null, Polygon(new Point(r.Right, r.Top), new Point(r.Right - fout, r.Top), new Point(r.Right, r.Bottom)));
         // Ends the body clip, so the transition plates below may reach past the clip's own edges.
         dc.Pop();
 
@@ -476,7 +476,7 @@ internal sealed class TimelineView : FrameworkElement
             // above the bottom.
             double x = r.Left + m.At * Zoom, y = r.Bottom - 7;
             dc.DrawGeometry(Frozen(Color.FromRgb(255, 208, 64)), EdgePen,
-                Triangle(new Point(x, y - 5), new Point(x + 5, y), new Point(x, y + 5), new Point(x - 5, y)));
+                Polygon(new Point(x, y - 5), new Point(x + 5, y), new Point(x, y + 5), new Point(x - 5, y)));
         }
 
         // The outline comes last so it sits over plates and marks.
@@ -503,7 +503,7 @@ internal sealed class TimelineView : FrameworkElement
                 // One vertical stroke every 2 px across the visible part; the peak index is the
                 // source time there times 50, so 3.2 s of source reads peaks[160]. Indexes outside
                 // the array are skipped.
-                int i = (int)(c.SourceAt(c.Start + (x - r.Left) / Zoom) * 50);
+                int i = (int)(c.SourceAt(c.Start + (x - r.Left) / Zoom) * Waves.PerSecond);
                 if (i < 0 || i >= peaks.Length) continue;
                 // Volume scales the stroke, capped at 2.
                 double v = peaks[i] * amp * Math.Min(2, c.Volume);
@@ -519,7 +519,7 @@ internal sealed class TimelineView : FrameworkElement
     /// Builds a filled, closed polygon from any number of points, at least one; used for the fade
     /// triangles and the four-point motion diamond.
     /// </summary>
-    private static Geometry Triangle(params Point[] pts)
+    private static Geometry Polygon(params Point[] pts)
     {
         var g = new StreamGeometry();
         using (var ctx = g.Open())
@@ -532,7 +532,7 @@ internal sealed class TimelineView : FrameworkElement
     }
 
     /// <summary>The icon font the header controls are drawn with.</summary>
-    private const string FluentIcons = "Segoe MDL2 Assets";
+    private const string IconFont = "Segoe MDL2 Assets";
     private const string GlyphRight = "\uE76C";   // ChevronRight
     private const string GlyphDown = "\uE70D";    // ChevronDown
 
@@ -850,8 +850,7 @@ internal sealed class TimelineView : FrameworkElement
         // nothing.
         if (_drag == Drag.Track && _moved)
         {
-            var at = e.GetPosition(this);
-            DropTrack(at.Y);
+            DropTrack(e.GetPosition(this).Y);
         }
         _trackDrag = null;
         if (_drag == Drag.Track) Cursor = null;
