@@ -25,7 +25,7 @@ internal sealed class GifPage : EditPage
     private readonly AppData _data;
     private readonly TextBox _from = ToolUi.Number(0, 80), _to = ToolUi.Number(5, 80);
     /// <summary>
-    /// Width_ and Fps parse these item strings directly, so every item must stay a plain integer;
+    /// GifWidth and Fps parse these item strings directly, so every item must stay a plain integer;
     /// the defaults are 480 px, 15 frames a second and normal speed.
     /// </summary>
     private readonly ComboBox _width = ToolUi.Combo(["320", "480", "640", "800", "1080"], 1),
@@ -170,7 +170,7 @@ internal sealed class GifPage : EditPage
             ? TimeSpan.FromSeconds(secs) : null;
     }
 
-    private int Width_ => int.Parse((string)_width.SelectedItem);
+    private int GifWidth => int.Parse((string)_width.SelectedItem);
     private int Fps => int.Parse((string)_fps.SelectedItem);
     /// <summary>
     /// Index 1 doubles the speed and index 2 halves it; anything else is normal speed.
@@ -191,7 +191,7 @@ internal sealed class GifPage : EditPage
         // Frames are the span times fps divided by speed, rounded up, then doubled for boomerang.
         // For example, 5 s at 15 fps with 2× faster gives ceil(37.5) = 38, or 76 with boomerang.
         var frames = (int)Math.Ceiling(len * Fps / Speed) * (_bounce.IsChecked == true ? 2 : 1);
-        var w = Width_;
+        var w = GifWidth;
         // Height assumes a 16:9 picture, since the real frame size is only known after reading.
         var h = w * 9 / 16.0;
         // Very rough: the colour table leaves little to compress on most footage.
@@ -228,7 +228,7 @@ internal sealed class GifPage : EditPage
 
         // Settings are copied here because the worker thread must not read the controls.
         var video = _path;
-        var width = Width_; var fps = Fps; var speed = Speed;
+        var width = GifWidth; var fps = Fps; var speed = Speed;
         var dither = _dither.IsChecked == true; var bounce = _bounce.IsChecked == true;
 
         _cts = new CancellationTokenSource();

@@ -28,9 +28,8 @@ internal sealed class ImageToolWindow : Window
     readonly MediaList _list;
 
     /// <summary>
-    /// The entries are in the same order as the Mode enum. The selected index is cast to Mode
-    /// throughout, and a few places compare it to raw numbers (4 for Print size, 6 for Aim for a
-    /// file size), so adding or reordering entries has to keep all three in step.
+    /// The entries are in the same order as the Mode enum, and the selected index is cast to Mode
+    /// throughout, so adding or reordering entries has to keep the two in step.
     /// </summary>
     readonly ComboBox _mode = ToolUi.Combo(["Keep the size", "Width × height (pixels)", "Longest side",
                               "Percent", "Print size", "Web and social", "Aim for a file size"], 1);
@@ -811,7 +810,7 @@ internal sealed class ImageToolWindow : Window
         if (_shown is not { } cur) return;
         // If the shown picture is part of the selection the whole selection turns; otherwise only
         // the shown one does.
-        var targets = _list.Selected.Contains(cur) ? (IReadOnlyList<MediaItem>)_list.Selected : [cur];
+        var targets = _list.Selected.Contains(cur) ? _list.Selected : [cur];
         foreach (var item in targets)
         {
             item.Turn = (item.Turn + degrees) % 360;
@@ -858,8 +857,7 @@ internal sealed class ImageToolWindow : Window
         {
             var (sw, sh, cw, ch) = SizeOf(item);
             var plan = PlanFor(cw, ch);
-            // Index 6 is Aim for a file size.
-            string extra = _mode.SelectedIndex == 6 ? $" (at most {ToolUi.Read(_kb, 500):0} KB)" : "";
+            string extra = (Mode)_mode.SelectedIndex == Mode.FileSize ? $" (at most {ToolUi.Read(_kb, 500):0} KB)" : "";
             _preview.Text = $"{item.Name}:  {sw} × {sh}{(item.Crop == null ? "" : $"  →  cropped to {cw} × {ch}")}  →  {plan.W} × {plan.H} pixels{extra}" +
                             (plan.Note.Length > 0 ? "\n" + plan.Note : "") +
                             (plan.Kind == Kind.Crop ? "\nThe edges are cropped to fit the shape." : plan.Kind == Kind.Pad ? "\nWhite borders fill the rest." : "");
@@ -891,13 +889,12 @@ internal sealed class ImageToolWindow : Window
         string? folder = _folder;
         // One frozen plan per picture, measured up front on the UI thread; the background
         // save then reads only these, never a control.
-        Func<int, int, Plan> planFor = PlanFor;
         // Keyed by path ignoring case. A picture whose size can't be read has no entry and is
         // counted as failed in the loop.
         var snapshot = new Dictionary<string, Plan>(StringComparer.OrdinalIgnoreCase);
         foreach (var item in items)
         {
-            try { var (_, _, w, h) = SizeOf(item); snapshot[item.Path] = planFor(w, h); }
+            try { var (_, _, w, h) = SizeOf(item); snapshot[item.Path] = PlanFor(w, h); }
             catch { /* A picture that can't be read is skipped and reported below. */ }
             // Results from an earlier run are cleared before this one starts.
             item.Status = "";
@@ -1050,7 +1047,7 @@ internal sealed class ImageToolWindow : Window
         for (int round = 0; round < 10; round++)
         {
             // Binary search over JPEG quality 35..95 for the highest that fits: 65 first, then 80
-            // or 50, and so on, about six trial encodes per round.
+            // or 49, and so on, about six trial encodes per round.
             int low = 35, high = 95, best = -1;
             while (low <= high)
             {
@@ -1153,9 +1150,8 @@ internal sealed class ImageToolWindow : Window
         var center = item.FrameCenter ?? Anchor;
         double zoom = item.FrameCenter == null ? 1 : item.FrameZoom;
         _framingAspect = (double)plan.W / plan.H; _framingLook = look;
-        // Index 4 is Print size; the guide is looked up by the print size's name, and only when
-        // that size crops.
-        _framing.Guide = _mode.SelectedIndex == 4 && look == FramingView.Look.Crop   // "Print size" by name
+        // The guide is looked up by the print size's name, and only when that size crops.
+        _framing.Guide = (Mode)_mode.SelectedIndex == Mode.Print && look == FramingView.Look.Crop
             ? IdGuide.For(PrintSizes[Math.Max(0, _print.SelectedIndex)].Name) : null;
         _framing.Show(_bmp, _framingAspect, look, center, zoom);
         // The decoration editor loads only when the shown item changes, not on every redraw;
@@ -1284,7 +1280,7 @@ internal sealed class ImageToolWindow : Window
         (double w, double h)? start = null;
         // In Print size mode the first picture's plan gives the page in inches, e.g. 1800 × 1200
         // at 300 DPI is 6 × 4.
-        if (_mode.SelectedIndex == 4 && CurrentPlan(_list.Items[0], out _, out _) is { Dpi: > 0 } plan)
+        if ((Mode)_mode.SelectedIndex == Mode.Print && CurrentPlan(_list.Items[0], out _, out _) is { Dpi: > 0 } plan)
             start = (plan.W / plan.Dpi, plan.H / plan.Dpi);
         new PrintWindow(this, items, start).Show();
     }
@@ -1337,19 +1333,19 @@ internal sealed class ImageToolWindow : Window
     /// to match its landscape / portrait way.</summary>
     double? CropRatio()
     {
-        var label = CropShapes[Math.Max(0, _cropShape.SelectedIndex)].Value;
+        var ratio = CropShapes[Math.Max(0, _cropShape.SelectedIndex)].Value;
         // A picture that can't be measured also gives no ratio.
-        if (label == 0 || _shown is not { } item) return null;
+        if (ratio == 0 || _shown is not { } item) return null;
         double r;
         try { var (w, h, _, _) = SizeOf(item); r = w / (double)h; }
         catch { return null; }
         // Same shape as the picture uses long side over short; the portrait test below turns it
         // back.
-        if (label < 0) label = Math.Max(r, 1 / r);
+        if (ratio < 0) ratio = Math.Max(r, 1 / r);
         // Example: a 6000 × 4000 picture (r = 1.5) with Square gives 1 / 1.5 ≈ 0.67, against the
         // picture's own shape, so the box is square in pixels. A 4000 × 6000 portrait with 4 : 3
         // flips to 0.75 and gives 0.75 / 0.67 = 1.125.
-        return (r < 1 != _cropFlipped ? 1 / label : label) / r;
+        return (r < 1 != _cropFlipped ? 1 / ratio : ratio) / r;
     }
 
     /// <summary>Reshapes the crop to the chosen ratio, keeping the most of the current crop that fits.</summary>

@@ -79,9 +79,9 @@ sealed class JoinEditorWindow : Window
         DockPanel.SetDock(intro, Dock.Top);
         root.Children.Add(intro);
 
-        var rbottom = new StackPanel();
-        DockPanel.SetDock(rbottom, Dock.Bottom);
-        rbottom.Children.Add(_total);
+        var bottom = new StackPanel();
+        DockPanel.SetDock(bottom, Dock.Bottom);
+        bottom.Children.Add(_total);
         // The video's file name — starts on the first clip's title with " joined" added.
         var namebar = new DockPanel { Margin = new Thickness(0, 10, 0, 0) };
         var extension = new TextBlock { Text = " .mp4", Foreground = EditJobPanel.Grey, VerticalAlignment = VerticalAlignment.Center };
@@ -90,7 +90,7 @@ sealed class JoinEditorWindow : Window
         namebar.Children.Add(new TextBlock { Text = "New file name  ", Foreground = EditJobPanel.Grey, VerticalAlignment = VerticalAlignment.Center });
         namebar.Children.Add(_name);
         _name.TextChanged += (_, _) => { if (_name.IsKeyboardFocused) _nameTouched = true; };
-        rbottom.Children.Add(namebar);
+        bottom.Children.Add(namebar);
 
         // What happens between two clips, and how long pictures show.
         var between = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
@@ -107,7 +107,7 @@ sealed class JoinEditorWindow : Window
         {
             // A straight cut (index 0) has no length, so the length box is only usable for the
             // other transitions.
-            _transitionLength.IsEnabled = _transition.SelectedIndex > 0;
+            _transitionLength.IsEnabled = Transition != TransitionKind.None;
             Changed();
         };
         _transitionLength.IsEnabled = false;
@@ -133,13 +133,13 @@ sealed class JoinEditorWindow : Window
             Changed();
         };
         between.Children.Add(_stillLength);
-        rbottom.Children.Add(between);
+        bottom.Children.Add(between);
 
         _job = new EditJobPanel(this, main, Environment.GetFolderPath(Environment.SpecialFolder.MyVideos));
         // The returned task is discarded; JoinAsync reports its own problems in message boxes.
         _job.ActionClicked += () => _ = JoinAsync();
-        rbottom.Children.Add(_job);
-        root.Children.Add(rbottom);
+        bottom.Children.Add(_job);
+        root.Children.Add(bottom);
 
         // The buttons beside the clip list, to the right.
         Button Side(string text, Action a)
@@ -327,7 +327,7 @@ sealed class JoinEditorWindow : Window
         var total = _clips.ToList().Where(c => c.Length > TimeSpan.Zero).Sum(c => c.Length.Ticks);
         // A crossfade or slide lays each clip over its neighbour, so the
         // film is shorter than the clips added up.
-        if (_transition is { SelectedIndex: 2 or 3 } && _clips.Count > 1)
+        if (Transition is TransitionKind.Crossfade or TransitionKind.Slide && _clips.Count > 1)
             total -= (_clips.Count - 1) * TransitionLength.Ticks;
         _total.Text = _clips.Count == 0
             ? ""

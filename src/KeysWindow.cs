@@ -146,7 +146,7 @@ internal sealed class KeysWindow : Window
 
         var row = new DockPanel { Margin = new Thickness(0, 1, 0, 1) };
 
-        var key = new Button
+        var keyButton = new Button
         {
             Content = KeyCommands.Show(current),
             MinWidth = 150,
@@ -156,11 +156,11 @@ internal sealed class KeysWindow : Window
             FontWeight = changed ? FontWeights.SemiBold : FontWeights.Normal,
             ToolTip = changed ? "Your key (usually " + KeyCommands.Show(c.Default) + ") — click to change" : "Click to change"
         };
-        if (changed) key.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(127, 200, 255));
+        if (changed) keyButton.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(127, 200, 255));
         // The click passes this row's button so StartCapture can change its text while it waits.
-        key.Click += (_, _) => StartCapture(c, key);
-        DockPanel.SetDock(key, Dock.Right);
-        row.Children.Add(key);
+        keyButton.Click += (_, _) => StartCapture(c, keyButton);
+        DockPanel.SetDock(keyButton, Dock.Right);
+        row.Children.Add(keyButton);
 
         var name = new TextBlock { Text = c.Name, Foreground = ToolUi.Text, VerticalAlignment = VerticalAlignment.Center };
         // Only the first clashing command is named.

@@ -1,6 +1,6 @@
 /*
  * Holds one queued file's display state and edit settings. Thumb, Info and Status raise
- * PropertyChanged with their own names through On, so bound views refresh. Output, the framing,
+ * PropertyChanged with their own names through OnPropertyChanged, so bound views refresh. Output, the framing,
  * crop, rotation, look, decor and Seconds are plain properties and raise no notification.
  */
 using CalvaVex.Editing;
@@ -29,10 +29,10 @@ sealed class MediaItem : INotifyPropertyChanged
     public BitmapSource? Thumb
     {
         get => _thumb;
-        set { _thumb = value; On(); }
+        set { _thumb = value; OnPropertyChanged(); }
     }
-    public string Info { get => _info; set { _info = value; On(); } }
-    public string Status { get => _status; set { _status = value; On(); } }
+    public string Info { get => _info; set { _info = value; OnPropertyChanged(); } }
+    public string Status { get => _status; set { _status = value; OnPropertyChanged(); } }
 
     /// <summary>The file this job writes; null when none is set.</summary>
     public string? Output { get; set; }
@@ -59,6 +59,6 @@ sealed class MediaItem : INotifyPropertyChanged
     /// CallerMemberName fills in the calling property's name, so each setter raises the event for
     /// itself without passing a string.
     /// </summary>
-    void On([CallerMemberName] string? n = null) =>
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
+    void OnPropertyChanged([CallerMemberName] string? propertyName = null) =>
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 }

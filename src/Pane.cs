@@ -38,7 +38,8 @@ static class Pane
         Margin = new Thickness(0, 2, 0, 4),
     };
 
-    /// <summary>A labelled row with its control right-aligned.</summary>
+    /// <summary>A labelled row: a fixed-width label, the control stretched over the rest, and any
+    /// <paramref name="after"/> elements docked at the right.</summary>
     public static DockPanel Line(string label, FrameworkElement control, params FrameworkElement[] after)
     {
         var row = new DockPanel { Margin = new Thickness(0, 3, 0, 3) };

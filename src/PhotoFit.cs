@@ -48,18 +48,18 @@ internal sealed record PhotoFit(Point Center, double Zoom = 1, int Turn = 0, dou
     /// </summary>
     public PhotoFit Moved(Vector by, double photoAspect, double spaceAspect)
     {
-        var and = Part(photoAspect, spaceAspect);
-        var mover = this with
+        var part = Part(photoAspect, spaceAspect);
+        var moved = this with
         {
-            Center = new Point(and.X + and.Width / 2 - by.X * and.Width,
-                               and.Y + and.Height / 2 - by.Y * and.Height)
+            Center = new Point(part.X + part.Width / 2 - by.X * part.Width,
+                               part.Y + part.Height / 2 - by.Y * part.Height)
         };
         // Passing the new centre through Part again clamps it, so a drag past the edge stops
         // there.
-        var atLast = mover.Part(photoAspect, spaceAspect);
-        return mover with
+        var clamped = moved.Part(photoAspect, spaceAspect);
+        return moved with
         {
-            Center = new Point(atLast.X + atLast.Width / 2, atLast.Y + atLast.Height / 2)
+            Center = new Point(clamped.X + clamped.Width / 2, clamped.Y + clamped.Height / 2)
         };
     }
 

@@ -3,7 +3,7 @@ using CalvaVex.Editing;
 
 namespace CalvaVex;
 
-/// <summary>One picture going on the paper: the file, its turn in quarter-turns, the tilt under that, where the centre of that turned picture is, how much it's zoomed in, the adjustments to print it with, its decoration and its crop.</summary>
+/// <summary>One picture going on the paper: the file, its turn in degrees (a multiple of 90), the tilt under that, where the centre of that turned picture is, how much it's zoomed in, the adjustments to print it with, its decoration and its crop.</summary>
 internal sealed record PrintPic(
     string Path,
     int Turn = 0,

@@ -232,7 +232,7 @@ internal sealed class PrintWindow : Window
             // The custom fields always hold the short side first and the long side second.
             _cw.Text = $"{Math.Min(ps.W, ps.H):0.##}";
             _ch.Text = $"{Math.Max(ps.W, ps.H):0.##}";
-            _layout.SelectedIndex = 2;                                 // Photo sizes
+            _layout.SelectedIndex = (int)Layout.PhotoSize;
         }
         else if (posterAcross is { } across)
         {
@@ -241,10 +241,10 @@ internal sealed class PrintWindow : Window
             _overlap.Text = "0";
             _howTo.IsChecked = false;
             _orient.SelectedIndex = 2;                                 // Landscape
-            _layout.SelectedIndex = 4;                                 // Poster
+            _layout.SelectedIndex = (int)Layout.Poster;
         }
         else if (last != null) _layout.SelectedIndex = Math.Clamp(last.Layout, 0, (int)Layout.Package);
-        else _layout.SelectedIndex = _pics.Count > 4 ? 3 : 0;          // many pictures suit a grid
+        else _layout.SelectedIndex = (int)(_pics.Count > 4 ? Layout.Grid : Layout.FitPage);  // many pictures suit a grid
 
         // Picking a standard size copies it into the custom fields so they stay in step; the
         // custom entry (W 0) leaves them unchanged; the panel is redrawn to show or hide the

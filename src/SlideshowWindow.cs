@@ -58,7 +58,7 @@ internal sealed class SlideshowWindow : Window
     readonly ComboBox _size = ToolUi.Combo(Sizes.Select(s => s.label), 0);
     readonly ComboBox _fps = ToolUi.Combo(["24", "30", "60"], 1);
     readonly TextBox _seconds = ToolUi.Number(4, 50);
-    readonly TextBox _tSeconds = ToolUi.Number(1, 50);
+    readonly TextBox _transitionSeconds = ToolUi.Number(1, 50);
     readonly TextBox _itemSeconds = ToolUi.Number(6, 50);
     readonly ComboBox _transition = ToolUi.Combo(TransitionNames, 1);
     readonly ComboBox _motion = ToolUi.Combo(["Still", "Slow zoom in", "Slow zoom and drift (Ken Burns)"], 2);
@@ -124,7 +124,7 @@ internal sealed class SlideshowWindow : Window
         // Rebuild first so ShowSelected positions the playhead with the new composer's timings.
         _list.Changed += () => { Rebuild(); ShowSelected(); };
         // Gives the selected pictures a length of their own, or takes it away again.
-        var every = ToolUi.Row(ToolUi.Inline("Selected ones show for"), _itemSeconds, ToolUi.Inline("s"),
+        var selectedLengthRow = ToolUi.Row(ToolUi.Inline("Selected ones show for"), _itemSeconds, ToolUi.Inline("s"),
             EditJobPanel.Small("Set", () =>
             {
                 foreach (var i in _list.Selected)
@@ -142,10 +142,10 @@ internal sealed class SlideshowWindow : Window
                 foreach (var i in _list.Selected) { i.Seconds = 0; i.Status = ""; }
                 Rebuild();
             }));
-        DockPanel.SetDock(every, Dock.Bottom);
+        DockPanel.SetDock(selectedLengthRow, Dock.Bottom);
         // Inserted first so the DockPanel docks it to the bottom before the list's own children
         // take the remaining space.
-        _list.Children.Insert(0, every);
+        _list.Children.Insert(0, selectedLengthRow);
         DockPanel.SetDock(_list, Dock.Left);
 
         // One preview control with the playback bar under it.
@@ -166,7 +166,7 @@ internal sealed class SlideshowWindow : Window
             ToolUi.Inline("   Movement"), _motion));
         form.Children.Add(ToolUi.Row(ToolUi.Inline("Shape"), _fit, _background));
         form.Children.Add(ToolUi.Label("Between pictures", true));
-        form.Children.Add(ToolUi.Row(_transition, ToolUi.Inline("lasting"), _tSeconds, ToolUi.Inline("seconds")));
+        form.Children.Add(ToolUi.Row(_transition, ToolUi.Inline("lasting"), _transitionSeconds, ToolUi.Inline("seconds")));
         form.Children.Add(ToolUi.Label("Title over the first picture (optional)", true));
         form.Children.Add(_title);
         form.Children.Add(ToolUi.Label("Music (optional)", true));
@@ -217,7 +217,7 @@ internal sealed class SlideshowWindow : Window
         // Settings is called.
         foreach (var option in new[] { _size, _transition, _motion, _fit, _background, _fps })
             option.SelectionChanged += (_, _) => Rebuild();
-        foreach (var box in new[] { _seconds, _tSeconds, _title })
+        foreach (var box in new[] { _seconds, _transitionSeconds, _title })
             box.TextChanged += (_, _) => Rebuild();
         // During playback PlayTick draws each frame itself, so only manual changes arm the redraw
         // timer.
@@ -257,7 +257,7 @@ internal sealed class SlideshowWindow : Window
             Fps = int.Parse((string)_fps.SelectedItem!),
             Seconds = Math.Clamp(ToolUi.Read(_seconds, 4), 0.5, 120),
             Transition = (SlideTransition)Math.Max(0, _transition.SelectedIndex),
-            TransitionSeconds = Math.Clamp(ToolUi.Read(_tSeconds, 1), 0.1, 10),
+            TransitionSeconds = Math.Clamp(ToolUi.Read(_transitionSeconds, 1), 0.1, 10),
             Motion = _motion.SelectedIndex switch { 0 => SlideMotion.None, 1 => SlideMotion.ZoomIn, _ => SlideMotion.Gentle },
             Fit = _fit.SelectedIndex switch { 0 => SlideFit.Fill, 2 => SlideFit.Bars, _ => SlideFit.BlurredBackground },
             Background = ToolUi.ColourOf(_background),

@@ -182,7 +182,7 @@ internal sealed class SplitPage : EditPage
                 TextTrimming = TextTrimming.CharacterEllipsis
             });
 
-            var row2 = new Border
+            var rowBorder = new Border
             {
                 Background = saved ? EditTimeline.PartBrushes[(p.Number - 1) % 2] : ToolUi.Field,
                 CornerRadius = new CornerRadius(4),
@@ -194,8 +194,8 @@ internal sealed class SplitPage : EditPage
             };
             // Parts that have been trimmed off cannot be toggled, since nothing of them is left to
             // save.
-            if (!p.CutOut) row2.MouseLeftButtonUp += (_, _) => Toggle(p);
-            _list.Children.Add(row2);
+            if (!p.CutOut) rowBorder.MouseLeftButtonUp += (_, _) => Toggle(p);
+            _list.Children.Add(rowBorder);
         }
 
         // The primary button's text and state depend on the parts, so they are refreshed here.

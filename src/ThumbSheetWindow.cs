@@ -212,8 +212,8 @@ sealed class ThumbSheetWindow : SheetWindowBase
         string? folder = null, single = null;
         // All the pictures count as one sheet: one video alone, or pictures alone, asks for a file
         // name, while one video plus pictures asks for a folder.
-        var single_count = videos.Count + (pictures.Count > 0 ? 1 : 0);
-        if (single_count == 1)
+        var sheetCount = videos.Count + (pictures.Count > 0 ? 1 : 0);
+        if (sheetCount == 1)
         {
             single = AskSave(videos.Count == 1
                 ? Path.GetFileNameWithoutExtension(videos[0]) + " (sheet)"

@@ -18,8 +18,8 @@ using System.Windows;
 namespace CalvaVex;
 
 /// <summary>
-/// The dark editor palette — the same brushes EditJob dresses its controls
-/// with — plus small helpers.
+/// The dark editor palette — of which only Text and Grey come from EditJobPanel, being the
+/// brushes it dresses its controls with — plus small helpers.
 /// </summary>
 static class ToolUi
 {

@@ -259,11 +259,11 @@ sealed class TranscriptPage : EditPage
 	internal async Task TranscribeAsync()
 	{
 		// The choice of model costs two minutes or an hour — keep it between files.
-		int mi = _model.SelectedIndex;
+		int modelIndex = _model.SelectedIndex;
 		// Whisper wants the language code — "English" in the list, "en" when it runs.
 		string lang = Languages[Math.Max(0, _language.SelectedIndex)].Code;
 		bool translate = _translate.IsChecked == true;
-		_lastModel = mi; _lastLanguage = _language.SelectedIndex;
+		_lastModel = modelIndex; _lastLanguage = _language.SelectedIndex;
 		_cts = new CancellationTokenSource();
 		var ct = _cts.Token;
 		_go.Content = "Stop";
@@ -277,7 +277,7 @@ sealed class TranscriptPage : EditPage
 		try
 		{
 			// The model, downloaded once and kept.
-			string model = ModelPath(mi);
+			string model = ModelPath(modelIndex);
 			if (!File.Exists(model))
 			{
 				Directory.CreateDirectory(ModelsFolder);
@@ -286,8 +286,8 @@ sealed class TranscriptPage : EditPage
 				string partial = model + ".part";
 				// Progress uses the approximate size, is capped at 0.99, and fills only the first
 				// 15% of the bar: 71 of 142 MB gives 0.075.
-				long expected = Models[mi].Mb * 1024L * 1024L;
-				await using (var src = await WhisperGgmlDownloader.Default.GetGgmlModelAsync(Models[mi].Type, cancellationToken: ct))
+				long expected = Models[modelIndex].Mb * 1024L * 1024L;
+				await using (var src = await WhisperGgmlDownloader.Default.GetGgmlModelAsync(Models[modelIndex].Type, cancellationToken: ct))
 				await using (var dst = File.Create(partial))
 				{
 					var buf = new byte[1 << 20];
@@ -296,7 +296,7 @@ sealed class TranscriptPage : EditPage
 					{
 						await dst.WriteAsync(buf.AsMemory(0, n), ct);
 						total += n;
-						Say(Math.Min(0.99, total / (double)expected) * 0.15, $"Downloading the speech model… {total >> 20} of about {Models[mi].Mb} MB (only this once)");
+						Say(Math.Min(0.99, total / (double)expected) * 0.15, $"Downloading the speech model… {total >> 20} of about {Models[modelIndex].Mb} MB (only this once)");
 					}
 				}
 				File.Move(partial, model, true);
@@ -358,7 +358,7 @@ sealed class TranscriptPage : EditPage
 					at += chunk;
 				}
 			}, ct);
-			App.Log($"Transcribed {Path.GetFileName(_path)}: {found.Count} lines in {sw.Elapsed.TotalSeconds:F0}s (model {Models[mi].File}, {lang}{(translate ? ", translated" : "")})");
+			App.Log($"Transcribed {Path.GetFileName(_path)}: {found.Count} lines in {sw.Elapsed.TotalSeconds:F0}s (model {Models[modelIndex].File}, {lang}{(translate ? ", translated" : "")})");
 			SaveCache();
 			LinesChanged();
 			_status.Text = "Done in " + Fmt(sw.Elapsed) + ".";
