@@ -900,6 +900,12 @@ internal sealed class ImageToolWindow : Window
             item.Status = "";
         }
 
+        // The chosen folder is created if needed, before the run starts; saves next to the
+        // originals need no new folder.
+        if (folder != null)
+            try { Directory.CreateDirectory(folder); }
+            catch (Exception ex) { _status.Text = "Can't use the save folder: " + ex.Message; return; }
+
         _cts = new();
         var ct = _cts.Token;
         _go.IsEnabled = _saveOne.IsEnabled = _replace.IsEnabled = false;
@@ -908,16 +914,6 @@ internal sealed class ImageToolWindow : Window
         _bar.Value = 0; _bar.Visibility = items.Count > 1 ? Visibility.Visible : Visibility.Collapsed;
         int done = 0, failed = 0, skipped = 0;
 
-        // The chosen folder is created if needed; saves next to the originals need no new folder.
-        if (folder != null)
-            try { Directory.CreateDirectory(folder); }
-            catch (Exception ex)
-            {
-                _status.Text = "Can't use the save folder: " + ex.Message;
-                _bar.Visibility = Visibility.Collapsed;
-                _cts = null; _go.IsEnabled = _saveOne.IsEnabled = _replace.IsEnabled = true;
-                return;
-            }
         foreach (var item in items)
         {
             // Cancelling is checked only between pictures, so the one being saved always finishes.
