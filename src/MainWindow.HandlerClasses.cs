@@ -36,20 +36,19 @@ public partial class MainWindow : Window
         /// <summary>
         /// Builds the view part of a panel's menu. Pictures get zoom, rotation and details entries,
         /// and videos get whatever AddVideoLookItems adds. Every panel then gets fill-frame,
-        /// followed by entries that depend on whether it is popped out. Each bound method is
-        /// wrapped in a delegate once and kept in a field (zoomInAction, zoomOutAction and so on).
+        /// followed by entries that depend on whether it is popped out.
         /// </summary>
         public void FillViewItems()
         {
             if (panel.IsImage)
             {
-                AddAction("Zoom in", zoomInAction ??= ZoomIn, "+ / wheel");
+                AddAction("Zoom in", ZoomIn, "+ / wheel");
                 // Zoom out and whole picture pass panel.IsZoomed as the last argument to AddAction,
                 // while zoom in does not.
-                AddAction("Zoom out", zoomOutAction ??= ZoomOut, "−", panel.IsZoomed);
+                AddAction("Zoom out", ZoomOut, "−", panel.IsZoomed);
                 AddAction("Whole picture", panel.ResetZoom, "0", panel.IsZoomed);
-                AddAction("Rotate right", rotateRightAction ??= RotateRight, "R");
-                AddAction("Rotate left", rotateLeftAction ??= RotateLeft, "Shift+R");
+                AddAction("Rotate right", RotateRight, "R");
+                AddAction("Rotate left", RotateLeft, "Shift+R");
                 AddAction("Details (size, date, camera)", panel.ToggleDetails, "I");
             }
             else
@@ -58,7 +57,7 @@ public partial class MainWindow : Window
             }
             // Fill-frame applies to pictures and videos alike, so it sits outside the IsImage
             // branch and goes through AddCheck with the panel's current FillFrame value.
-            AddCheck("Fill the panel (crop the edges)", panel.FillFrame, setFillFrameAction ??= SetFillFrame, "F");
+            AddCheck("Fill the panel (crop the edges)", panel.FillFrame, SetFillFrame, "F");
             AddSeparator();
             // A docked panel gets maximize, pop-out, optional make-main and bring-to-front
             // entries. A popped-out panel gets put-back and keep-on-top entries instead.
@@ -70,7 +69,7 @@ public partial class MainWindow : Window
                 MainPanelChoice choice = new MainPanelChoice();
                 choice.owner = this;
                 AddAction("Maximize in the window / restore", panel.ToggleMaximize);
-                AddAction("Open in its own window", popOutAction ??= PopOut);
+                AddAction("Open in its own window", PopOut);
                 if (main._layout.HasValue)
                 {
                     choice.layout = main._layout.Value;
@@ -79,14 +78,14 @@ public partial class MainWindow : Window
                         AddAction("Make this the main one", choice.MakeMain);
                     }
                 }
-                AddAction("Bring to front", bringToFrontAction ??= BringToFront);
+                AddAction("Bring to front", BringToFront);
             }
             else
             {
-                AddAction("Put back into the main window", putBackAction ??= PutBack);
+                AddAction("Put back into the main window", PutBack);
                 // With no pop window the keep-on-top check shows as off. SetTopmost then does
                 // nothing, because it also tests for null.
-                AddCheck("Keep on top of other windows", panel.PopWindow?.Topmost ?? false, setTopmostAction ??= SetTopmost);
+                AddCheck("Keep on top of other windows", panel.PopWindow?.Topmost ?? false, SetTopmost);
             }
         }
 
@@ -231,10 +230,9 @@ public partial class MainWindow : Window
 
         public void FillToolItems()
         {
-            owner.AddAction("This picture…", owner.printThisAction ??= owner.PrintThisPicture, "Ctrl+P");
-            // The header carries the count, so openCount = 3 reads "All 3 open pictures…". The two
-            // actions are cached on the owner in printThisAction and printAllAction.
-            owner.AddAction($"All {openCount} open pictures…", owner.printAllAction ??= owner.PrintAllOpenPictures);
+            owner.AddAction("This picture…", owner.PrintThisPicture, "Ctrl+P");
+            // The header carries the count, so openCount = 3 reads "All 3 open pictures…".
+            owner.AddAction($"All {openCount} open pictures…", owner.PrintAllOpenPictures);
         }
     }
     private sealed class MainPanelChoice

@@ -56,10 +56,6 @@ public partial class MainWindow
         /// <summary>The menu or submenu being filled.</summary>
         public ItemsControl into = null!;
         public EditTarget target = null!;
-        // Delegates made once and reused on later fills.
-        public Action? printThisAction, printAllAction, zoomInAction, zoomOutAction, rotateRightAction,
-            rotateLeftAction, popOutAction, bringToFrontAction, putBackAction;
-        public Action<bool>? setFillFrameAction, setTopmostAction;
 
         /// <summary>Adds an action entry to the menu being filled.</summary>
         public void AddAction(string header, Action action, string? gesture = null, bool enabled = true)
