@@ -80,6 +80,13 @@ public static class DecorRenderer
             // is asked for, otherwise the same edge as the frame. The image
             // is drawn inside the frame with no gap to show between them.
             Geometry inner = InnerEdge(d.Border, frame, bw, rnd);
+            // A translucent drop shadow, offset down and right, drawn before the photo and the
+            // Outside fill so only the part that sticks out shows.
+            if (d.Border == BorderStyle.Floating)
+                dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(112, 0, 0, 0)), null,
+                    new Rect(frame.X + bw * 0.25, frame.Y + bw * 0.35,
+                             frame.Width, frame.Height));
+
             // A null shape edge means a plain rectangle, so the frame edge alone clips the photo.
             Geometry shapeEdge = ShapeGeometry(d.Shape, frame);
             if (shapeEdge != null)
@@ -91,13 +98,6 @@ public static class DecorRenderer
                 inner = Geometry.Combine(inner, shapeEdge,
                     GeometryCombineMode.Intersect, null);
             }
-
-            // A translucent drop shadow, offset down and right, drawn before the photo so only the
-            // part that sticks out shows.
-            if (d.Border == BorderStyle.Floating)
-                dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(112, 0, 0, 0)), null,
-                    new Rect(frame.X + bw * 0.25, frame.Y + bw * 0.35,
-                             frame.Width, frame.Height));
 
             // The clip trims the photo's overhang from DrawFilled to the frame edge or shape. The
             // Pop must pair with this push before anything else is drawn.
