@@ -123,8 +123,8 @@ internal static class KeyCommands
             if (Applies(c, context) && mine.TryGetValue(c.Id, out string? g) && string.Equals(g, pressed, StringComparison.OrdinalIgnoreCase))
                 return Parse(c.Default) is var p && p != null ? ((Key, ModifierKeys))p : (key, mods);
         // a default key whose commands have all been moved elsewhere does nothing any more
-        if (All.Any(c => Applies(c, context) && mine.ContainsKey(c.Id) && string.Equals(c.Default, pressed, StringComparison.OrdinalIgnoreCase))
-            && !All.Any(c => Applies(c, context) && !mine.ContainsKey(c.Id) && string.Equals(c.Default, pressed, StringComparison.OrdinalIgnoreCase)))
+        if (All.Any(c => Applies(c, context) && Current(c, mine) != c.Default && string.Equals(c.Default, pressed, StringComparison.OrdinalIgnoreCase))
+            && !All.Any(c => Applies(c, context) && Current(c, mine) == c.Default && string.Equals(c.Default, pressed, StringComparison.OrdinalIgnoreCase)))
             return null;
         // A press that matches no custom gesture and was not freed by a move is handled as itself,
         // by its default meaning if it has one.
