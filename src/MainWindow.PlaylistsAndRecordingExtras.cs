@@ -168,9 +168,12 @@ public partial class MainWindow : Window
 
     private void RemoveFromPlaylist(SavedList list, string path)
     {
+        // Entries taken out before the main one move it up by as many places.
+        int before = list.Videos.Take(Math.Max(0, list.MainIndex)).Count(v => SamePath(v.Path, path));
         // Every entry with a matching path is removed. If none matched, nothing is saved and no
         // message shows.
         if (list.Videos.RemoveAll(v => SamePath(v.Path, path)) == 0) return;
+        list.MainIndex -= before;
         // A main index that no longer points inside the list is reset to -1.
         if (list.MainIndex >= list.Videos.Count) list.MainIndex = -1;
         SaveData();
